@@ -1,0 +1,44 @@
+using System;
+using System.Collections;
+
+namespace RALLAVIO.Common
+{
+	/// <summary>
+	/// Hashtable of wide-character single-value name=value semi-colon separated string 
+	/// encoder decoder
+	/// </summary>
+	public class DelimitedParamString
+	{
+		public char PairDelimiter = ';';
+		public char ValueDelimiter = '=';
+		public Hashtable Params = new Hashtable();
+
+		public DelimitedParamString(string sParamString)
+		{
+			Parse(sParamString, PairDelimiter, ValueDelimiter);
+		}
+
+		public DelimitedParamString(string sParamString, char sPairDelimiter, char sValueDelimiter)
+		{
+			PairDelimiter = sPairDelimiter;
+			ValueDelimiter = sValueDelimiter;
+			Parse(sParamString, PairDelimiter, ValueDelimiter);
+		}
+
+		protected void Parse(string sParamString, char sPairDelimiter, char sValueDelimiter)
+		{
+			string[] pairs = sParamString.Split(PairDelimiter);
+			char[] delim = new char[1]{ValueDelimiter};
+
+			foreach (string pair in pairs)
+			{
+				string[] parts = pair.Trim().Split(delim, 2);
+
+				if (parts.Length == 2)
+				{
+					Params[parts[0].Trim()] = parts[1].Trim();
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using RALLAVIO.Configuration;
+using RALLAVIO.ServiceManagement;
+using System.Xml;
+
+namespace RALLAVIO.EventRouting
+{
+    /// <summary>
+    /// Hub keyed by event type; each type maps handler method tokens to handlers, so one handler
+    /// per method per type.
+    /// </summary>
+    public class EventBus : IService, IConfigurationObject
+    {
+        protected Type type;
+
+        private static EventBus service;
+
+        /// <summary>
+        /// Outer key is the event type; inner key is the handler's method metadata token.
+        /// </summary>
+        protected Dictionary<Type, Dictionary<int, EventHandler>> events
+            = new Dictionary<Type, Dictionary<int, EventHandler>>();
+
+        public EventBus()
+        {
+            type = typeof(EventBus);
+        }
+
+        /// <summary>
+        /// Lazily creates one shared hub on first read; the setter can replace it, and setting null
+        /// makes the next read create a fresh hub.
+        /// </summary>
+        public static EventBus Instance
+        {
+            get
+            {
+                if (service == null)
+                {
+                    service = new EventBus();
+                }
+
+                return service;
+            }
+            set
+            {
+                service = value;
+            }
+        }
+
+
+        public void Subscribe(Type eventType, EventHandler delegateInstance)
+        {
+            Dictionary<int, EventHandler> handlers = null;
+
+            if (!events.ContainsKey(eventType))
+            {
+                handlers = new Dictionary<int, EventHandler>();
+                events[eventType] = handlers;
+            }
+            else
+            {
+                handlers = events[eventType];
+            }
+
+            // Keyed by method token, so a second delegate for the same method on another target is
+            // ignored, not added.
+            if (!handlers.ContainsKey(delegateInstance.Method.MetadataToken))
+            {
+                handlers[delegateInstance.Method.MetadataToken] = delegateInstance;
+            }	
+
+        }
+
+        /// <summary>
+        /// Matches by method token only, so it removes whichever delegate for that method was
+        /// stored, whatever its target.
+        /// </summary>
+        public void Unsubscribe(Type eventType, EventHandler delegateInstance)
+        {
+            Dictionary<int, EventHandler> handlers = null;
+ 
+            if (events.ContainsKey(eventType))
+            {
+                handlers = events[eventType];
+
+                if (handlers != null && 
+                    handlers.ContainsKey(delegateInstance.Method.MetadataToken))
+                {
+                    handlers.Remove(delegateInstance.Method.MetadataToken );
+                }
+            }
+
+        }
+
+        public delegate void EventHandler(IApplicationEvent ev);
+
+        /// <summary>
+        /// Does nothing when no handler was ever subscribed for the type; handlers run in
+        /// dictionary key order.
+        /// </summary>
+        public void Publish(Type eventType, IApplicationEvent ev)
+        {
+            if (events.ContainsKey(eventType))
+            {
+                Dictionary<int, EventHandler> handlers = events[eventType];
+                if (handlers != null)
+                {
+                    // A handler that subscribes or unsubscribes for this same type during the loop
+                    // changes the dictionary and makes enumeration throw.
+                    foreach (int key in handlers.Keys)
+                    {
+                        handlers[key](ev);
+                    }
+                }
+            }
+        }
+
+        #region IService & IConfigurationObject
+        public ServiceManager ServiceManager { get; set; }
+
+        /// <summary>
+        /// Empty until Initialize sets Id from the configuration.
+        /// </summary>
+        public string ServiceId
+        {
+            get { return Id; }
+        }
+
+        public Type ServiceType
+        {
+            get { return type; }
+        }
+        public string Id { get; set; }
+
+        public void Initialize(System.Xml.XmlElement initialization_section)
+        {
+            XmlConfig cnfg = new XmlConfig(initialization_section);
+
+            // Reads the id attribute of the configuration element.
+            Id = cnfg.GetString("@id");
+
+        }
+        #endregion
+    }
+}
