@@ -321,7 +321,7 @@ namespace RALLAVIO.Security.Cryptography
                 }
                 else
                 {
-                    Console.WriteLine("FILED: Signatures do not match.");
+                    Console.WriteLine("FAILED: Signatures do not match.");
                 }
                 return;
             }

@@ -667,8 +667,8 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 				sReturn = sReturn.Substring(0, nSpace).Trim();
 			}
 			param.DataType = GetParamType(sReturn);
-			if (param.DataType == DataType.VarChar || 
-				param.DataType == DataType.NVarChar)
+			if (param.DataType == DataType.AnsiString || 
+				param.DataType == DataType.UnicodeString)
 			{
 				// Variable-length string returns get a fixed size of 2000.
 				param.Size = 2000;
@@ -710,8 +710,8 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 					// A size given in the key is kept. Otherwise variable-length strings default
 					// to 2000.
 					if(param.Size == 0 && 
-						(param.DataType == DataType.VarChar || 
-						 param.DataType == DataType.NVarChar))
+						(param.DataType == DataType.AnsiString || 
+						 param.DataType == DataType.UnicodeString))
 					{
 						param.Size = 2000;
 					}
@@ -721,8 +721,8 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 					param.Direction = ParameterDirection.Output;
 					param.DataType = GetParamType(sArr[0]);
 					if(param.Size == 0 && 
-						(param.DataType == DataType.VarChar || 
-						 param.DataType == DataType.NVarChar))
+						(param.DataType == DataType.AnsiString || 
+						 param.DataType == DataType.UnicodeString))
 					{
 						param.Size = 2000;
 					}
@@ -866,11 +866,11 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 			// other name throws.
 			if (sOleDbType.ToLower() == "text")
 			{
-				t = DataType.NVarChar;
+				t = DataType.UnicodeString;
 			}
 			else if (sOleDbType.ToLower() == "memo")
 			{
-				t = DataType.NText;
+				t = DataType.UnicodeText;
 			}
 			else if (sOleDbType.ToLower() == "number")
 			{
@@ -878,7 +878,7 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 			}
 			else if (sOleDbType.ToLower() == "currency")
 			{
-				t = DataType.NVarChar;
+				t = DataType.UnicodeString;
 			}
 			else if (sOleDbType.ToLower() == "autonumber")
 			{
@@ -890,7 +890,7 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 			}
 			else if (sOleDbType.ToLower() == "hyperlink")
 			{
-				t = DataType.NVarChar;
+				t = DataType.UnicodeString;
 			}
 			else
 			{
@@ -926,23 +926,23 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 		{
 			switch (type)
 			{
-				case DataType.Character:
+				case DataType.AnsiStringFixedLength:
 					return OleDbType.Char;
-				case DataType.NCharacter:
+				case DataType.UnicodeStringFixedLength:
 					return OleDbType.WChar;
-				case DataType.VarChar:
+				case DataType.AnsiString:
 					return OleDbType.VarChar;
-				case DataType.NVarChar:
+				case DataType.UnicodeString:
 					return OleDbType.VarWChar;
 				case DataType.Char:
 					return OleDbType.Char;
-				case DataType.NChar:
+				case DataType.UnicodeChar:
 					return OleDbType.WChar;
 				case DataType.Text:
 					return OleDbType.LongVarChar;
-				case DataType.NText:
+				case DataType.UnicodeText:
 					return OleDbType.LongVarWChar;
-				case DataType.Guid:
+				case DataType.UniqueIdentifier:
 					return OleDbType.Binary;
 				case DataType.Boolean:
 					return OleDbType.Boolean;
@@ -956,9 +956,9 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 					return OleDbType.Decimal;
 				case DataType.Int:
 					return OleDbType.Integer;
-				case DataType.BigInt:
+				case DataType.Long:
 					return OleDbType.BigInt;
-				case DataType.Variant:
+				case DataType.Recordset:
 					return OleDbType.Variant;
 				default:
 					throw new ArgumentException("Unsupported data type", type.ToString());

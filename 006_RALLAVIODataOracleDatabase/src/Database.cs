@@ -685,7 +685,7 @@ namespace RALLAVIO.Data.OracleDatabase
 			}
 
 			retValParam.DataType = GetParamType (sReturns);
-			if (retValParam.DataType == DataType.AnsiString || retValParam.DataType == DataType.String)
+			if (retValParam.DataType == DataType.AnsiString || retValParam.DataType == DataType.UnicodeString)
 				retValParam.Size = 2000;
 
 			parameters.Add (retValParam);
@@ -715,14 +715,14 @@ namespace RALLAVIO.Data.OracleDatabase
 						paramDescr.Direction = ParameterDirection.Output;
 
 					paramDescr.DataType = GetParamType (sDescr [1]);
-					if (paramDescr.DataType == DataType.AnsiString || paramDescr.DataType == DataType.String)
+					if (paramDescr.DataType == DataType.AnsiString || paramDescr.DataType == DataType.UnicodeString)
 						paramDescr.Size = 2000;	// some default length for "varchar", otherwise the Oracle driver will tink it's 30 characters
 				}
 				else if (sDescr.Length == 3)
 				{
 					paramDescr.Direction = ParameterDirection.InputOutput;
 					paramDescr.DataType = GetParamType (sDescr [2]);
-					if (paramDescr.DataType == DataType.AnsiString || paramDescr.DataType == DataType.String)
+					if (paramDescr.DataType == DataType.AnsiString || paramDescr.DataType == DataType.UnicodeString)
 						paramDescr.Size = 2000;	// some default length
 				}
 
@@ -889,13 +889,13 @@ namespace RALLAVIO.Data.OracleDatabase
 			else if (sOracleType.ToLower() == "number")
 				retVal = DataType.Double;
 			else if (sOracleType.ToLower() == "int")
-				retVal = DataType.Int32;
+				retVal = DataType.Int;
 			else if (sOracleType.ToLower() == "long")
-				retVal = DataType.Int64;
+				retVal = DataType.Long;
 			else if (sOracleType.ToLower() == "date")
-				retVal = DataType.Int64;
+				retVal = DataType.DateTime;
 			else if (sOracleType.ToLower() == "sys_refcursor")
-				retVal = DataType.Cursor;
+				retVal = DataType.Recordset;
 			else
 				throw new Exception ("Unsupported data type: " + sOracleType);
 
@@ -927,17 +927,17 @@ namespace RALLAVIO.Data.OracleDatabase
 			{
 				case DataType.AnsiStringFixedLength:
 					return OracleType.Char;
-				case DataType.StringFixedLength:
+				case DataType.UnicodeStringFixedLength:
 					return OracleType.NChar;
 				case DataType.AnsiString:
 					return OracleType.VarChar;
-				case DataType.String:
+				case DataType.UnicodeString:
 					return OracleType.NVarChar;
 				case DataType.Char:
 					return OracleType.Char;
-				case DataType.Char2:
+				case DataType.UnicodeChar:
 					return OracleType.NChar;
-				case DataType.Object:
+				case DataType.UnicodeText:
 					return OracleType.Clob;
 				case DataType.Text:
 					return OracleType.Clob;
@@ -947,19 +947,19 @@ namespace RALLAVIO.Data.OracleDatabase
 					return OracleType.Byte;
 				case DataType.Boolean:
 					return OracleType.Byte;
-				case DataType.Date:
+				case DataType.DateTime:
 					return OracleType.DateTime;
 				case DataType.Double:
 					return OracleType.Double;
-				case DataType.UDecimal:
+				case DataType.Decimal:
 					return OracleType.Number;
-				case DataType.Int32:
+				case DataType.Int:
 					return OracleType.Int32;
-				case DataType.Int64:
+				case DataType.Long:
 					return OracleType.Number;
-				case DataType.Cursor:
+				case DataType.Recordset:
 					return OracleType.Cursor;
-				case DataType.Picture:
+				case DataType.UniqueIdentifier:
 					return OracleType.Blob;
 				default:
 					throw new ArgumentException ("Unsupported data type", type.ToString ());

@@ -713,7 +713,7 @@ namespace RALLAVIO.Data.SqlServerDatabase
          }
 
          return_param.DataType = this.GetParamType(sReturnType);
-         if (return_param.DataType == DataType.String || return_param.DataType == DataType.StringUnicode)
+         if (return_param.DataType == DataType.AnsiString || return_param.DataType == DataType.UnicodeString)
          {
             // String return values get a fixed size of 2000 because the definition carries no
             // length.
@@ -762,7 +762,7 @@ namespace RALLAVIO.Data.SqlServerDatabase
                pd.Direction = ParameterDirection.Input;
                pd.DataType = this.GetParamType(parts[0]);
                // String parameters get size 2000, which replaces any size given after the name.
-               if (pd.DataType == DataType.String || pd.DataType == DataType.StringUnicode)
+               if (pd.DataType == DataType.AnsiString || pd.DataType == DataType.UnicodeString)
                {
                   pd.Size = 2000;
                }
@@ -771,7 +771,7 @@ namespace RALLAVIO.Data.SqlServerDatabase
             {
                pd.Direction = ParameterDirection.Output;
                pd.DataType = this.GetParamType(parts[0]);
-               if (pd.DataType == DataType.String || pd.DataType == DataType.StringUnicode)
+               if (pd.DataType == DataType.AnsiString || pd.DataType == DataType.UnicodeString)
                {
                   pd.Size = 2000;
                }
@@ -800,7 +800,7 @@ namespace RALLAVIO.Data.SqlServerDatabase
             // parameters without a name or of variant type are skipped
             if (param_desc.ParameterName != null
                && param_desc.ParameterName != String.Empty
-               && param_desc.DataType != DataType.Variant)
+               && param_desc.DataType != DataType.Recordset)
             {
                SqlParameter cmd_param = new SqlParameter();
                // A name that already carries "@" is used as given, so it is not prefixed twice.
@@ -945,17 +945,17 @@ namespace RALLAVIO.Data.SqlServerDatabase
          // Each placeholder in the batch needs its own parameter name, so the high and low halves
          // are each added three times, once for {0}/{1}, once for {2}/{3} and once for {4}/{5}.
          param_descriptors.Add(
-              new ParamDescriptor("insGuidHigh", DataType.Int64, ParameterDirection.Input, 8, guid.High));
+              new ParamDescriptor("insGuidHigh", DataType.Long, ParameterDirection.Input, 8, guid.High));
          param_descriptors.Add(
-              new ParamDescriptor("insGuidLow", DataType.Int64, ParameterDirection.Input, 8, guid.Low));
+              new ParamDescriptor("insGuidLow", DataType.Long, ParameterDirection.Input, 8, guid.Low));
          param_descriptors.Add(
-              new ParamDescriptor("selGuidHigh", DataType.Int64, ParameterDirection.Input, 8, guid.High));
+              new ParamDescriptor("selGuidHigh", DataType.Long, ParameterDirection.Input, 8, guid.High));
          param_descriptors.Add(
-              new ParamDescriptor("selGuidLow", DataType.Int64, ParameterDirection.Input, 8, guid.Low));
+              new ParamDescriptor("selGuidLow", DataType.Long, ParameterDirection.Input, 8, guid.Low));
          param_descriptors.Add(
-              new ParamDescriptor("delGuidHigh", DataType.Int64, ParameterDirection.Input, 8, guid.High));
+              new ParamDescriptor("delGuidHigh", DataType.Long, ParameterDirection.Input, 8, guid.High));
          param_descriptors.Add(
-              new ParamDescriptor("delGuidLow", DataType.Int64, ParameterDirection.Input, 8, guid.Low));
+              new ParamDescriptor("delGuidLow", DataType.Long, ParameterDirection.Input, 8, guid.Low));
 
          // CreateQueryCommand replaces {0} to {5} with @insGuidHigh, @insGuidLow and so on, in the
          // order the descriptors were added.
@@ -980,11 +980,11 @@ namespace RALLAVIO.Data.SqlServerDatabase
 
          if (sSqlType.ToLower() == "varchar")
          {
-            type = DataType.String;
+            type = DataType.AnsiString;
          }
          else if (sSqlType.ToLower() == "char")
          {
-            type = DataType.StringFixedLength;
+            type = DataType.AnsiStringFixedLength;
          }
          else if (sSqlType.ToLower() == "float")
          {
@@ -992,11 +992,11 @@ namespace RALLAVIO.Data.SqlServerDatabase
          }
          else if (sSqlType.ToLower() == "int")
          {
-            type = DataType.Int32;
+            type = DataType.Int;
          }
          else if (sSqlType.ToLower() == "long")
          {
-            type = DataType.Int64;
+            type = DataType.Long;
          }
          else if (sSqlType.ToLower() == "datetime")
          {
@@ -1040,23 +1040,23 @@ namespace RALLAVIO.Data.SqlServerDatabase
       {
          switch (type)
          {
-            case DataType.StringFixedLength:
+            case DataType.AnsiStringFixedLength:
                return System.Data.SqlDbType.Char;
-            case DataType.StringFixedLengthUnicode:
+            case DataType.UnicodeStringFixedLength:
                return System.Data.SqlDbType.NChar;
-            case DataType.String:
+            case DataType.AnsiString:
                return System.Data.SqlDbType.VarChar;
-            case DataType.StringUnicode:
+            case DataType.UnicodeString:
                return System.Data.SqlDbType.NVarChar;
-            case DataType.FileFixedLength:
+            case DataType.Char:
                return System.Data.SqlDbType.Char;
-            case DataType.FileFixedLengthUnicode:
+            case DataType.UnicodeChar:
                return System.Data.SqlDbType.NChar;
-            case DataType.Clob:
+            case DataType.Text:
                return System.Data.SqlDbType.Text;
-            case DataType.ClobUnicode:
+            case DataType.UnicodeText:
                return System.Data.SqlDbType.NText;
-            case DataType.Blob:
+            case DataType.Binary:
                return System.Data.SqlDbType.Image;
             case DataType.Boolean:
                return System.Data.SqlDbType.Bit;
@@ -1066,15 +1066,15 @@ namespace RALLAVIO.Data.SqlServerDatabase
                return System.Data.SqlDbType.DateTime;
             case DataType.Double:
                return System.Data.SqlDbType.Float;
-            case DataType.Money:
+            case DataType.Decimal:
                return System.Data.SqlDbType.Decimal;
-            case DataType.Int32:
+            case DataType.Int:
                return System.Data.SqlDbType.Int;
-            case DataType.Int64:
+            case DataType.Long:
                return System.Data.SqlDbType.BigInt;
-            case DataType.Variant:
+            case DataType.Recordset:
                return System.Data.SqlDbType.Variant;
-            case DataType.Guid:
+            case DataType.UniqueIdentifier:
                return System.Data.SqlDbType.UniqueIdentifier;
             case DataType.Xml:
                return System.Data.SqlDbType.Xml;

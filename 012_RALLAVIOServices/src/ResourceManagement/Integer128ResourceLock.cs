@@ -189,8 +189,8 @@ namespace RALLAVIO.Services.ResourceManagement
 				+ " WHERE ResourceIdHigh={0} and ResourceIdLow={1} ";
 			ParamDescriptorCollection pParams;
 			pParams = new ParamDescriptorCollection();
-			pParams.Add( new ParamDescriptor("ResourceIdHigh", DataType.dtBINARY, ParameterDirection.Input, 8, m_resourceId.High));
-			pParams.Add( new ParamDescriptor("ResourceIdLow", DataType.dtBINARY, ParameterDirection.Input, 8, m_resourceId.Low));
+			pParams.Add( new ParamDescriptor("ResourceIdHigh", DataType.Long, ParameterDirection.Input, 8, m_resourceId.High));
+			pParams.Add( new ParamDescriptor("ResourceIdLow", DataType.Long, ParameterDirection.Input, 8, m_resourceId.Low));
 			IDbCommand command = m_db.CreateQueryCommand( sSQLQueryString, pParams);
 			IDbDataAdapter adap = m_db.CreateDataAdapter( command);
 			DataSet ds = m_db.FillDataSet( adap, m_sResourceTable);
@@ -224,8 +224,8 @@ namespace RALLAVIO.Services.ResourceManagement
 				+ " ) ";
 			ParamDescriptorCollection pParams;
 			pParams = new ParamDescriptorCollection();
-			pParams.Add( new ParamDescriptor("ResourceIdHigh", DataType.dtBINARY, ParameterDirection.Input, 8, m_resourceId.High));
-			pParams.Add( new ParamDescriptor("ResourceIdLow", DataType.dtBINARY, ParameterDirection.Input, 8, m_resourceId.Low));
+			pParams.Add( new ParamDescriptor("ResourceIdHigh", DataType.Long, ParameterDirection.Input, 8, m_resourceId.High));
+			pParams.Add( new ParamDescriptor("ResourceIdLow", DataType.Long, ParameterDirection.Input, 8, m_resourceId.Low));
 			IDbCommand command = m_db.CreateQueryCommand( sSQLInsertString, pParams);
 			int nCount = m_db.ExecuteNonQuery( command);
 			// Zero rows or more than one are both treated as failure.
@@ -252,9 +252,9 @@ namespace RALLAVIO.Services.ResourceManagement
 				+ " ) AND ResourceIdHigh={1} AND ResourceIdLow={2}";
 			ParamDescriptorCollection pParams;
 			pParams = new ParamDescriptorCollection();
-			pParams.Add( new ParamDescriptor("OwnerId", DataType.dtINT, ParameterDirection.Input, 4, m_nOwner));
-			pParams.Add( new ParamDescriptor("ResourceIdHigh", DataType.dtBINARY, ParameterDirection.Input, 8, m_resourceId.High));
-			pParams.Add( new ParamDescriptor("ResourceIdLow", DataType.dtBINARY, ParameterDirection.Input, 8, m_resourceId.Low));
+			pParams.Add( new ParamDescriptor("OwnerId", DataType.Int, ParameterDirection.Input, 4, m_nOwner));
+			pParams.Add( new ParamDescriptor("ResourceIdHigh", DataType.Long, ParameterDirection.Input, 8, m_resourceId.High));
+			pParams.Add( new ParamDescriptor("ResourceIdLow", DataType.Long, ParameterDirection.Input, 8, m_resourceId.Low));
 			IDbCommand command = m_db.CreateQueryCommand( sSQLDeleteString, pParams);
 			m_db.ExecuteNonQuery( command);
 		}
@@ -275,9 +275,9 @@ namespace RALLAVIO.Services.ResourceManagement
 				+ " ) AND ResourceIdHigh={1} AND ResourceIdLow={2}";
 			ParamDescriptorCollection pParams;
 			pParams = new ParamDescriptorCollection();
-			pParams.Add( new ParamDescriptor("OwnerId", DataType.dtINT, ParameterDirection.Input, 4, m_nOwner));
-			pParams.Add( new ParamDescriptor("ResourceIdHigh", DataType.dtBINARY, ParameterDirection.Input, 8, m_resourceId.High));
-			pParams.Add( new ParamDescriptor("ResourceIdLow", DataType.dtBINARY, ParameterDirection.Input, 8, m_resourceId.Low));
+			pParams.Add( new ParamDescriptor("OwnerId", DataType.Int, ParameterDirection.Input, 4, m_nOwner));
+			pParams.Add( new ParamDescriptor("ResourceIdHigh", DataType.Long, ParameterDirection.Input, 8, m_resourceId.High));
+			pParams.Add( new ParamDescriptor("ResourceIdLow", DataType.Long, ParameterDirection.Input, 8, m_resourceId.Low));
 
 			IDbCommand command = m_db.CreateQueryCommand( sSQLLockString, pParams);
 			int nCount = m_db.ExecuteNonQuery( command);
@@ -303,9 +303,9 @@ namespace RALLAVIO.Services.ResourceManagement
 				+ " WHERE OwnerId={0} AND ResourceIdHigh={1} AND ResourceIdLow={2}";
 			ParamDescriptorCollection pParams;
 			pParams = new ParamDescriptorCollection();
-			pParams.Add( new ParamDescriptor("OwnerId", DataType.dtINT, ParameterDirection.Input, 4, m_nOwner));
-			pParams.Add( new ParamDescriptor("ResourceIdHigh", DataType.dtBINARY, ParameterDirection.Input, 8, m_resourceId.High));
-			pParams.Add( new ParamDescriptor("ResourceIdLow", DataType.dtBINARY, ParameterDirection.Input, 8, m_resourceId.Low));
+			pParams.Add( new ParamDescriptor("OwnerId", DataType.Int, ParameterDirection.Input, 4, m_nOwner));
+			pParams.Add( new ParamDescriptor("ResourceIdHigh", DataType.Long, ParameterDirection.Input, 8, m_resourceId.High));
+			pParams.Add( new ParamDescriptor("ResourceIdLow", DataType.Long, ParameterDirection.Input, 8, m_resourceId.Low));
 			IDbCommand command = m_db.CreateQueryCommand( sSQLUnLockString, pParams);
 			int nCount = m_db.ExecuteNonQuery( command);
 			if( nCount == 1) //unlock was successful
@@ -325,8 +325,8 @@ namespace RALLAVIO.Services.ResourceManagement
 				+ m_sResourceTable 
 				+ " WHERE ResourceIdHigh={0} AND ResourceIdLow={1}";
 			ParamDescriptorCollection pParams = new ParamDescriptorCollection();
-			pParams.Add( new ParamDescriptor("ResourceIdHigh", DataType.dtBINARY, ParameterDirection.Input, 8, m_resourceId.High));
-			pParams.Add( new ParamDescriptor("ResourceIdLow", DataType.dtBINARY, ParameterDirection.Input, 8, m_resourceId.Low));
+			pParams.Add( new ParamDescriptor("ResourceIdHigh", DataType.Long, ParameterDirection.Input, 8, m_resourceId.High));
+			pParams.Add( new ParamDescriptor("ResourceIdLow", DataType.Long, ParameterDirection.Input, 8, m_resourceId.Low));
 			IDbCommand command = m_db.CreateQueryCommand( sSQLQueryString, pParams);
 			Object scalar = m_db.ExecuteScalar( command);
 			// No row and a row with no owner both return false with nOwnerId left at -1.

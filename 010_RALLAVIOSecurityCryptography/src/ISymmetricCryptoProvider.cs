@@ -1,0 +1,9 @@
+namespace RALLAVIO.Security.Cryptography
+{
+    /// <summary>
+    /// Cryptographic provider with one key that both encrypts and decrypts
+    /// </summary>
+    public interface ISymmetricCryptoProvider
+    {
+    }
+}
