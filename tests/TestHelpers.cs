@@ -3,9 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using Xunit;
 
-// Several parts keep static state (Log, EventBus.Instance, the current directory), so tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 /// <summary>
 /// A temporary folder for one test, and the programs that the tests start as their users do.
 /// </summary>

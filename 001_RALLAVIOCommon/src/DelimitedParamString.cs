@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Specialized;
 
 namespace RALLAVIO.Common
 {
@@ -11,7 +12,7 @@ namespace RALLAVIO.Common
 	{
 		public char PairDelimiter = ';';
 		public char ValueDelimiter = '=';
-		public Hashtable Params = new Hashtable();
+		public OrderedDictionary Params = new OrderedDictionary();
 
 		public DelimitedParamString(string sParamString)
 		{

@@ -22,25 +22,9 @@ namespace RALLAVIO.Common
 		// watch given file
 		public FileWatcher(string sFilePath)
 		{
-			int pos = sFilePath.LastIndexOf("\\");
-
-			if (pos == -1)
-			{
-				m_sDir = Directory.GetCurrentDirectory();
-				m_sFilter = sFilePath;
-			}
-			else
-			{
-				m_sDir = sFilePath.Substring(0, pos+1);
-				m_sFilter = sFilePath.Substring(pos+1);
-			}
-
-			pos = m_sDir.IndexOf(":");
-
-			if (pos < 0)
-			{
-				m_sDir = Directory.GetCurrentDirectory() + "\\" + m_sDir;
-			}
+			string sFullPath = Path.GetFullPath(sFilePath);
+			m_sDir = Path.GetDirectoryName(sFullPath);
+			m_sFilter = Path.GetFileName(sFullPath);
 
 			SetWatcher(false);
 		}
@@ -59,7 +43,7 @@ namespace RALLAVIO.Common
 		public FileWatcher(string sDir, string sFileName)
 		{
 			m_sDir = sDir;
-			m_sFilter = sFileName.ToLower();
+			m_sFilter = sFileName;
 
 			SetWatcher(false);
 		}

@@ -97,7 +97,7 @@ namespace RALLAVIO.Common
 
 			if (diff == 0)
 			{
-				return i1.low < i2.low;
+				return (ulong)i1.low < (ulong)i2.low;
 			}
 			else
 			{
@@ -111,7 +111,7 @@ namespace RALLAVIO.Common
 
 			if (diff == 0)
 			{
-				return i1.low <= i2.low;
+				return (ulong)i1.low <= (ulong)i2.low;
 			}
 			else
 			{
@@ -126,7 +126,7 @@ namespace RALLAVIO.Common
 
 			if (diff == 0)
 			{
-				return i1.low > i2.low;
+				return (ulong)i1.low > (ulong)i2.low;
 			}
 			else
 			{
@@ -140,7 +140,7 @@ namespace RALLAVIO.Common
 
 			if (diff == 0)
 			{
-				return i1.low >= i2.low;
+				return (ulong)i1.low >= (ulong)i2.low;
 			}
 			else
 			{

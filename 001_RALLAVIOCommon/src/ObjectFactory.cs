@@ -122,7 +122,7 @@ namespace RALLAVIO.Common
 			
 		public static string GetClassName(object obj)
 		{
-			return obj.GetType().Name;
+			return obj.GetType().FullName;
 		}
 	}
 }

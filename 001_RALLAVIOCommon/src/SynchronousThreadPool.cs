@@ -69,7 +69,7 @@ namespace RALLAVIO.Common
 		protected bool keepRunning;
 		/// <summary>
 		/// Workers are background threads, so they never keep the process alive. The idle flags are
-		/// added in start order, matching the numbers the workers take.
+		/// added in start order, matching each worker's index in threads.
 		/// </summary>
 		public void StartThreads()
 		{
@@ -97,25 +97,18 @@ namespace RALLAVIO.Common
 			}
 		}
 		/// <summary>
-		/// keepRunning is cleared before the interrupts. A worker that finishes its current job
-		/// then leaves the loop, and Interrupt wakes workers blocked in WaitOne.
+		/// keepRunning is cleared, and a worker leaves the loop after its current job, or within a
+		/// sleep interval when it waits for one.
 		/// </summary>
 		public bool StopThreads()
 		{
 			this.keepRunning = false;
-			lock(threads)
-			{
-				for(int x = 0;x < threads.Count;x++)
-				{
-					if(threads[x] != null)
-						threads[x].Interrupt();
-				}
-			}
 			for(int x = 0;x < threads.Count;x ++)
 			{
-				if(threads[x]!=null)
+				Thread thread = threads[x];
+				if(thread!=null)
 				{
-					threads[x].Join();
+					thread.Join();
 					threads[x] = null;
 				}
 			}
@@ -205,8 +198,9 @@ namespace RALLAVIO.Common
 			int threadNumber;
 			lock(this.threads)
 			{
-				// The start order gives the index into idleThreads and threads.
-				threadNumber = startedCount++;
+				// The worker's own index in threads is its index into idleThreads.
+				startedCount++;
+				threadNumber = threads.IndexOf(Thread.CurrentThread);
 			}
 			try
 			{
@@ -216,7 +210,7 @@ namespace RALLAVIO.Common
 				{
 					try
 					{
-						JOB_TYPE job = this.GetNextJob();
+						JOB_TYPE job = this.GetNextJob(threadNumber);
 						// A default job means nothing was dequeued, and the loop goes back to
 						// waiting.
 						if(job != null)
@@ -230,7 +224,7 @@ namespace RALLAVIO.Common
 					}
 					catch(ThreadAbortException)
 					{
-						// Abort, the Interrupt from StopThreads and ThreadSelfTerminateException
+						// Abort, an Interrupt and ThreadSelfTerminateException
 						// end this worker. Any other exception is reported and the worker keeps
 						// looping.
 						break;
@@ -322,19 +316,22 @@ namespace RALLAVIO.Common
 		}
 
 
-		protected JOB_TYPE GetNextJob()
+		protected JOB_TYPE GetNextJob(int threadNumber)
 		{
 			// An attached GetJob replaces the internal queue and event entirely, and the handler
 			// decides how to block.
 			if(this.GetJob != null)
 				return this.GetJob();
-			this.syncEvent.WaitOne();
+			this.syncEvent.WaitOne(this.threadSleepInterval);
 			lock(this.jobQueue)
 			{
 				try
 				{
 					if(jobQueue.Count > 0)
+					{
+						this.SetWorking(threadNumber);
 						return jobQueue.Dequeue();
+					}
 					else
 						return default(JOB_TYPE);
 				}

@@ -140,22 +140,15 @@ namespace RALLAVIO.Common
 
 		public bool StopThreads()
 		{
-			keepRunning = false;//signal no more jobs from the queue
-
-			lock(threads)
-			{
-				for (int i = 0; i < threads.Count; i++)
-				{//have to signal em here to wake em up... otherwise make no sense
-					if (threads[i] != null) threads[i].Interrupt();
-				}
-			}
+			keepRunning = false;//signal no more jobs from the queue; each worker sees it within a sleep interval
 
 			//block on em finishing till dead
 			for (int i = 0; i < threads.Count; i++)
 			{                
-				if (threads[i] != null)
+				Thread thread = threads[i];
+				if (thread != null)
 				{
-					threads[i].Join();          
+					thread.Join();          
 					threads[i] = null; //so we don't wait on them twice
 				}
 			}
@@ -247,7 +240,8 @@ namespace RALLAVIO.Common
 
 			lock (threads)
 			{
-				threadNumber = startedCount++;
+				startedCount++;
+				threadNumber = threads.IndexOf(Thread.CurrentThread);
 			}
 
 			try
@@ -263,7 +257,7 @@ namespace RALLAVIO.Common
 					
 					try
 					{
-						JOB_TYPE job = GetNextJob();
+						JOB_TYPE job = GetNextJob(threadNumber);
 
 						if (job != null)
 						{
@@ -366,7 +360,7 @@ namespace RALLAVIO.Common
 			}
 		}
 
-		protected JOB_TYPE GetNextJob()
+		protected JOB_TYPE GetNextJob(int threadNumber)
 		{
 
             if (GetJob != null)
@@ -375,7 +369,10 @@ namespace RALLAVIO.Common
             lock (jobQueue)
             {
                 if (jobQueue.Count > 0)    
+                {
+                    SetWorking(threadNumber);
                     return jobQueue.Dequeue();
+                }
                 else
                     return default(JOB_TYPE);
             }

@@ -233,6 +233,10 @@ namespace RALLAVIO.Common
 			{
 				return (decimal)obj;
 			}
+			else if (obj is double || obj is float)
+			{
+				return System.Convert.ToDecimal(obj);
+			}
 			else
 			{
 				string s = obj.ToString().Trim();

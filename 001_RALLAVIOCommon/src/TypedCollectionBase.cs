@@ -30,7 +30,7 @@ namespace RALLAVIO.Common
 			}
 			set
 			{
-				m_items.Insert(index, value);
+				m_items[index] = value;
 			}
 		 }
 

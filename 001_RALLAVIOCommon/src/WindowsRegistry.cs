@@ -85,16 +85,16 @@ namespace RALLAVIO.Common
 				object returnValue = Registry.GetValue(keyName + "\\" + subKey,valueName,null);
 				if(returnValue == null)
 					throw new ApplicationException("Registry value does not exist: " + keyName + "\\" + subKey + "\\" + valueName);
-				// Unboxing cast, so the stored type must match T exactly. A DWORD comes back as
-				// int, so reading it as long throws InvalidCastException.
-				return (T)returnValue;
+				// A value stored as text (a bool or a long) or as a DWORD (an int read as long) is
+				// converted to T.
+				return returnValue is T ? (T)returnValue : (T)Convert.ChangeType(returnValue, typeof(T));
 			}
 			public T GetValue(string subKey,string valueName,T defaultValue)
 			{
 				object returnValue = Registry.GetValue(keyName + "\\" + subKey,valueName,null);
 				if(returnValue == null)
 					return (T)defaultValue;
-				return (T)returnValue;
+				return returnValue is T ? (T)returnValue : (T)Convert.ChangeType(returnValue, typeof(T));
 
 			}
 			public void SetValue(string subKey,string valueName,T value)
