@@ -162,8 +162,8 @@ namespace RALLAVIO.Configuration
 		/// <returns>Configuration object element</returns>
 		public XmlElement CreateConfigurationObjectElement(IWritableConfigurationObject cobj, string sElementName, string sAssemblyElementName, string sClassElementName, string sConfigurationSectionName)
 		{
-			// Always returns null in this factory.
-			return null;
+			// Written as DefaultConfigurationFactory writes it, which this factory's CreateObject reads.
+			return new DefaultConfigurationFactory().CreateConfigurationObjectElement(cobj, sElementName, sAssemblyElementName, sClassElementName, sConfigurationSectionName);
 		}
 		
 		/// <summary>
@@ -171,8 +171,7 @@ namespace RALLAVIO.Configuration
 		/// </summary>
 		public XmlElement GetEmptyConfigurationSectionElement()
 		{
-			// Always returns null in this factory.
-			return null;
+			return new DefaultConfigurationFactory().GetEmptyConfigurationSectionElement();
 		}
 		#endregion
 }

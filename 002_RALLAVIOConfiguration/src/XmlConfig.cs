@@ -30,9 +30,6 @@ namespace RALLAVIO.Configuration
 
         protected void Create(string sConfigFile, eConfigOpenMode openMode)
         {
-            // The file name is lower-cased before mapping or loading, so the stored name, the
-            // watched file and any saved file all use the lower-case form.
-            sConfigFile = sConfigFile.ToLower();
             this.openMode = openMode;
 
             // Under ASP.NET the name is treated as a virtual path and mapped to a physical file.
@@ -58,7 +55,6 @@ namespace RALLAVIO.Configuration
         {
             // This constructor never sets openMode, so it keeps the enum default OpenExisting, and
             // a missing file throws in LoadConfig.
-            sConfigFile = sConfigFile.ToLower();
 
             if ( System.Web.HttpContext.Current != null )
             {
@@ -1409,16 +1405,9 @@ namespace RALLAVIO.Configuration
                     }
                 }
 
-                // from is an index into the shortened path, not the original one. The next search
-                // starts at from+1 of the remaining text.
-                if( ( from ) < path.Length )
-                {
-                    from = path.IndexOf( "/", from+1 );
-                }
-                else 
-                {
-                    from = -1;
-                }
+                // The walked step is already cut off, so the next step ends at the first slash of
+                // the remaining text.
+                from = path.IndexOf( "/" );
             }
 
             return current.ToString();
@@ -1461,14 +1450,7 @@ namespace RALLAVIO.Configuration
                     }
                 }
 
-                if( ( from ) < path.Length )
-                {
-                    from = path.IndexOf( "/", from+1 );
-                }
-                else 
-                {
-                    from = -1;
-                }
+                from = path.IndexOf( "/" );
             }
 
             return current.ToString();
@@ -1702,9 +1684,8 @@ namespace RALLAVIO.Configuration
                         sXPathArrayXmlElement );
                 }
 
-                // Only children named "value" are removed. With a custom sValueName the old items
-                // stay and the new ones are appended after them.
-                var nl = elem.SelectNodes( "value" );
+                // The old items, named sValueName, are removed and the new ones take their place.
+                var nl = elem.SelectNodes( sValueName );
                 foreach( XmlNode n in nl )
                 {
                     elem.RemoveChild( n );
@@ -1855,7 +1836,7 @@ namespace RALLAVIO.Configuration
 
         public static void CreateCryptoKeyFile(string dir, string name_base)
         {
-            CreateCryptoKeyFile(dir + @"\" + name_base + ".key");
+            CreateCryptoKeyFile(Path.Combine(dir, name_base + ".key"));
         }
 
         public static void CreateCryptoKeyFile(string path)
@@ -1962,6 +1943,9 @@ namespace RALLAVIO.Configuration
         {
             // Each step takes the first matching child. When the match is not an element (for
             // example an attribute step), a new element with that step name is appended instead.
+            // With no step left, the parent is the element asked for.
+            if (ind >= path.Length)
+                return parent;
             var temp = parent.SelectSingleNode(path[ind]);
             if (temp != null)
             {
@@ -2015,9 +1999,9 @@ namespace RALLAVIO.Configuration
                     var parent = node.ParentNode;
                     if( node is System.Xml.XmlAttribute )
                     {
-                        // An attribute's ParentNode is null, so this branch needs the owning
+                        // An attribute's ParentNode is null, so it is removed from its owning
                         // element. Delete does nothing when the path matches nothing.
-                        parent.Attributes.Remove( (System.Xml.XmlAttribute)node );
+                        ((System.Xml.XmlAttribute)node).OwnerElement.Attributes.Remove( (System.Xml.XmlAttribute)node );
                     }
                     else
                     {
@@ -2342,12 +2326,14 @@ namespace RALLAVIO.Configuration
                         RALLAVIO.Security.Cryptography.ICryptoProvider enc = (RALLAVIO.Security.Cryptography.ICryptoProvider)m_CryptoProviders[elem.GetAttribute(tag.crypto_key_ref)];
                         var cryptographer = new RALLAVIO.Security.Cryptography.Cryptographer( enc );
                         var value = cryptographer.EncryptToBase64Text( sValue );
-                        // The new value is appended after the existing content, and the id
-                        // attribute must already exist on the element.
+                        // The new value replaces the existing content, and the id attribute must
+                        // already exist on the element.
+                        node.InnerText = string.Empty;
                         node.AppendChild( this.CData( value ) );
                     }
                     else
                     {
+                        node.InnerText = string.Empty;
                         node.AppendChild( this.CData( sValue ) );
                     }
                 
