@@ -63,3 +63,21 @@ public class TempDir : IDisposable
 		return this[name];
 	}
 }
+
+/// <summary>
+/// The test assembly run as a program (mono Backend.Tests.exe &lt;job&gt;), for what needs the entry
+/// assembly of a started program.
+/// </summary>
+public static class TestProgram
+{
+	public static void Main(string[] args)
+	{
+		if (args[0] == "log-default")
+		{
+			RALLAVIO.Logging.Log.DebugCategory.WriteMessage("debug {0}", 1);
+			RALLAVIO.Logging.Log.InfoCategory.WriteMessage("info {0}", 2);
+			RALLAVIO.Logging.Log.WarningCategory.WriteMessage("warning {0}", 3);
+			RALLAVIO.Logging.Log.ErrorCategory.WriteMessage("error {0}", 4);
+		}
+	}
+}

@@ -41,7 +41,7 @@ namespace RALLAVIO.Logging
 			// Default extension for binary logs.
 			m_sFileExt = ".blog";
 
-			m_sLogFileName = string.Format("{0}\\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		public BinaryFileLogTarget(string sLogDir)
@@ -54,7 +54,7 @@ namespace RALLAVIO.Logging
 
 			m_sFileExt = ".blog";
 
-			m_sLogFileName = string.Format("{0}\\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		public BinaryFileLogTarget(string sLogDir, string sLogFileNameBase)
@@ -67,7 +67,7 @@ namespace RALLAVIO.Logging
 
 			m_sFileExt = ".blog";
 
-			m_sLogFileName = string.Format("{0}\\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		public BinaryFileLogTarget(string sLogDir, string sLogFileNameBase, string sExtension)
@@ -87,7 +87,7 @@ namespace RALLAVIO.Logging
 				m_sFileExt = sExtension;
 			}
 
-			m_sLogFileName = string.Format("{0}\\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		public BinaryFileLogTarget(string sLogDir, string sLogFileNameBase, string sExtension, int nMaxSize)
@@ -109,7 +109,7 @@ namespace RALLAVIO.Logging
 
 			m_nMaxSize = nMaxSize;
 
-			m_sLogFileName = string.Format("{0}\\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		#region IConfigurationObject Members
@@ -148,7 +148,7 @@ namespace RALLAVIO.Logging
 
 			m_nMaxSize = previous_view.GetInt("log_file_max_size", m_nMaxSize);
 
-			m_sLogFileName = string.Format("{0}\\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		public string Id
@@ -262,8 +262,8 @@ namespace RALLAVIO.Logging
 			// Same pattern as the text target; rolls within one second give the same name and Move
 			// throws.
 			string sTime = string.Format(
-				"{0}\\{1}_({2}-{3}-{4}_{5}.{6}.{7}){8}",
-				m_sLogDir, m_sLogFileNameBase, dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second, m_sFileExt);
+				"{0}{9}{1}_({2}-{3}-{4}_{5}.{6}.{7}){8}",
+				m_sLogDir, m_sLogFileNameBase, dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second, m_sFileExt, Path.DirectorySeparatorChar);
 
 			System.IO.File.Move(m_sLogFileName, sTime);			
 		}
@@ -299,7 +299,7 @@ namespace RALLAVIO.Logging
 
 			string sDir = l_entry.Location;
 
-			int nIndex = sDir.LastIndexOf("\\");
+			int nIndex = sDir.LastIndexOf(Path.DirectorySeparatorChar);
 
 			sDir = sDir.Substring(0, nIndex);
 
@@ -323,7 +323,7 @@ namespace RALLAVIO.Logging
 
 			string sExe = l_entry.Location;
 
-			int nIndex = sExe.LastIndexOf("\\");
+			int nIndex = sExe.LastIndexOf(Path.DirectorySeparatorChar);
 
 			sExe = sExe.Substring(nIndex + 1);
 

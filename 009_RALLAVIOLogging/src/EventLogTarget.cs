@@ -29,6 +29,7 @@ namespace RALLAVIO.Logging
 		/// </summary>
 		protected const string m_sSyncName = "RALLAVIO.EventLogTarget";
 		protected string m_sLogName; // AKA Log
+		protected string m_sId;
 		protected ILogFormatter m_formatter;
 		protected string m_sSource;
 		protected string m_sTrgMachineName;
@@ -60,9 +61,7 @@ namespace RALLAVIO.Logging
 		public void Initialize(XmlElement config_props_elem)
 		{
 			XmlConfig config = new XmlConfig(config_props_elem);
-			// This id is overwritten a few lines below by log_name, so the value kept for Id is
-			// the log name.
-			m_sLogName = config.GetString("parent::*/@id", string.Empty);
+			m_sId = config.GetString("parent::*/@id", string.Empty);
 			string sXpath = config.GetString("formatter_ref/@xpath");
 			m_formatter = (ILogFormatter)config.GetConfigObject(sXpath);
 			m_sSource = config.GetString("source_name");
@@ -230,11 +229,11 @@ namespace RALLAVIO.Logging
 		{
 			get
 			{
-				return m_sLogName;
+				return m_sId;
 			}
 			set
 			{
-				m_sLogName = value;
+				m_sId = value;
 			}
 		}
 

@@ -240,7 +240,7 @@ namespace RALLAVIO.Logging {
 				return "Undefined";
 			}
 			string sName = asm.Location;
-			int nPos = sName.LastIndexOf(@"\");
+			int nPos = sName.LastIndexOf(Path.DirectorySeparatorChar);
 			sName = sName.Substring(nPos+1);
 			// Only an ".exe" suffix is stripped, so "App.exe" gives "App" while "App.dll" stays as
 			// it is.

@@ -24,7 +24,7 @@ namespace RALLAVIO.Logging {
 			CreateMutex(m_sLogFileNameBase);
 			m_sLogDir = GetInstallationDir();
 			m_sFileExt = ".log";
-			m_sLogFileName = string.Format(@"{0}\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		public SafeTextFileLogTarget(string sLogDir)
@@ -33,7 +33,7 @@ namespace RALLAVIO.Logging {
 			CreateMutex(m_sLogFileNameBase);
 			m_sLogDir = sLogDir;
 			m_sFileExt = ".log";
-			m_sLogFileName = string.Format(@"{0}\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		public SafeTextFileLogTarget(string sLogDir, string sLogFileNameBase)
@@ -42,7 +42,7 @@ namespace RALLAVIO.Logging {
 			CreateMutex(m_sLogFileNameBase);
 			m_sLogDir = sLogDir;
 			m_sFileExt = ".log";
-			m_sLogFileName = string.Format(@"{0}\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		public SafeTextFileLogTarget(string sLogDir, string sLogFileNameBase, string sExtension)
@@ -60,7 +60,7 @@ namespace RALLAVIO.Logging {
 			{
 				m_sFileExt = sExtension;
 			}
-			m_sLogFileName = string.Format(@"{0}\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		public SafeTextFileLogTarget(string sLogDir, string sLogFileNameBase, string sExtension, int nMaxSize)
@@ -77,7 +77,7 @@ namespace RALLAVIO.Logging {
 				m_sFileExt = sExtension;
 			}
 			m_nMaxSize = nMaxSize;
-			m_sLogFileName = string.Format(@"{0}\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		//
@@ -129,7 +129,7 @@ namespace RALLAVIO.Logging {
 				}
 			}
 			m_nMaxSize = xml_config.GetInt("log_file_max_size", m_nMaxSize);
-			m_sLogFileName = string.Format(@"{0}\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		//
@@ -220,7 +220,7 @@ namespace RALLAVIO.Logging {
 			DateTime now = DateTime.Now;
 			// Example backup name: "C:\logs\App_(2024-1-5_9.3.7).log". Fields are not zero-padded,
 			// and two rotations in the same second give the same name, which makes File.Move fail.
-			string sBackupName = string.Format(@"{0}\{1}_({2}-{3}-{4}_{5}.{6}.{7}){8}", 
+			string sBackupName = string.Format("{0}{9}{1}_({2}-{3}-{4}_{5}.{6}.{7}){8}", 
 				m_sLogDir, 
 				m_sLogFileNameBase,
 				now.Year,
@@ -229,7 +229,8 @@ namespace RALLAVIO.Logging {
 				now.Hour,
 				now.Minute,
 				now.Second,
-				m_sFileExt);
+				m_sFileExt,
+				Path.DirectorySeparatorChar);
 			File.Move(m_sLogFileName, sBackupName);
 		}
 
@@ -262,7 +263,7 @@ namespace RALLAVIO.Logging {
                 return "Undefined";
             }
 			string sName = asm.Location;
-			int nPos = sName.LastIndexOf(@"\");
+			int nPos = sName.LastIndexOf(Path.DirectorySeparatorChar);
 			sName = sName.Substring(nPos+1);
 			if (sName.ToLower().EndsWith(".exe"))
 			{
@@ -282,8 +283,7 @@ namespace RALLAVIO.Logging {
 			if (System.Web.HttpContext.Current != null) // running inside a web application
 			{
 				string sInsDir = System.Web.HttpContext.Current.Request.PhysicalApplicationPath;
-				// Drops the trailing backslash so the "{dir}\{name}" format does not produce a
-				// double separator.
+				// Drops the trailing separator before the file name is joined to it.
 				sInsDir = sInsDir.Substring(0, sInsDir.Length-1);
 				return sInsDir;
 			}
@@ -294,7 +294,7 @@ namespace RALLAVIO.Logging {
 				return ".";
 			}
 			string sInstDir = asm.Location;
-			int nPos = sInstDir.LastIndexOf(@"\");
+			int nPos = sInstDir.LastIndexOf(Path.DirectorySeparatorChar);
 			sInstDir = sInstDir.Substring(0, nPos);
 			return sInstDir;
 		}

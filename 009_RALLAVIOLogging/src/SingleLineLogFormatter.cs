@@ -34,9 +34,9 @@ namespace RALLAVIO.Logging
 		{
 			StringBuilder sb = new StringBuilder();
 			sb.Append(Header);
-			// The time comes from when the entry is formatted, not from the entry itself. "G"
-			// gives the general date and long time in the current culture.
-			sb.Append(DateTime.Now.ToString(m_sTimeFormat));
+			// The time is the entry's own. "G" gives the general date and long time in the current
+			// culture.
+			sb.Append(le.Time.ToString(m_sTimeFormat));
 			sb.Append(Delimiter);
 			sb.Append("Category: ");
 			sb.Append(le.Category);

@@ -46,7 +46,7 @@ namespace RALLAVIO.Logging
 			m_sFileExt = ".log";
 
 			// Example: directory C:\App and base MyApp give C:\App\MyApp.log.
-			m_sLogFileName = string.Format("{0}\\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		public TextFileLogTarget(string sLogDir)
@@ -59,7 +59,7 @@ namespace RALLAVIO.Logging
 
 			m_sFileExt = ".log";
 
-			m_sLogFileName = string.Format("{0}\\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		public TextFileLogTarget(string sLogDir, string sLogFileNameBase)
@@ -72,7 +72,7 @@ namespace RALLAVIO.Logging
 
 			m_sFileExt = ".log";
 
-			m_sLogFileName = string.Format("{0}\\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		public TextFileLogTarget(string sLogDir, string sLogFileNameBase, string sExtension)
@@ -92,7 +92,7 @@ namespace RALLAVIO.Logging
 				m_sFileExt = sExtension;
 			}
 
-			m_sLogFileName = string.Format("{0}\\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		public TextFileLogTarget(string sLogDir, string sLogFileNameBase, string sExtension, int nMaxSize)
@@ -114,7 +114,7 @@ namespace RALLAVIO.Logging
 
 			m_nMaxSize = nMaxSize;
 
-			m_sLogFileName = string.Format("{0}\\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		#region IConfigurationObject Members
@@ -160,7 +160,7 @@ namespace RALLAVIO.Logging
 
 			// The full name is rebuilt last because directory, base and extension may all have
 			// changed above.
-			m_sLogFileName = string.Format("{0}\\{1}{2}", m_sLogDir, m_sLogFileNameBase, m_sFileExt);
+			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}
 
 		public string Id
@@ -247,8 +247,10 @@ namespace RALLAVIO.Logging
 				
 				if (m_tw != null)
 				{
-					// Append new data at the end of the file and flush it
+					// Append new data at the end of the file and flush it; another target on the
+					// same file may have written since, so the end is looked up on every write.
 					// To actually close the file everytime use Close();
+					m_fstr.Seek(0, SeekOrigin.End);
 					m_tw.Write(sLogMsg);
 					// Flush after each entry so the text is on disk even though the stream stays
 					// open.
@@ -293,8 +295,8 @@ namespace RALLAVIO.Logging
 			// Example: base MyApp at 2024-3-7 9:05:02 becomes MyApp_(2024-3-7_9.5.2).log; fields
 			// are not zero-padded, and two rolls in the same second collide and make Move throw.
 			string sTime = string.Format(
-				"{0}\\{1}_({2}-{3}-{4}_{5}.{6}.{7}){8}",
-				m_sLogDir, m_sLogFileNameBase, dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second, m_sFileExt);
+				"{0}{9}{1}_({2}-{3}-{4}_{5}.{6}.{7}){8}",
+				m_sLogDir, m_sLogFileNameBase, dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second, m_sFileExt, Path.DirectorySeparatorChar);
 
 			System.IO.File.Move(m_sLogFileName, sTime);			
 		}
@@ -332,7 +334,7 @@ namespace RALLAVIO.Logging
 
 			string sDir = l_entry.Location;
 
-			int nIndex = sDir.LastIndexOf("\\");
+			int nIndex = sDir.LastIndexOf(Path.DirectorySeparatorChar);
 
 			sDir = sDir.Substring(0, nIndex);
 
@@ -357,7 +359,7 @@ namespace RALLAVIO.Logging
 
 			string sExe = l_entry.Location;
 
-			int nIndex = sExe.LastIndexOf("\\");
+			int nIndex = sExe.LastIndexOf(Path.DirectorySeparatorChar);
 
 			sExe = sExe.Substring(nIndex + 1);
 
