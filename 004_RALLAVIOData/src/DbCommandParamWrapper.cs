@@ -112,7 +112,8 @@ namespace RALLAVIO.Data
 
     #region Utility Methods
     protected IDataParameter GetParam(string sParamName) {
-      if(! sParamName.StartsWith(m_db.ParameterPrefix)) {
+      // A name that the command holds as given (Oracle procedure parameters) is used bare.
+      if(! sParamName.StartsWith(m_db.ParameterPrefix) && ! m_params.Contains(sParamName)) {
         sParamName = m_db.ParameterPrefix + sParamName;
       }
       IDataParameter param = m_params[sParamName] as IDataParameter;

@@ -55,9 +55,7 @@ namespace RALLAVIO.Data
 		public  ParamDescriptor this[int index] 
 		{
 			get { return ((ParamDescriptor)(m_items[index])); }
-			// The setter inserts at the index instead of replacing, so the count grows by one and
-			// later items shift.
-			set { m_items.Insert(index,value); }
+			set { m_items[index] = value; }
 		}
 
 		public void Insert(int index, ParamDescriptor value)

@@ -27,14 +27,14 @@ namespace RALLAVIO.Data
     #region IConfigurationObject Members
     /// <summary>
     /// Reads the statement type and file from the section. With no sql_statements_file, the
-    /// statements are read from the same file as the section itself.
+    /// statements are read from the same document as the section itself.
     /// </summary>
     public void Initialize(XmlElement configuration_section) {
       XmlConfig sectionConfig = new XmlConfig(configuration_section);
       assemblyName = sectionConfig.GetString("statement_assembly");
       className = sectionConfig.GetString("statement_class");
-      string configFile = sectionConfig.GetString("sql_statements_file", sectionConfig.ConfigFile);
-      config = new XmlConfig(configFile);
+      string configFile = sectionConfig.GetString("sql_statements_file", null);
+      config = configFile != null ? new XmlConfig(configFile) : new XmlConfig(configuration_section.OwnerDocument);
     }
 
     /// <summary>

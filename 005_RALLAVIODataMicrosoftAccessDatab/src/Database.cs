@@ -12,7 +12,8 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 	// ==============================================================
 	public class Database: 
 		IDbInitializer,
-		IDb
+		IDb,
+		IConfigurationObject
 	{
 		// --------------------------------------------------------------
 		public Database()
@@ -192,10 +193,10 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 		public IDbCommand CreateSelectTopNQueryCommand(
 			string sTable, string sFieldList, string sWhere, string sEndOfQuery, int nCount)
 		{
-			// sWhere is always emitted after WHERE, so it must be a non-empty condition. A null
-			// sEndOfQuery adds nothing.
+			// A null, empty or blank sWhere leaves out the WHERE clause. A null sEndOfQuery adds
+			// nothing.
 			string sQuery = String.Format(
-				"SELECT TOP {3} {0} FROM {1} WHERE {2}  ",
+				(sWhere != null && sWhere.Trim() != string.Empty) ? "SELECT TOP {3} {0} FROM {1} WHERE {2}  " : "SELECT TOP {3} {0} FROM {1} ",
 				sFieldList,
 				sTable,
 				sWhere,
@@ -617,8 +618,11 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 				}
 			}
 
+			// The list ends at the ")" that closes the first "(", past any "name(size)" inside.
 			nOpenBracket = sProcDefOleDb.IndexOf("(");
-			nCloseBracket = sProcDefOleDb.IndexOf(")");
+			nCloseBracket = -1;
+			for (int i = nOpenBracket + 1, nDepth = 1; nOpenBracket >= 0 && i < sProcDefOleDb.Length && nCloseBracket < 0; i++)
+				if (sProcDefOleDb[i] == '(') nDepth++; else if (sProcDefOleDb[i] == ')' && --nDepth == 0) nCloseBracket = i;
 
 			// The definition is rejected if the keyword is missing, either bracket is missing, the
 			// keyword comes after "(", or ")" comes before "(".
@@ -652,6 +656,7 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 		{
 			ParamDescriptor param = new ParamDescriptor();
 			param.ParameterName = "return";
+			param.Direction = ParameterDirection.ReturnValue;
 			// The text after ")" must begin with lowercase "return". The first word after it is
 			// the return type. For example, ") return text" gives text, which becomes NVarChar
 			// with size 2000.

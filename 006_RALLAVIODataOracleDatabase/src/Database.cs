@@ -214,9 +214,11 @@ namespace RALLAVIO.Data.OracleDatabase
 		public IDbCommand CreateSelectTopNQueryCommand(string sTable, string sFieldList, string sWhere, string sEndOfQuery, int nCount)
 		{
 			// Here ROWNUM is in the same WHERE clause as the filter, so an ORDER BY passed in
-			// sEndOfQuery sorts only the rows already cut to nCount. sWhere must be a non-empty
-			// condition, because it is joined with AND.
-			string sCommandText = string.Format ("SELECT {0} FROM {1} WHERE {2} AND ROWNUM <= {3} ", sFieldList, sTable, sWhere, nCount);
+			// sEndOfQuery sorts only the rows already cut to nCount. A null, empty or blank sWhere
+			// leaves ROWNUM as the only condition.
+			string sCommandText = (sWhere != null && sWhere.Trim () != string.Empty)
+				? string.Format ("SELECT {0} FROM {1} WHERE {2} AND ROWNUM <= {3} ", sFieldList, sTable, sWhere, nCount)
+				: string.Format ("SELECT {0} FROM {1} WHERE ROWNUM <= {2} ", sFieldList, sTable, nCount);
 			if (sEndOfQuery != null)
 				sCommandText += sEndOfQuery;
 			return new OracleCommand (sCommandText, m_conn, m_trans);
@@ -232,9 +234,9 @@ namespace RALLAVIO.Data.OracleDatabase
 
 		public void SetCommandParameterValue (IDbCommand cmd, string sParamName, object value)
 		{
-			// The name is given without the prefix, and the prefix is added here to match the
-			// names built by CreateQueryCommand.
-			OracleParameter param = (OracleParameter)cmd.Parameters[ParameterPrefix + sParamName];
+			// The name is given without the prefix. Procedure commands hold it bare; query commands
+			// hold it with the prefix that CreateQueryCommand adds.
+			OracleParameter param = (OracleParameter)cmd.Parameters[cmd.Parameters.Contains (sParamName) ? sParamName : ParameterPrefix + sParamName];
 			param.Value = value;
 		}
 
@@ -614,8 +616,7 @@ namespace RALLAVIO.Data.OracleDatabase
 			bool bIsProcedure = true;
 			// Keyword search is case-insensitive and takes the first match anywhere, so a name
 			// that contains "procedure" before the real keyword would break the name extraction.
-			// Only the first "(" and ")" are used, so a type like VARCHAR2(10) in the list ends
-			// the parameter text early.
+			// The list runs from the first "(" to the ")" that closes it.
 			nProcStart = sProcDefSql.ToLower().IndexOf ("procedure");
 			if (nProcStart >= 0)
 			{
@@ -632,7 +633,9 @@ namespace RALLAVIO.Data.OracleDatabase
 			}
 
 			nParamStart = sProcDefSql.IndexOf ("(");
-			nParamEnd = sProcDefSql.IndexOf (")");
+			nParamEnd = -1;
+			for (int i = nParamStart + 1, nDepth = 1; nParamStart >= 0 && i < sProcDefSql.Length && nParamEnd < 0; i++)
+				if (sProcDefSql [i] == '(') nDepth++; else if (sProcDefSql [i] == ')' && --nDepth == 0) nParamEnd = i;
 
 			if (nProcStart == -1 || nParamStart == -1 || nParamEnd == -1 || nProcStart > nParamStart || nParamEnd < nParamStart)
 			{
@@ -667,6 +670,7 @@ namespace RALLAVIO.Data.OracleDatabase
 		{
 			ParamDescriptor retValParam = new ParamDescriptor ();
 			retValParam.ParameterName = "return";
+			retValParam.Direction = ParameterDirection.ReturnValue;
 
 			// Text after the closing bracket must start with RETURN. Only the first word after it
 			// is taken as the type, so "RETURN INT;" gives "INT;", and GetParamType rejects that

@@ -658,11 +658,13 @@ namespace RALLAVIO.Data.SqlServerDatabase
             }
          }
 
-         // The parameter list runs from the first "(" to the first ")". The name is the text
-         // between the keyword and "(", with double quotes removed. Example: "create procedure
-         // \"p_x\" (a int)" gives the name p_x.
+         // The parameter list runs from the first "(" to the ")" that closes it, past any "(size)"
+         // inside. The name is the text between the keyword and "(", with double quotes removed.
+         // Example: "create procedure \"p_x\" (a int)" gives the name p_x.
          nOpenBrace = sProcDefSql.IndexOf("(");
-         nCloseBrace = sProcDefSql.IndexOf(")");
+         nCloseBrace = -1;
+         for (int i = nOpenBrace + 1, nDepth = 1; nOpenBrace >= 0 && i < sProcDefSql.Length && nCloseBrace < 0; i++)
+            if (sProcDefSql[i] == '(') nDepth++; else if (sProcDefSql[i] == ')' && --nDepth == 0) nCloseBrace = i;
          // The text is rejected when there is no keyword, no parentheses, the keyword comes after
          // "(", or ")" comes before "(".
          if (nProcedure == -1 || nOpenBrace == -1 || nCloseBrace == -1 || nProcedure > nOpenBrace || nCloseBrace < nOpenBrace)
@@ -694,6 +696,7 @@ namespace RALLAVIO.Data.SqlServerDatabase
          // add 'return' ParamDescriptor for function being parsed
          ParamDescriptor return_param = new ParamDescriptor();
          return_param.ParameterName = "return";
+         return_param.Direction = ParameterDirection.ReturnValue;
          string sReturnType = sProcDefSql.Substring(nCloseBracket + 1).Trim();
 
          // The text after ")" must begin with the lower-case word "return". The first word after
