@@ -8,8 +8,8 @@ using System.Xml;
 namespace RALLAVIO.EventRouting
 {
     /// <summary>
-    /// Hub keyed by event type; each type maps handler method tokens to handlers, so one handler
-    /// per method per type.
+    /// Hub keyed by event type; each type maps handler delegates to themselves, so one handler
+    /// per method and target per type.
     /// </summary>
     public class EventBus : IService, IConfigurationObject
     {
@@ -18,10 +18,10 @@ namespace RALLAVIO.EventRouting
         private static EventBus service;
 
         /// <summary>
-        /// Outer key is the event type; inner key is the handler's method metadata token.
+        /// Outer key is the event type; inner key is the handler delegate (its method and target).
         /// </summary>
-        protected Dictionary<Type, Dictionary<int, EventHandler>> events
-            = new Dictionary<Type, Dictionary<int, EventHandler>>();
+        protected Dictionary<Type, Dictionary<EventHandler, EventHandler>> events
+            = new Dictionary<Type, Dictionary<EventHandler, EventHandler>>();
 
         public EventBus()
         {
@@ -52,11 +52,11 @@ namespace RALLAVIO.EventRouting
 
         public void Subscribe(Type eventType, EventHandler delegateInstance)
         {
-            Dictionary<int, EventHandler> handlers = null;
+            Dictionary<EventHandler, EventHandler> handlers = null;
 
             if (!events.ContainsKey(eventType))
             {
-                handlers = new Dictionary<int, EventHandler>();
+                handlers = new Dictionary<EventHandler, EventHandler>();
                 events[eventType] = handlers;
             }
             else
@@ -64,31 +64,30 @@ namespace RALLAVIO.EventRouting
                 handlers = events[eventType];
             }
 
-            // Keyed by method token, so a second delegate for the same method on another target is
-            // ignored, not added.
-            if (!handlers.ContainsKey(delegateInstance.Method.MetadataToken))
+            // Keyed by the delegate, so the same method on another target is a handler of its own,
+            // and subscribing the same one twice adds it once.
+            if (!handlers.ContainsKey(delegateInstance))
             {
-                handlers[delegateInstance.Method.MetadataToken] = delegateInstance;
+                handlers[delegateInstance] = delegateInstance;
             }	
 
         }
 
         /// <summary>
-        /// Matches by method token only, so it removes whichever delegate for that method was
-        /// stored, whatever its target.
+        /// Removes the delegate with the same method and target.
         /// </summary>
         public void Unsubscribe(Type eventType, EventHandler delegateInstance)
         {
-            Dictionary<int, EventHandler> handlers = null;
+            Dictionary<EventHandler, EventHandler> handlers = null;
  
             if (events.ContainsKey(eventType))
             {
                 handlers = events[eventType];
 
                 if (handlers != null && 
-                    handlers.ContainsKey(delegateInstance.Method.MetadataToken))
+                    handlers.ContainsKey(delegateInstance))
                 {
-                    handlers.Remove(delegateInstance.Method.MetadataToken );
+                    handlers.Remove(delegateInstance );
                 }
             }
 
@@ -104,12 +103,12 @@ namespace RALLAVIO.EventRouting
         {
             if (events.ContainsKey(eventType))
             {
-                Dictionary<int, EventHandler> handlers = events[eventType];
+                Dictionary<EventHandler, EventHandler> handlers = events[eventType];
                 if (handlers != null)
                 {
                     // A handler that subscribes or unsubscribes for this same type during the loop
                     // changes the dictionary and makes enumeration throw.
-                    foreach (int key in handlers.Keys)
+                    foreach (EventHandler key in handlers.Keys)
                     {
                         handlers[key](ev);
                     }

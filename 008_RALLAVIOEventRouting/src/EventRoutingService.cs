@@ -17,10 +17,10 @@ namespace RALLAVIO.EventRouting
         private static EventRoutingService service;
 
         /// <summary>
-        /// Outer key is the event name; inner key is the handler's method metadata token.
+        /// Outer key is the event name; inner key is the handler delegate (its method and target).
         /// </summary>
-        protected Dictionary<string, Dictionary<int, EventHandler>> events
-            = new Dictionary<string, Dictionary<int, EventHandler>>();
+        protected Dictionary<string, Dictionary<EventHandler, EventHandler>> events
+            = new Dictionary<string, Dictionary<EventHandler, EventHandler>>();
 
         public EventRoutingService()
         {
@@ -50,11 +50,11 @@ namespace RALLAVIO.EventRouting
 
         public void Subscribe(string eventName, EventHandler delegateInstance)
         {
-            Dictionary<int, EventHandler> handlers = null;
+            Dictionary<EventHandler, EventHandler> handlers = null;
 
             if (!events.ContainsKey(eventName))
             {
-                handlers = new Dictionary<int, EventHandler>();
+                handlers = new Dictionary<EventHandler, EventHandler>();
                 events[eventName] = handlers;
             }
             else
@@ -62,31 +62,30 @@ namespace RALLAVIO.EventRouting
                 handlers = events[eventName];
             }
 
-            // Keyed by method token, so a second delegate for the same method on another target is
-            // ignored, not added.
-            if (!handlers.ContainsKey(delegateInstance.Method.MetadataToken))
+            // Keyed by the delegate, so the same method on another target is a handler of its own,
+            // and subscribing the same one twice adds it once.
+            if (!handlers.ContainsKey(delegateInstance))
             {
-                handlers[delegateInstance.Method.MetadataToken] = delegateInstance;
+                handlers[delegateInstance] = delegateInstance;
             }	
 
         }
 
         /// <summary>
-        /// Matches by method token only, so it removes whichever delegate for that method was
-        /// stored, whatever its target.
+        /// Removes the delegate with the same method and target.
         /// </summary>
         public void Unsubscribe(string eventName, EventHandler delegateInstance)
         {
-            Dictionary<int, EventHandler> handlers = null;
+            Dictionary<EventHandler, EventHandler> handlers = null;
  
             if (events.ContainsKey(eventName))
             {
                 handlers = events[eventName];
 
                 if (handlers != null && 
-                    handlers.ContainsKey(delegateInstance.Method.MetadataToken))
+                    handlers.ContainsKey(delegateInstance))
                 {
-                    handlers.Remove(delegateInstance.Method.MetadataToken );
+                    handlers.Remove(delegateInstance );
                 }
             }
 
@@ -103,12 +102,12 @@ namespace RALLAVIO.EventRouting
             if(events.ContainsKey(eventName))
                 if (events.ContainsKey(eventName))
                 {
-                    Dictionary<int, EventHandler> handlers = events[eventName];
+                    Dictionary<EventHandler, EventHandler> handlers = events[eventName];
                     if (handlers != null)
                     {
                         // Subscribing or unsubscribing under this name from inside a handler
                         // changes the dictionary and makes enumeration throw.
-                        foreach (int key in handlers.Keys)
+                        foreach (EventHandler key in handlers.Keys)
                         {
                             handlers[key](args);
                         }

@@ -46,6 +46,7 @@ namespace RALLAVIO.ServiceManagement
                     if (singletonServices[i].Service == null)
                     {
                         singletonServices[i].Service = init.GetObject<IService>(singletonServices[i].Node);
+                        singletonServices[i].Service.ServiceManager = this;
                     }
                     result.Add(singletonServices[i].Service);
                 }
@@ -58,8 +59,7 @@ namespace RALLAVIO.ServiceManagement
                     // Each call builds a new object, so two requests never share a multi-instance
                     // service.
                     IService service = init.GetObject<IService>(multiInstanceServices[i].Node);
-                    // Only multi-instance services get the back reference here; cached singletons
-                    // are not assigned one in this method.
+                    // A singleton gets the back reference once, when it is built.
                     service.ServiceManager = this;
                     result.Add(service);
                 }
@@ -82,6 +82,7 @@ namespace RALLAVIO.ServiceManagement
                     if (singletonServices[i].Service == null)
                     {
                         singletonServices[i].Service = init.GetObject<IService>(singletonServices[i].Node);
+                        singletonServices[i].Service.ServiceManager = this;
                     }
                     result.Add(singletonServices[i].Service);
                 }

@@ -69,9 +69,9 @@ namespace RALLAVIO.Services.DataPersistence
 		{
 			try
 			{
-				// Path is joined with backslashes; a null session directory yields an empty
-				// segment here instead of the exception the other overload throws.
-				string sFullPath = m_sRootDirectory + @"\" + m_sSessionDirectory + @"\" + sFile;
+				// A null session directory makes Path.Combine throw here, and the default is
+				// returned as for the exception the other overload throws.
+				string sFullPath = Path.Combine(m_sRootDirectory, m_sSessionDirectory, sFile);
 				if (File.Exists(sFullPath))
 					return GetData(sFile, nTimeoutSec);
 				else
@@ -95,7 +95,7 @@ namespace RALLAVIO.Services.DataPersistence
 			Location here = new Location();
 			if( m_sSessionDirectory == null)
 				throw new Exception( "Session was not initialized");
-			string sFullPath = m_sRootDirectory + @"\" + m_sSessionDirectory + @"\" + sFile;
+			string sFullPath = Path.Combine(m_sRootDirectory, m_sSessionDirectory, sFile);
 			// With a database the lock is keyed by "session.file" and by a per-thread instance id,
 			// so threads of one process exclude each other as separate owners.
 			if( m_db != null) //acquire a lock - the resource only works with threads, since references are shared
@@ -112,7 +112,7 @@ namespace RALLAVIO.Services.DataPersistence
 				DateTime start = DateTime.Now;
 				// Without a database, exclusion relies on opening the file with FileShare.None and
 				// retrying once a second until the timeout.
-				while( DateTime.Now - start < TimeSpan.FromSeconds( nTimeoutSec))
+				do // tried once even with no time to wait
 				{
 					try
 					{
@@ -135,7 +135,7 @@ namespace RALLAVIO.Services.DataPersistence
 						Thread.Sleep( 1000); //sleep a second
 						continue;
 					}
-				}
+				} while( DateTime.Now - start < TimeSpan.FromSeconds( nTimeoutSec));
 				throw new ResourceLockFailedException( "Timeout Expired");
 			}
 		}
@@ -144,11 +144,11 @@ namespace RALLAVIO.Services.DataPersistence
 			Location here = new Location();
 			if( m_sSessionDirectory == null)
 				throw new Exception( "Session was not initialized");
-			string sFullPath = m_sRootDirectory + @"\" + m_sSessionDirectory; //directory
-			string sFullFilePath = sFullPath + @"\" + sFile; //file to save the data to
+			string sFullPath = Path.Combine(m_sRootDirectory, m_sSessionDirectory); //directory
+			string sFullFilePath = Path.Combine(sFullPath, sFile); //file to save the data to
 			// The session directory is created before locking so the save has somewhere to write.
 			if( !Directory.Exists( sFullPath))
-				Directory.CreateDirectory( m_sRootDirectory + @"\" + m_sSessionDirectory);
+				Directory.CreateDirectory( sFullPath);
 			if( m_db != null) //acquire a lock - the resource only works with threads, since references are shared
 			{
 				using( ResourceLock locker = new ResourceLock( m_db, m_sResourceTableName, m_sSessionDirectory + "." + sFile, m_nLockDurationSec, InstanceId.GetThreadInstanceId( instance_name_base)))
@@ -160,7 +160,7 @@ namespace RALLAVIO.Services.DataPersistence
 			else //must try to first open the file and write-lock it, if it's not locked:
 			{
 				DateTime start = DateTime.Now;
-				while( DateTime.Now - start < TimeSpan.FromSeconds( nTimeoutSec))
+				do // tried once even with no time to wait
 				{
 					try
 					{
@@ -181,7 +181,7 @@ namespace RALLAVIO.Services.DataPersistence
 						Thread.Sleep( 1000); //sleep a second
 						continue;
 					}
-				}
+				} while( DateTime.Now - start < TimeSpan.FromSeconds( nTimeoutSec));
 				throw new ResourceLockFailedException( "Timeout Expired");
 			}
 		}
@@ -190,7 +190,7 @@ namespace RALLAVIO.Services.DataPersistence
 			Location here = new Location();
 			if( m_sSessionDirectory == null)
 				throw new Exception( "Session was not initialized");
-			string sFullPath = m_sRootDirectory + @"\" + m_sSessionDirectory + @"\" + sFile;
+			string sFullPath = Path.Combine(m_sRootDirectory, m_sSessionDirectory, sFile);
 			if( m_db != null) //acquire a lock - limited to the same process, but not same thread
 			{
 				using( ResourceLock locker = new ResourceLock( m_db, m_sResourceTableName, m_sSessionDirectory + @"." + sFile, m_nLockDurationSec, InstanceId.GetThreadInstanceId( instance_name_base)))
@@ -207,7 +207,7 @@ namespace RALLAVIO.Services.DataPersistence
 			else //try to open the file and write-lock it, if it's not locked:
 			{
 				DateTime start = DateTime.Now;
-				while( DateTime.Now - start < TimeSpan.FromSeconds( nTimeoutSec))
+				do // tried once even with no time to wait
 				{
 					try
 					{
@@ -227,7 +227,7 @@ namespace RALLAVIO.Services.DataPersistence
 						Thread.Sleep( 1000); //sleep a second
 						continue;
 					}
-				}
+				} while( DateTime.Now - start < TimeSpan.FromSeconds( nTimeoutSec));
 				throw new ResourceLockFailedException( "Timeout Expired");
 			}
 		}
