@@ -30,12 +30,25 @@ public class TempDir : IDisposable
 		return System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
 	}
 
-	/// <summary>Runs a program to its end in the given folder and returns what it printed.</summary>
+	/// <summary>The repository's stubs/ folder (cmd.exe for DosCommandUpdateAction).</summary>
+	public static string StubsDir
+	{
+		get
+		{
+			string dir = AppDomain.CurrentDomain.BaseDirectory;
+			while (!Directory.Exists(System.IO.Path.Combine(dir, "stubs")))
+				dir = System.IO.Path.GetDirectoryName(dir.TrimEnd('/'));
+			return System.IO.Path.Combine(dir, "stubs");
+		}
+	}
+
+	/// <summary>Runs a program to its end in the given folder, with stubs/ on PATH, and returns what it printed.</summary>
 	public static string Run(string workDir, string program, params string[] args)
 	{
 		ProcessStartInfo psi = new ProcessStartInfo(program, string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")));
 		psi.WorkingDirectory = workDir;
 		psi.UseShellExecute = false;
+		psi.EnvironmentVariables["PATH"] = StubsDir + System.IO.Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
 		psi.RedirectStandardOutput = true;
 		psi.RedirectStandardError = true;
 		using (Process p = Process.Start(psi))

@@ -64,9 +64,9 @@ namespace RALLAVIO.SmartClient
 
 		public string Directory
 		{
-			// Returns the directory with a trailing backslash so callers can concatenate the file
+			// Returns the directory with a trailing separator so callers can concatenate the file
 			// name directly.
-			get { if(m_sDirectory.EndsWith("\\")) return m_sDirectory; return m_sDirectory + "\\"; }
+			get { if(m_sDirectory.EndsWith(Path.DirectorySeparatorChar.ToString())) return m_sDirectory; return m_sDirectory + Path.DirectorySeparatorChar; }
 			set { m_sDirectory = value; }
 		}
 

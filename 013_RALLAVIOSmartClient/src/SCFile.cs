@@ -61,7 +61,7 @@ namespace RALLAVIO.SmartClient
 
 		public string Directory
 		{
-			get { if(m_sDirectory.EndsWith("\\")) return m_sDirectory; return m_sDirectory + "\\"; }
+			get { if(m_sDirectory.EndsWith(Path.DirectorySeparatorChar.ToString())) return m_sDirectory; return m_sDirectory + Path.DirectorySeparatorChar; }
 			set { m_sDirectory = value; }
 		}
 		#endregion

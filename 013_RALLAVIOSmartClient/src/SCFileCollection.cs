@@ -65,8 +65,7 @@ namespace RALLAVIO.SmartClient
 		public ISCFile this[int index] 
 		{	
 			get { return (ISCFile) m_items[index]; }
-			// The setter inserts at the index rather than replacing, so the count grows by one.
-			set { m_items.Insert(index, value ); }
+			set { m_items[index] = value; }
 		}
 		#endregion
 		

@@ -1,6 +1,7 @@
 using System;
 using System.Xml;
 using System.Diagnostics;
+using System.IO;
 using RALLAVIO.Configuration;
 using RALLAVIO.Common;
 
@@ -34,9 +35,9 @@ namespace RALLAVIO.SmartClient
 		public SCFileFolderSource(string sUrl)
 		{
 			m_sUrl = sUrl;
-			// The trailing backslash lets file paths be built by plain concatenation; a null
+			// The trailing separator lets file paths be built by plain concatenation; a null
 			// folder throws here.
-			if(!m_sUrl.EndsWith("\\")) { m_sUrl += "\\"; }
+			if(!m_sUrl.EndsWith(Path.DirectorySeparatorChar.ToString())) { m_sUrl += Path.DirectorySeparatorChar; }
 		}
 		#endregion
 
@@ -85,7 +86,7 @@ namespace RALLAVIO.SmartClient
 			m_sUrl = config.GetString("url");
 			// A missing "url" value would throw on EndsWith, so configuration must supply it.
 			// GetConfigurationSection writes the folder under "directory", not "url".
-			if(!m_sUrl.EndsWith("\\")) { m_sUrl += "\\"; }
+			if(!m_sUrl.EndsWith(Path.DirectorySeparatorChar.ToString())) { m_sUrl += Path.DirectorySeparatorChar; }
 		}
 		#endregion 
 
@@ -95,9 +96,9 @@ namespace RALLAVIO.SmartClient
 		/// </summary>
 		public string Url
 		{
-			// Appends the backslash when the setter stored a value without one, but the other
+			// Appends the separator when the setter stored a value without one, but the other
 			// members use the stored value as it is.
-			get { if(m_sUrl.EndsWith("\\")) return m_sUrl; return m_sUrl + "\\"; }
+			get { if(m_sUrl.EndsWith(Path.DirectorySeparatorChar.ToString())) return m_sUrl; return m_sUrl + Path.DirectorySeparatorChar; }
 			set { m_sUrl = value; }
 		}
 

@@ -49,7 +49,7 @@ namespace RALLAVIO.SmartClient
 			m_files = files;
 			m_source = source;
 			m_sTempFolder = sTempFolder;
-			if(!m_sTempFolder.EndsWith("\\")) m_sTempFolder += "\\";
+			if(!m_sTempFolder.EndsWith(Path.DirectorySeparatorChar.ToString())) m_sTempFolder += Path.DirectorySeparatorChar;
 		}
 		#endregion
 		
@@ -124,7 +124,7 @@ namespace RALLAVIO.SmartClient
 			SmartClientController controller = (SmartClientController)config.GetConfigObject(sControllerElementName);
 			controller.LogProxy = logproxy;
 			controller.DownloadAndUpdate(args);
-			if(controller.AreUpdatesPending) { logproxy.WriteWarningMessage("Some updates are still pending",new Location()); }
+			if(controller.AreUpdatesPending) { controller.LogProxy.WriteWarningMessage("Some updates are still pending",new Location()); }
 		}
 		
 		/// <summary>
@@ -245,9 +245,8 @@ namespace RALLAVIO.SmartClient
 					try
 					{
 						this.LogProxy.WriteDebugMessage(string.Format("Checking \"{0}\" for updates",file.FileName),location);
-						// Version strings are compared as text, so "10.0" sorts before "9.0". Any
-						// exception marks just that file as failed.
-						if(m_source.HasFile(file) && file.CurrentVersion.CompareTo(m_source.GetVersion(file))<0)
+						// Any exception marks just that file as failed.
+						if(m_source.HasFile(file) && CompareVersions(file.CurrentVersion, m_source.GetVersion(file))<0)
 						{
 							this.LogProxy.WriteDebugMessage(string.Format("Update for \"{0}\" is available",file.FileName),location);
 							file.Status.UpdateExists = true;
@@ -264,6 +263,18 @@ namespace RALLAVIO.SmartClient
 				}
 			}
 			return nCount>0;
+		}
+
+		/// <summary>
+		/// Compares two versions as System.Version when both parse ("1.9.0.0" is older than
+		/// "1.10.0.0"), else as text (file time stamps in the sortable "s" format).
+		/// </summary>
+		protected static int CompareVersions(string sCurrentVersion, string sSourceVersion)
+		{
+			Version current, source;
+			if(Version.TryParse(sCurrentVersion, out current) && Version.TryParse(sSourceVersion, out source))
+				return current.CompareTo(source);
+			return sCurrentVersion.CompareTo(sSourceVersion);
 		}
 		#endregion
 
@@ -321,8 +332,10 @@ namespace RALLAVIO.SmartClient
 						nUpdateCount++;
 						
 						PerformActions(file.PreActions);
-						// If this copy throws, Updated stays false and the temp file remains, so
-						// CreatePendingUpdatesFile lists it for the launcher.
+						// The target is deleted first, so a running program that maps it keeps the old
+						// file. If the delete or the copy throws, Updated stays false and the temp
+						// file remains, so CreatePendingUpdatesFile lists it for the launcher.
+						System.IO.File.Delete(file.Directory + file.FileName);
 						System.IO.File.Copy(url,file.Directory + file.FileName,true);
 						file.Status.Updated = true;
 						PerformActions(file.PostActions);
@@ -443,7 +456,7 @@ namespace RALLAVIO.SmartClient
 			// The source must be configured; a missing "source" element throws here.
 			m_source.LogProxy = m_LogProxy;
 			m_sTempFolder = config.GetString("tempfolder");
-			if(!m_sTempFolder.EndsWith("\\")) { m_sTempFolder += "\\"; }
+			if(!m_sTempFolder.EndsWith(Path.DirectorySeparatorChar.ToString())) { m_sTempFolder += Path.DirectorySeparatorChar; }
 		}
 		#endregion
 	}
