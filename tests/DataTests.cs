@@ -71,7 +71,7 @@ public class DataTests
 		Assert.Equal("select * from t where id=@id and at<GETDATE()", cmd.CommandText);
 		SqlParameter id = (SqlParameter)cmd.Parameters[0];
 		Assert.Equal(new object[] { "@id", SqlDbType.Int, 7 }, new object[] { id.ParameterName, id.SqlDbType, id.Value });
-		Assert.Equal(1, cmd.Parameters.Count);
+		Assert.Single(cmd.Parameters);
 
 		cmd = db.CreateQueryCommand("update t set name={1} where id={0}", ParamXml, 3, "x");
 		Assert.Equal("update t set name=@name where id=@id", cmd.CommandText);
