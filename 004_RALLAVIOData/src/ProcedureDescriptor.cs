@@ -21,5 +21,15 @@ namespace RALLAVIO.Data
       set { m_params = value; }
     }
     #endregion
+
+    /// <summary>
+    /// Index of the ")" that closes the "(" at nOpenBracket in a procedure definition, past any
+    /// "(size)" inside the parameter list; -1 when there is none.
+    /// </summary>
+    public static int FindParameterListEnd(string sProcDef, int nOpenBracket) {
+      for (int i = nOpenBracket + 1, nDepth = 1; nOpenBracket >= 0 && i < sProcDef.Length; i++)
+        if (sProcDef[i] == '(') nDepth++; else if (sProcDef[i] == ')' && --nDepth == 0) return i;
+      return -1;
+    }
   }
 }

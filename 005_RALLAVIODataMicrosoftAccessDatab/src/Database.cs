@@ -620,9 +620,7 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 
 			// The list ends at the ")" that closes the first "(", past any "name(size)" inside.
 			nOpenBracket = sProcDefOleDb.IndexOf("(");
-			nCloseBracket = -1;
-			for (int i = nOpenBracket + 1, nDepth = 1; nOpenBracket >= 0 && i < sProcDefOleDb.Length && nCloseBracket < 0; i++)
-				if (sProcDefOleDb[i] == '(') nDepth++; else if (sProcDefOleDb[i] == ')' && --nDepth == 0) nCloseBracket = i;
+			nCloseBracket = ProcedureDescriptor.FindParameterListEnd(sProcDefOleDb, nOpenBracket);
 
 			// The definition is rejected if the keyword is missing, either bracket is missing, the
 			// keyword comes after "(", or ")" comes before "(".

@@ -633,9 +633,7 @@ namespace RALLAVIO.Data.OracleDatabase
 			}
 
 			nParamStart = sProcDefSql.IndexOf ("(");
-			nParamEnd = -1;
-			for (int i = nParamStart + 1, nDepth = 1; nParamStart >= 0 && i < sProcDefSql.Length && nParamEnd < 0; i++)
-				if (sProcDefSql [i] == '(') nDepth++; else if (sProcDefSql [i] == ')' && --nDepth == 0) nParamEnd = i;
+			nParamEnd = ProcedureDescriptor.FindParameterListEnd (sProcDefSql, nParamStart);
 
 			if (nProcStart == -1 || nParamStart == -1 || nParamEnd == -1 || nProcStart > nParamStart || nParamEnd < nParamStart)
 			{

@@ -662,9 +662,7 @@ namespace RALLAVIO.Data.SqlServerDatabase
          // inside. The name is the text between the keyword and "(", with double quotes removed.
          // Example: "create procedure \"p_x\" (a int)" gives the name p_x.
          nOpenBrace = sProcDefSql.IndexOf("(");
-         nCloseBrace = -1;
-         for (int i = nOpenBrace + 1, nDepth = 1; nOpenBrace >= 0 && i < sProcDefSql.Length && nCloseBrace < 0; i++)
-            if (sProcDefSql[i] == '(') nDepth++; else if (sProcDefSql[i] == ')' && --nDepth == 0) nCloseBrace = i;
+         nCloseBrace = ProcedureDescriptor.FindParameterListEnd(sProcDefSql, nOpenBrace);
          // The text is rejected when there is no keyword, no parentheses, the keyword comes after
          // "(", or ")" comes before "(".
          if (nProcedure == -1 || nOpenBrace == -1 || nCloseBrace == -1 || nProcedure > nOpenBrace || nCloseBrace < nOpenBrace)
