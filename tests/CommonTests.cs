@@ -174,7 +174,7 @@ public class CommonTests
 	}
 
 	[Fact]
-	public void FileWatcherReportsAChangeOfAMixedCaseFile()
+	public void FileWatcherReportsChangesAndTheDeletionOfAMixedCaseFile()
 	{
 		using (TempDir dir = new TempDir())
 		{
@@ -192,10 +192,13 @@ public class CommonTests
 			changed.Reset();
 			using (FileWatcher watcher = new FileWatcher(dir.Path, "MyConfig.xml"))
 			{
-				watcher.FileChanged += (d, f, type) => changed.Set();
+				WatcherChangeTypes last = 0;
+				watcher.FileChanged += (d, f, type) => { last = type; changed.Set(); };
 				Thread.Sleep(300);
 				File.WriteAllText(file, "<c/>");
 				Assert.True(changed.WaitOne(10000));
+				File.Delete(file);
+				Assert.True(SpinWait.SpinUntil(() => last == WatcherChangeTypes.Deleted, 10000));
 			}
 		}
 	}

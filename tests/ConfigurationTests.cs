@@ -185,16 +185,30 @@ public class ConfigurationTests
 			Assert.Equal("new", again.GetNameValuePair("/configuration/pair").Value);
 			Assert.Equal("teal", again.GetObject<Widget>("/configuration/objects/widget").Color);
 
+			again.SetString("/configuration/db/@kind", "a&b");
+			Assert.Equal("a&b", again.GetString("/configuration/db/@kind"));
 			again.Delete("/configuration/db/@kind");
 			Assert.False(again.NodeExists("/configuration/db/@kind"));
 			again.Delete("/configuration/items");
 			again.DeleteNode("/configuration/named");
 			Assert.False(again.NodeExists("/configuration/items") || again.NodeExists("/configuration/named"));
 			Assert.Throws<ArgumentException>(() => again.DeleteNode("/configuration/named"));
+		}
+	}
 
-			XmlNode second = again.GetNodes("/configuration/db/conn")[1];
-			Assert.Equal("/configuration/db/conn[position() = 2]", again.GetXPath(second));
-			Assert.Equal("/configuration/objects/widget/class", again.GetXPath(again.GetNode("/configuration/objects/widget/class")));
+	[Fact]
+	public void XPathsPlaceEveryStepOfTheNode()
+	{
+		using (TempDir dir = new TempDir())
+		{
+			XmlConfig config = new XmlConfig(dir.Write("Paths.xml", "<configuration><groups><group><item>a</item><item>b</item></group>" +
+				"<group><item>c</item><item>d</item></group></groups><hosts><host/><other/><host/></hosts></configuration>"));
+			XmlNode d = config.GetNode("/configuration/groups/group[2]/item[2]");
+			Assert.Equal("/configuration/groups/group[position() = 2]/item[position() = 2]", config.GetXPath(d));
+			XmlNode host = config.GetNode("/configuration/hosts/host[2]");
+			Assert.Equal("/*[position() = 1]/*[position() = 2]/*[position() = 3]", config.GetXPathEnum(host));
+			Assert.Same(host, config.GetNode(config.GetXPathEnum(host)));
+			Assert.Equal("/*[position() = 1]", config.GetXPathEnum(config.Root));
 		}
 	}
 

@@ -46,6 +46,7 @@ public class ServicesTests
 				Assert.Throws<ResourceLockFailedException>(() => store.GetData("Key1", 1));
 				Assert.Throws<ResourceLockFailedException>(() => store.PutData("Key1", 0, "blocked"));
 			}
+			Assert.Equal("replaced", store.GetData("Key1", 1, null));
 
 			store.DeleteData("Key1", 0);
 			Assert.False(File.Exists(Path.Combine(dir.Path, "S1", "Key1")));

@@ -75,7 +75,8 @@ namespace RALLAVIO.Common
         private void OnChanged(object source, FileSystemEventArgs e)
         {
             if (e.ChangeType == WatcherChangeTypes.Changed ||
-				e.ChangeType == WatcherChangeTypes.Created)
+				e.ChangeType == WatcherChangeTypes.Created ||
+				e.ChangeType == WatcherChangeTypes.Deleted)
 			{
 				try{
 					if (FileChanged != null)

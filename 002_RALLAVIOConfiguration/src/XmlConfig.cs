@@ -1384,6 +1384,7 @@ namespace RALLAVIO.Configuration
             path = path.Substring(1);
 
             int from = path.IndexOf( "/" );
+            var steps = GetAncestorsAndSelf( n );
             System.Text.StringBuilder current = new System.Text.StringBuilder();
             while( from != -1 )
             {
@@ -1391,14 +1392,16 @@ namespace RALLAVIO.Configuration
                 path = path.Substring( from+1 );
 
                 // At each prefix the whole document is queried. A positional predicate is added
-                // only when the prefix matches more than one node and one of them is the node
-                // itself, so only the final step can usually get a predicate.
+                // only when the prefix matches more than one node, placing the node's ancestor at
+                // this depth (the node itself at the last step) among them.
                 XmlNodeList list = GetNodes( current.ToString() );
+                XmlNode step = steps[0];
+                steps.RemoveAt( 0 );
                 if( list.Count > 1 )
                 {
                     for( int i=0; i<list.Count; i++ )
                     {
-                        if( object.ReferenceEquals( list[i], n ) )
+                        if( object.ReferenceEquals( list[i], step ) )
                         {
                             current.Append( string.Format( "[position() = {0}]", ( i + 1 ) ) );
                         }
@@ -1424,12 +1427,21 @@ namespace RALLAVIO.Configuration
                 return path;
         }
 
+        private static System.Collections.Generic.List<XmlNode> GetAncestorsAndSelf( XmlNode n )
+        {
+            var steps = new System.Collections.Generic.List<XmlNode>();
+            for( ; ( n != null ) && ( n.Name != "#document" ); n = n.ParentNode )
+                steps.Insert( 0, n );
+            return steps;
+        }
+
         public string GetXPathEnum( XmlNode n )
         {
             string path = GetNonUniqueXPath( n, "" ) + "/";
             path = path.Substring(1);
 
             int from = path.IndexOf( "/" );
+            var steps = GetAncestorsAndSelf( n );
             System.Text.StringBuilder current = new System.Text.StringBuilder();
             while( from != -1 )
             {
@@ -1439,11 +1451,13 @@ namespace RALLAVIO.Configuration
                 // position written is therefore the index among all siblings, not among those with
                 // the same name.
                 var list = GetNodes( current.ToString() + "*");
+                XmlNode step = steps[0];
+                steps.RemoveAt( 0 );
                 if( list.Count >= 1 )
                 {
                     for( int i=0; i<list.Count; i++ )
                     {
-                        if( object.ReferenceEquals( list[i], n ) )
+                        if( object.ReferenceEquals( list[i], step ) )
                         {                            
                             current.Append( string.Format( "*[position() = {0}]", ( i + 1 ) ) );
                         }
@@ -1549,9 +1563,8 @@ namespace RALLAVIO.Configuration
                 }
                 else
                 {
-                    // A node that is not an element only gets the value appended, without clearing
-                    // what it held.
-                    node.AppendChild( this.CData( sValue ) );
+                    // A node that is not an element, such as an attribute, takes the value as is.
+                    node.Value = sValue;
                 }
             }
         }

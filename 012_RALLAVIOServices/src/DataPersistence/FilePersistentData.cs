@@ -164,10 +164,11 @@ namespace RALLAVIO.Services.DataPersistence
 				{
 					try
 					{
-						// FileMode.Create truncates an existing file once it is opened, before the
-						// new data is written.
-						using( FileStream file = File.Open( sFullFilePath, System.IO.FileMode.Create, FileAccess.Write, FileShare.None))
+						// The file is truncated only once it is held, so a refused open leaves the
+						// holder's data as it is.
+						using( FileStream file = File.Open( sFullFilePath, System.IO.FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
 						{
+							file.SetLength( 0);
 							FilePersistence.Save( obj, file);
 							return;
 						}
