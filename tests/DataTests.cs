@@ -121,8 +121,10 @@ public class DataTests
 		Assert.Equal(new[] { ParameterDirection.Input, ParameterDirection.Output, ParameterDirection.InputOutput, ParameterDirection.Input },
 			Enumerable.Range(0, 4).Select(i => ops[i].Direction).ToArray());
 		Assert.Equal(new[] { DataType.AnsiString, DataType.Double, DataType.Int, DataType.DateTime }, Enumerable.Range(0, 4).Select(i => ops[i].DataType).ToArray());
-		IProcedureDescriptor ofunc = ora.ParseProcedureDefinitionSql("FUNCTION F_LOG (\"Id\" IN INT) RETURN VARCHAR2");
-		Assert.Equal(ParameterDirection.ReturnValue, ofunc.ParameterDescriptors["return"].Direction);
+		ParamDescriptorCollection ofunc = ora.ParseProcedureDefinitionSql("FUNCTION BUILDS_Log2 (\"Id\" INT, \"Name\" VARCHAR) RETURN INT;").ParameterDescriptors;
+		Assert.Equal(3, ofunc.Count);
+		Assert.Equal(ParameterDirection.ReturnValue, ofunc["return"].Direction);
+		Assert.Equal(DataType.Int, ofunc["return"].DataType);
 
 		IDbCommand ocmd = ora.CreateProcedureCommand(oproc);
 		Assert.Equal("\"Total\"", ((OracleParameter)ocmd.Parameters[1]).ParameterName);
@@ -146,8 +148,9 @@ public class DataTests
 		Assert.StartsWith("SELECT TOP (3) * FROM (select a from t) AS tbl_", db.CreateSelectTopNQueryCommand("select a from t", 3).CommandText);
 
 		IDb ora = Oracle();
-		Assert.Equal("SELECT a FROM t WHERE a > 1 AND ROWNUM <= 10 ", ora.CreateSelectTopNQueryCommand("t", "a", "a > 1", null, 10).CommandText);
-		Assert.Equal("SELECT a FROM t WHERE ROWNUM <= 10 ", ora.CreateSelectTopNQueryCommand("t", "a", " ", null, 10).CommandText);
+		Assert.Equal("SELECT * FROM (SELECT name, sal FROM emp WHERE sal > 1000  ORDER BY sal DESC) WHERE ROWNUM <= 5",
+			ora.CreateSelectTopNQueryCommand("emp", "name, sal", "sal > 1000", " ORDER BY sal DESC", 5).CommandText);
+		Assert.Equal("SELECT * FROM (SELECT a FROM t ) WHERE ROWNUM <= 10", ora.CreateSelectTopNQueryCommand("t", "a", " ", null, 10).CommandText);
 	}
 
 	[Fact]
@@ -172,7 +175,7 @@ public class DataTests
 			Assert.NotNull(db.GetDataType(type));
 			if (type != DataType.Xml)
 				Assert.NotEmpty(ora.GetDataType(type));
-			if (type != DataType.Xml && type != DataType.Binary)
+			if (type != DataType.Xml)
 				Assert.NotNull(access.GetDataType(type));
 		}
 		Assert.Equal("NVarChar", db.GetDataType(DataType.UnicodeString));
@@ -180,7 +183,7 @@ public class DataTests
 		Assert.Equal("Cursor", ora.GetDataType(DataType.Recordset));
 		Assert.Equal("VarWChar", access.GetDataType(DataType.UnicodeString));
 		Assert.Throws<ArgumentException>(() => ora.GetDataType(DataType.Xml));
-		Assert.Throws<ArgumentException>(() => access.GetDataType(DataType.Binary));
+		Assert.Equal("Binary", access.GetDataType(DataType.Binary));
 
 		Assert.False(db.IsDbException(new InvalidOperationException()));
 		Assert.False(ora.IsDbException(new DataException()));

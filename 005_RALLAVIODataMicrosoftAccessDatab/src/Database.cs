@@ -586,8 +586,8 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 		// --------------------------------------------------------------
 		public IDbCommand CreateQueryCommand(string sOleDb)
 		{
-			// Unlike the templated overloads, this command is not given the current transaction.
-			OleDbCommand cmd = new OleDbCommand(sOleDb, m_conn);
+			// Like the templated overloads, this command is given the current transaction.
+			OleDbCommand cmd = new OleDbCommand(sOleDb, m_conn, m_trans);
 			return cmd;			
 		}
 
@@ -946,6 +946,7 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 				case DataType.UnicodeText:
 					return OleDbType.LongVarWChar;
 				case DataType.UniqueIdentifier:
+				case DataType.Binary:
 					return OleDbType.Binary;
 				case DataType.Boolean:
 					return OleDbType.Boolean;

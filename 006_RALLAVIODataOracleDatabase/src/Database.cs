@@ -213,15 +213,14 @@ namespace RALLAVIO.Data.OracleDatabase
 
 		public IDbCommand CreateSelectTopNQueryCommand(string sTable, string sFieldList, string sWhere, string sEndOfQuery, int nCount)
 		{
-			// Here ROWNUM is in the same WHERE clause as the filter, so an ORDER BY passed in
-			// sEndOfQuery sorts only the rows already cut to nCount. A null, empty or blank sWhere
-			// leaves ROWNUM as the only condition.
+			// The whole select, with an ORDER BY passed in sEndOfQuery, is wrapped so ROWNUM takes
+			// the first nCount rows of that order. A null, empty or blank sWhere leaves out the WHERE.
 			string sCommandText = (sWhere != null && sWhere.Trim () != string.Empty)
-				? string.Format ("SELECT {0} FROM {1} WHERE {2} AND ROWNUM <= {3} ", sFieldList, sTable, sWhere, nCount)
-				: string.Format ("SELECT {0} FROM {1} WHERE ROWNUM <= {2} ", sFieldList, sTable, nCount);
+				? string.Format ("SELECT {0} FROM {1} WHERE {2} ", sFieldList, sTable, sWhere)
+				: string.Format ("SELECT {0} FROM {1} ", sFieldList, sTable);
 			if (sEndOfQuery != null)
 				sCommandText += sEndOfQuery;
-			return new OracleCommand (sCommandText, m_conn, m_trans);
+			return CreateSelectTopNQueryCommand (sCommandText, nCount);
 		}
 
 		public void SetCommandParameterValue (IDbCommand cmd, int nParamId, object value)
@@ -670,9 +669,8 @@ namespace RALLAVIO.Data.OracleDatabase
 			retValParam.ParameterName = "return";
 			retValParam.Direction = ParameterDirection.ReturnValue;
 
-			// Text after the closing bracket must start with RETURN. Only the first word after it
-			// is taken as the type, so "RETURN INT;" gives "INT;", and GetParamType rejects that
-			// unless the semicolon is stripped elsewhere.
+			// Text after the closing bracket must start with RETURN. Only the first word after it,
+			// without a closing semicolon, is taken as the type, so "RETURN INT;" gives "INT".
 			string sReturns = sProcDefSql.Substring (nCloseBracket + 1).Trim ();
 			if (!sReturns.ToLower ().StartsWith ("return"))
 			{
@@ -686,7 +684,7 @@ namespace RALLAVIO.Data.OracleDatabase
 				sReturns = sReturns.Substring (0, nSpacePos).Trim ();
 			}
 
-			retValParam.DataType = GetParamType (sReturns);
+			retValParam.DataType = GetParamType (sReturns.TrimEnd (';'));
 			if (retValParam.DataType == DataType.AnsiString || retValParam.DataType == DataType.UnicodeString)
 				retValParam.Size = 2000;
 
