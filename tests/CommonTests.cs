@@ -127,6 +127,13 @@ public class CommonTests
 		using (new SemaphoreLock.EventLock(sem))
 			Assert.False(sem.WaitOne(0));
 		Assert.True(sem.WaitOne(0));
+		sem.Release();
+		using (SemaphoreLock.EventLock unlocked = new SemaphoreLock.EventLock(sem, false))
+			unlocked.Unlock();
+		using (SemaphoreLock.EventLock once = new SemaphoreLock.EventLock(sem))
+			once.Unlock();
+		Assert.True(sem.WaitOne(0));
+		Assert.False(sem.WaitOne(0));
 
 		string name = "backend-mutex-" + Guid.NewGuid().ToString("N");
 		using (MutexLock held = new MutexLock(name, true))
@@ -136,6 +143,11 @@ public class CommonTests
 			other.Start();
 			other.Join();
 			Assert.False(otherGot);
+			Exception timedOut = null;
+			other = new Thread(() => timedOut = Record.Exception(() => new MutexLock(name, true, TimeSpan.FromMilliseconds(100))));
+			other.Start();
+			other.Join();
+			Assert.Contains("timeout", timedOut.Message);
 		}
 	}
 
@@ -217,16 +229,16 @@ public class CommonTests
 
 		MemoryStream stream = new MemoryStream();
 		StreamWriter writer = new StreamWriter(stream);
-		UnnamedPipeMessage.Send(writer, new PipeTask("t1", "line one, line two"));
-		StreamNote.SendMessage(writer, new StreamNote { Text = "note", Number = 7 });
+		UnnamedPipeMessage.Send(writer, new PipeTask("t1", "line one,\nline two\t"));
+		StreamNote.SendMessage(writer, new StreamNote { Text = "note\r\n", Number = 7 });
 		writer.Flush();
 		stream.Position = 0;
 		StreamReader reader = new StreamReader(stream);
 		PipeTask task = (PipeTask)UnnamedPipeMessage.Receive(reader);
 		Assert.Equal("t1", task.TaskId);
-		Assert.Equal("line one, line two", task.Payload);
+		Assert.Equal("line one,\nline two\t", task.Payload);
 		StreamNote note = StreamNote.ReceiveMessage(reader);
-		Assert.Equal("note", note.Text);
+		Assert.Equal("note\r\n", note.Text);
 		Assert.Equal(7, note.Number);
 		Assert.Null(UnnamedPipeMessage.Receive(reader));
 	}
@@ -288,6 +300,9 @@ public class CommonTests
 		list[0] = "z";
 		Assert.Equal(new[] { "z", "b" }, list.Cast<string>());
 		Assert.Throws<ArgumentException>(() => list.Add(1));
+		Assert.Throws<ArgumentException>(() => list[1] = 1);
+		Assert.Throws<ArgumentNullException>(() => list[1] = null);
+		Assert.Equal(new[] { "z", "b" }, list.Cast<string>());
 
 		Assert.EndsWith("<a>\n    <b />\n</a>", XmlFormatter.Format("<a><b/></a>").Replace("\r", ""));
 		Assert.Contains("CommonTests", new Location().ToString());

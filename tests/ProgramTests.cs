@@ -1,5 +1,9 @@
 using System.IO;
 using System.Xml;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using RALLAVIO.Security.Cryptography.Asymmetric;
+using RALLAVIO.Security.Cryptography.DigitalSignature;
 using RALLAVIO.Security.Cryptography.Hash;
 using Xunit;
 
@@ -68,5 +72,24 @@ public class ProgramTests
 		Assert.True(new PasswordHash("s3cret") == new PasswordHash("s3cret"));
 		Assert.True(new PasswordHash("s3cret") == new PasswordHash("s3cret").Hash);
 		Assert.True(new PasswordHash("s3cret") != new PasswordHash("other"));
+	}
+
+	[Fact]
+	public void KeysCompareByTheirParametersAndWithNull()
+	{
+		RSAParameters rsa = new RSACryptoServiceProvider(512).ExportParameters(true);
+		RsaKey rsaKey = new RsaKey(rsa), rsaNull = null;
+		Assert.True(rsaKey == new RsaKey(rsa));
+		Assert.True(rsaNull == null);
+		Assert.False(rsaKey == null || null == rsaKey);
+		Assert.False(rsaKey.Equals(null) || rsaKey.Equals("key"));
+		Assert.Contains(new RsaKey(rsa), new HashSet<RsaKey> { rsaKey });
+
+		DSAParameters dsa = new DSACryptoServiceProvider(512).ExportParameters(true);
+		DsaKey dsaKey = new DsaKey(dsa), dsaNull = null;
+		Assert.True(dsaNull == null);
+		Assert.True(dsaKey != null && null != dsaKey);
+		Assert.False(dsaKey.Equals(null) || dsaKey.Equals("key"));
+		Assert.Contains(new DsaKey(dsa), new HashSet<DsaKey> { dsaKey });
 	}
 }

@@ -12,7 +12,7 @@ namespace RALLAVIO.Common
 
 		public static void Save(object obj, string sFile)
 		{
-			using(FileStream fout = File.OpenWrite(sFile))
+			using(FileStream fout = File.Create(sFile))
 			{
                 m_formatter.Serialize(fout, obj);
 			}

@@ -37,6 +37,8 @@ namespace RALLAVIO.Common
 			if (bAcquireLock)
 			{
 				Acquire(timeout);
+				if (!m_bAcquired)
+					throw new Exception("The mutex '" + sName + "' was not acquired - timeout expired");
 			}
 		}
 

@@ -5,14 +5,15 @@ using System.Runtime.InteropServices;
 namespace RALLAVIO.Common
 {
 	/// <summary>
-	/// Waits on the semaphore on construction by default and releases one count on dispose, for use
-	/// in using blocks.
+	/// Waits on the semaphore on construction by default and releases one count it holds on
+	/// dispose, for use in using blocks.
 	/// </summary>
 	public class SemaphoreLock
 	{
 		public class EventLock : IDisposable
 		{
 			protected System.Threading.Semaphore sync;
+			protected int held;
 
 			public EventLock(System.Threading.Semaphore sync)
 			{
@@ -30,13 +31,19 @@ namespace RALLAVIO.Common
 			public void Lock()
 			{
 				if(sync != null)
+				{
 					sync.WaitOne();
+					held++;
+				}
 			}
 
 			public void Unlock()
 			{
-				if(sync != null)
+				if(sync != null && held > 0)
+				{
 					sync.Release();
+					held--;
+				}
 			}
 
 			#region IDisposable Members

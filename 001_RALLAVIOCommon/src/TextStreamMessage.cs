@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters;
 using System.Runtime.Serialization.Formatters.Soap;
+using System.Text.RegularExpressions;
 
 namespace RALLAVIO.Common
 {
@@ -59,10 +60,12 @@ namespace RALLAVIO.Common
 				TextReader tr = new StreamReader(stream);
 				string xml = tr.ReadToEnd();
 
-				// remove all control characters from the serialized message
+				// keep the message on one line: drop the line breaks between elements and write the
+				// control characters of the data as character references
+				xml = Regex.Replace(xml, ">\r?\n *<", "><");
 				foreach(char c in white_space)
 				{
-					xml = xml.Replace(c, ' ');
+					xml = xml.Replace(c.ToString(), "&#" + (int)c + ";");
 				}
 
 				return xml;

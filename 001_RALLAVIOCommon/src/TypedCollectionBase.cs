@@ -30,7 +30,20 @@ namespace RALLAVIO.Common
 			}
 			set
 			{
-				m_items[index] = value;
+				if (value == null)
+				{
+					throw new ArgumentNullException("value", "Collection does not accept null members");
+				}
+
+				if (IsValidItemType(value))
+				{
+					m_items[index] = value;
+				}
+				else
+				{
+					throw new ArgumentException(String.Format("Collection \"{0}\" cannot contain objects of the type \"{1}\"",
+						this.GetType().Name, value.GetType().Name));
+				}
 			}
 		 }
 

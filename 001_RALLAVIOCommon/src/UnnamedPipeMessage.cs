@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace RALLAVIO.Common
 {
@@ -59,10 +60,12 @@ namespace RALLAVIO.Common
 
 				string line = tr.ReadToEnd();
 
-				// cleanup carriage return
+				// one line: no line breaks between elements, control characters of the data as
+				// character references
+				line = Regex.Replace(line, ">\r?\n *<", "><");
 				foreach (char c in white_space)
 				{
-					line = line.Replace(c, ' ');
+					line = line.Replace(c.ToString(), "&#" + (int)c + ";");
 				}
 
 				return line;

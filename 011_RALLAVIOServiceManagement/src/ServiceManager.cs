@@ -184,10 +184,11 @@ namespace RALLAVIO.ServiceManagement
                 {
                     if (ServiceManager.Config != null)
                     {
-                        instance = new ServiceManager();
+                        ServiceManager manager = new ServiceManager();
                         XmlNode node = ServiceManager.Config.GetNode("/configuration/service_manager");
                         XmlConfig init = new XmlConfig((XmlElement)node);
-                        instance.Initialize(init);
+                        manager.Initialize(init);
+                        instance = manager;
                     }
                     else
                     {

@@ -75,7 +75,9 @@ namespace RALLAVIO.Security.Cryptography.Asymmetric
 		//
 		public override bool Equals(object obj)
 		{
-			RsaKey key = (RsaKey)obj;
+			RsaKey key = obj as RsaKey;
+			if((object)key == null)
+				return false;
 			
 			if(!AreEqual(key.GetParameters().D, m_params.D))
 				return false;
@@ -117,17 +119,22 @@ namespace RALLAVIO.Security.Cryptography.Asymmetric
 
 		public static bool operator == (RsaKey key1, RsaKey key2)
 		{
-			return key1.Equals(key2);
+			return object.Equals(key1, key2);
 		}
 
 		public static bool operator != (RsaKey key1, RsaKey key2)
 		{
-			return !key1.Equals(key2);
+			return !object.Equals(key1, key2);
 		}
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode ();
+			// Equal keys have the same Modulus, so they hash alike
+			int hash = 0;
+			if(m_params.Modulus != null)
+				foreach(byte b in m_params.Modulus)
+					hash = hash * 31 + b;
+			return hash;
 		}
 	}
 }

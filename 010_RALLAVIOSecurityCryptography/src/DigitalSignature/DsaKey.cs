@@ -75,7 +75,9 @@ namespace RALLAVIO.Security.Cryptography.DigitalSignature
 		//
 		public override bool Equals(object obj)
 		{
-			DsaKey key = (DsaKey)obj;
+			DsaKey key = obj as DsaKey;
+			if((object)key == null)
+				return false;
 
 			if(key.GetParameters().Counter != m_params.Counter)
 				return false;
@@ -117,17 +119,22 @@ namespace RALLAVIO.Security.Cryptography.DigitalSignature
 
 		public static bool operator == (DsaKey key1, DsaKey key2)
 		{
-			return key1.Equals(key2);
+			return object.Equals(key1, key2);
 		}
 
 		public static bool operator != (DsaKey key1, DsaKey key2)
 		{
-			return !key1.Equals(key2);
+			return !object.Equals(key1, key2);
 		}
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode ();
+			// Equal keys have the same Y, so they hash alike
+			int hash = 0;
+			if(m_params.Y != null)
+				foreach(byte b in m_params.Y)
+					hash = hash * 31 + b;
+			return hash;
 		}
 	}
 }
