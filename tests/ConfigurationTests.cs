@@ -318,5 +318,6 @@ public class ConfigurationTests
 		Widget again = (Widget)factory.CreateObject(elem);
 		Assert.Equal("plum", again.Color);
 		Assert.Equal("configuration_section", factory.GetEmptyConfigurationSectionElement().Name);
+		Assert.Equal("configuration_section", factory.CreateConfigurationObjectElement(new Widget { Id = "w1" }, null).Name);
 	}
 }

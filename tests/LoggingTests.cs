@@ -103,6 +103,9 @@ public class LoggingTests : IDisposable
 		Assert.Contains(new DateTime(2001, 2, 3, 4, 5, 6).ToString("G"), new SingleLineLogFormatter("s").Format(dated));
 
 		Assert.Contains("<category>Info</category><location>Tests.Here</location>", new XmlLogFormatter("x").Format(dated));
+		dated.Location = "Tests.<Here>&";
+		Assert.Contains("<location>Tests.&lt;Here&gt;&amp;</location>", new XmlLogFormatter("x").Format(dated));
+		dated.Location = "Tests.Here";
 		Assert.Equal("Info Tests.Here M1\r\ntext\r\nctx\r\n", new TransparentLogFormatter("t").Format(dated));
 		Assert.Equal("text\n", new NullLogFormatter("n").Format(dated));
 		Assert.Contains("Message ID: M1", new DefaultLogFormatter("d").Format(dated));
@@ -133,6 +136,11 @@ public class LoggingTests : IDisposable
 		Log.Configure(false, false);
 
 		Assert.Equal("Info Tests.Visible shown\r\n", console.ToString());
+		LocationFilter filter = new LocationFilter();
+		filter.Initialize(Element("<section><include><starts_with>Tests.</starts_with></include></section>"));
+		Assert.False(filter.Passed("Other.Place"));
+		filter.Initialize(Element("<section><exclude><ends_with>.Hidden</ends_with></exclude></section>"));
+		Assert.True(filter.Passed("Other.Place"));
 		string text = File.ReadAllText(file);
 		Assert.DoesNotContain("not written", text);
 		foreach (string expected in new[] { "shown", "kept out", "other place", "warned", "System.InvalidOperationException: broken", "INNER EXCEPTION", "inner" })
@@ -219,9 +227,12 @@ public class LoggingTests : IDisposable
 			string logName = "BackendTests";
 			string targets = string.Format(@"<target id='events' assembly='{0}' class='RALLAVIO.Logging.EventLogTarget'><configuration_section>
   <log_name>{1}</log_name><source_name>BackendTestsSource</source_name><target_machine_name>localhost</target_machine_name>
+  <overwrite_as_needed>false</overwrite_as_needed><formatter_ref xpath=""/logging/formatters/formatter[@id='transparent']""/></configuration_section></target>
+<target id='backup' assembly='{0}' class='RALLAVIO.Logging.EventLogTarget'><configuration_section>
+  <log_name>BackupTests</log_name><source_name>BackupTestsSource</source_name><backup_and_cleanup>true</backup_and_cleanup><max_entries_before_backup>2</max_entries_before_backup>
   <overwrite_as_needed>false</overwrite_as_needed><formatter_ref xpath=""/logging/formatters/formatter[@id='transparent']""/></configuration_section></target>", LoggingAssembly, logName);
 			Log.Configure(Element(LoggingXml(dir["Events.txt"], targets,
-				@"<target_ref xpath=""/logging/targets/target[@id='events']""/>")));
+				@"<target_ref xpath=""/logging/targets/target[@id='events']""/><target_ref xpath=""/logging/targets/target[@id='backup']""/>")));
 			Assert.NotNull(Log.TargetManager.FindTarget("events"));
 			Log.InfoCategory.WriteMessage("an info entry", new Location("Tests.Event"));
 			ILogTarget events = Log.TargetManager.FindTarget("events");
@@ -236,9 +247,26 @@ public class LoggingTests : IDisposable
 				Assert.Equal(EventLogEntryType.Warning, entries[1].EntryType);
 				Assert.Equal("BackendTestsSource", entries[1].Source);
 			}
+
+			// Mono's EventLogEntry cannot be serialized, so the backup fails: the entries stay,
+			// and the failure is written once as an Error entry.
+			events = Log.TargetManager.FindTarget("backup");
+			events.Write(new LogEntry(null, "second", null, "Tests.Event", "Info", true));
+			events.Write(new LogEntry(null, "third", null, "Tests.Event", "Info", true));
+			using (EventLog eventLog = new EventLog("BackupTests", "."))
+			{
+				EventLogEntry[] entries = eventLog.Entries.Cast<EventLogEntry>().ToArray();
+				string[] expected = { "an info entry", "second", "BackupAndCleanupIfNeeded()", "third" };
+				Assert.Equal(expected.Length, entries.Length);
+				for (int i = 0; i < expected.Length; i++)
+					Assert.Contains(expected[i], entries[i].Message);
+				Assert.Equal(EventLogEntryType.Error, entries[2].EntryType);
+			}
 		}
 		finally
 		{
+			foreach (string backup in Directory.GetFiles(".", "BackupTests_*.evlog"))
+				File.Delete(backup);
 			Log.Configure(false, false);
 			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
 		}
@@ -264,6 +292,23 @@ public class LoggingTests : IDisposable
 			Assert.Equal(new[] { "Q1", "queued message", "ctx", "Tests.Queue", "Error" },
 				new[] { received.MessageId, received.Message, received.Context, received.Location, received.Category });
 			Assert.Equal(sent.Time.ToString("yyyy-MM-dd HH:mm:ss") + " Error Q1", message.Label);
+
+			// A writer that ended while holding the mutex named after the queue leaves it
+			// abandoned: the next write takes it, sends and releases it.
+			bool taken = false;
+			System.Threading.Thread other = new System.Threading.Thread(() => taken = new System.Threading.Mutex(false, queueBase).WaitOne(0));
+			other.Start();
+			other.Join();
+			PrivateMsmqLogTarget direct = new PrivateMsmqLogTarget(queueBase);
+			direct.Write(sent);
+			direct.Release();
+			message = queue.Receive(TimeSpan.FromSeconds(20));
+			message.Formatter = new BinaryMessageFormatter();
+			Assert.Equal("queued message", ((LogEntry)message.Body).Message);
+			other = new System.Threading.Thread(() => taken = new System.Threading.Mutex(false, queueBase).WaitOne(1000));
+			other.Start();
+			other.Join();
+			Assert.True(taken);
 		}
 	}
 }

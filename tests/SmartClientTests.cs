@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Xml;
+using RALLAVIO.Configuration;
+using RALLAVIO.SmartClient;
 using Xunit;
 
 /// <summary>
@@ -84,6 +86,21 @@ public class SmartClientTests
 			processed.Load(dir["processed_updates.xml"]);
 			Assert.Contains(((XmlElement)processed.SelectSingleNode("/updates/update[@id='data']")).GetAttribute("status"), new[] { "succeeded", "failed" });
 			Assert.Contains("Starting: " + dir["SmartHost.exe"] + " \"one arg\" \"two\" \"smart_client_restarted\"", File.ReadAllText(dir["SmartLauncher.log"]));
+		}
+	}
+
+	[Fact]
+	public void AFolderSourceReadsItsOwnSectionAndAFolderSetWithoutASeparator()
+	{
+		using (TempDir dir = new TempDir())
+		{
+			dir.Write("a.txt", "A");
+			SCFileFolderSource source = new SCFileFolderSource(dir.Path);
+			SCFileFolderSource again = new SCFileFolderSource();
+			again.Initialize(source.GetConfigurationSection(new DefaultConfigurationFactory()));
+			Assert.True(again.HasFile(new SCFile("a.txt")));
+			again.Url = dir.Path;
+			Assert.True(again.HasFile(new SCFile("a.txt")));
 		}
 	}
 }

@@ -234,8 +234,8 @@ namespace RALLAVIO.Configuration
 			// The new element lives in its own document, so the returned element is not attached
 			// to any document the caller already has.
 			XmlDocument doc = new XmlDocument();
-			// A null or empty name is passed straight to CreateElement.
-			XmlElement nodeElement = doc.CreateElement(sElementName);
+			// A null or empty name takes the configuration section name.
+			XmlElement nodeElement = doc.CreateElement(sElementName == null || sElementName == String.Empty ? sConfigurationSectionName : sElementName);
 
 			doc.AppendChild(nodeElement);
 
@@ -277,7 +277,7 @@ namespace RALLAVIO.Configuration
 			else
 			{
 				// if no confguration XML element was generated, generate empty one
-				nodeElement = doc.CreateElement(tag.configuration_section);
+				nodeElement = doc.CreateElement(sConfigurationSectionName);
 				doc.DocumentElement.AppendChild(nodeElement);
 			}
 			

@@ -202,7 +202,7 @@ namespace RALLAVIO.Configuration
 		{
 			// get version
 
-			m_sResourceVersion = string.Empty;
+			m_sResourceVersion = "default";
 			if (sXmlDefinitionsFile != null && File.Exists(sXmlDefinitionsFile))
 				m_defs = new XmlConfig(sXmlDefinitionsFile, bWatchForChanges);
 			else

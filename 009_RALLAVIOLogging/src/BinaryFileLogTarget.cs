@@ -206,7 +206,7 @@ namespace RALLAVIO.Logging
 		protected void WriteToLog(LogEntry le)
 		{
 			// Serializes open, rollover and save among targets sharing the file base name.
-			m_Access.WaitOne();
+			WaitForMutex();
 
 			try
 			{

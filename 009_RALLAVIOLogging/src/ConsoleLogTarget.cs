@@ -81,7 +81,7 @@ namespace RALLAVIO.Logging
 		{
 
 			// Unlike the file targets, an exception from Console.Write leaves the mutex held.
-			m_Access.WaitOne();
+			WaitForMutex();
 			System.Console.Write(sLogMsg);
 			m_Access.ReleaseMutex();
 		}

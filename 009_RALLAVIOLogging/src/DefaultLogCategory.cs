@@ -317,17 +317,18 @@ namespace RALLAVIO.Logging
 					if (target == null)
 					{
 						// Falls back to building the target from its definition when the manager
-						// does not have it; a null result is still added.
+						// does not have it; a null result is not added.
 						target = previous_view.GetConfigObject(sRtargXPath) as ILogTarget;
 					}
 
 					// Finally we add found
-					string sQuery = string.Format("target_refs/target_ref[@xpath=\"{0}\"]/location_filter", sRtargXPath);
-					// The filter is looked up by the xpath value, so two references with the same
-					// xpath share the first one's filter.
+					string sQuery = string.Format("target_refs/target_ref[{0}]/location_filter", index + 1);
+					// The filter is looked up by the reference's position, so each reference keeps
+					// its own filter.
 					ILocationFilter l_filt = (ILocationFilter)previous_view.GetConfigObject(sQuery, null);
 
-					AddTarget(target, l_filt);
+					if (target != null)
+						AddTarget(target, l_filt);
 				}
 			}
 			m_LocationFilter = (ILocationFilter)previous_view.GetConfigObject("location_filter", null);

@@ -155,7 +155,7 @@ namespace RALLAVIO.Logging
 		{
 			try
 			{
-				m_Access.WaitOne();
+				WaitForMutex();
 				if(m_elog != null)
 				{
 					m_elog.WriteEntry(sLogMsg, type);
@@ -197,14 +197,15 @@ namespace RALLAVIO.Logging
 					}
 					finally
 					{
-						// The log is cleared even if the save failed, so a failed backup still
-						// loses those entries.
-						m_elog.Clear();
+						// The log is cleared only when the save succeeded, so a failed backup
+						// keeps those entries.
+						if(ex == null)
+							m_elog.Clear();
 					}
 				}
 			}
-			// The failure is reported only after the mutex is released. Write calls back into this
-			// method and takes the same mutex again.
+			// The failure is reported only after the mutex is released, and straight to the log, so
+			// a backup that keeps failing is not tried again for its own report.
 			if(ex != null)
 			{
 				LogEntry le = new LogEntry(true);
@@ -212,7 +213,7 @@ namespace RALLAVIO.Logging
 				le.Context = ex.StackTrace;
 				le.Location = "RALLAVIO.LogTargets.EventLogTarget.BackupAndCleanupIfNeeded()";
 				le.Category = "Error";
-				Write(le);
+				WriteToLog(m_formatter.Format(le), EventLogEntryType.Error);
 			}
 		}
 

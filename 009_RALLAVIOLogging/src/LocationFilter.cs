@@ -185,8 +185,8 @@ namespace RALLAVIO.Logging
 
 		public void Initialize(XmlElement configuration_section)
 		{
-			// Clear empties the lists but leaves IsEmpty false, so a filter re-initialized with no
-			// patterns rejects every location instead of including all.
+			// Clear empties the lists and marks them empty, so a filter re-initialized with no
+			// include patterns includes all.
 			Include.Clear();
 			Exclude.Clear();
 
@@ -239,10 +239,9 @@ namespace RALLAVIO.Logging
 				if(StartsWith == null)
 				{
 					StartsWith = new StringCollection();
-					// IsEmpty only flips to false when a list is first created. Nothing ever sets
-					// it back to true.
-					IsEmpty = false;
 				}
+				// Any pattern makes the list non-empty; Clear sets IsEmpty back to true.
+				IsEmpty = false;
 				StartsWith.Add(sPattern);
 			}
 			public void AddStartsWith(string [] patterns)
@@ -258,8 +257,8 @@ namespace RALLAVIO.Logging
 				if(Contains == null)
 				{
 					Contains = new StringCollection();
-					IsEmpty = false;
 				}
+				IsEmpty = false;
 				Contains.Add(sPattern);
 			}				
 			public void AddContains(string [] patterns)
@@ -275,8 +274,8 @@ namespace RALLAVIO.Logging
 				if(EndsWith == null)
 				{
 					EndsWith = new StringCollection();
-					IsEmpty = false;
 				}
+				IsEmpty = false;
 				EndsWith.Add(sPattern);
 			}
 			public void AddEndsWith(string [] patterns)
@@ -288,7 +287,7 @@ namespace RALLAVIO.Logging
 			}
 			
 			/// <summary>
-			/// Keeps the list objects and the IsEmpty flag, and only removes their contents.
+			/// Keeps the list objects, removes their contents and marks the patterns empty.
 			/// </summary>
 			public void Clear()
 			{
@@ -304,6 +303,7 @@ namespace RALLAVIO.Logging
 				{
 					EndsWith.Clear();
 				}
+				IsEmpty = true;
 			}
 
 

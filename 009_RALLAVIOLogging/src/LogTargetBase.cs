@@ -28,6 +28,21 @@ namespace RALLAVIO.Logging
 			}
 		}
 
+		/// <summary>
+		/// Waits for the mutex. One left by a process that ended while holding it is taken all
+		/// the same, so the caller's release still follows.
+		/// </summary>
+		protected void WaitForMutex()
+		{
+			try
+			{
+				m_Access.WaitOne();
+			}
+			catch(AbandonedMutexException)
+			{
+			}
+		}
+
 
 	}
 }

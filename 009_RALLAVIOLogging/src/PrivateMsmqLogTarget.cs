@@ -140,9 +140,9 @@ namespace RALLAVIO.Logging {
 		//
 		protected void WriteToLog(LogEntry le)
 		{
-			// The mutex is acquired outside the try block, and ReleaseMutex sits after the catch.
-			// An exception thrown past the catch would leave the mutex held.
-			m_Access.WaitOne();
+			// A mutex left by a process that ended while holding it is acquired all the same, and
+			// the finally releases it.
+			WaitForMutex();
 			
 			try
 			{
@@ -166,8 +166,10 @@ namespace RALLAVIO.Logging {
                 Close();
 				m_sErrorMsg = err.Message;
 			}
-
-			m_Access.ReleaseMutex();
+			finally
+			{
+				m_Access.ReleaseMutex();
+			}
 		}
 
 		//
@@ -228,9 +230,10 @@ namespace RALLAVIO.Logging {
 			if (System.Web.HttpContext.Current != null) // running inside a web application
 			{
 				// Under ASP.NET the virtual path minus its leading slash is used, so "/Shop" gives
-				// "Shop". An application at the site root gives an empty name.
+				// "Shop". An application at the site root takes the name below.
 				string sExeName = System.Web.HttpContext.Current.Request.ApplicationPath.Substring(1);
-				return sExeName;
+				if (sExeName != string.Empty)
+					return sExeName;
 			}
 			Assembly asm = Assembly.GetEntryAssembly();
 			if (asm == null)

@@ -105,10 +105,10 @@ namespace RALLAVIO.Logging {
 			// without a null check.
 			m_formatter = (ILogFormatter)xml_config.GetConfigObject(sFormatterXpath);
 			m_sLogDir = xml_config.GetString("log_directory", m_sLogDir);
-			if (System.Web.HttpContext.Current != null) // running inside a web application
+			if (System.Web.HttpContext.Current != null && xml_config.GetString("log_directory", null) != null) // running inside a web application
 			{
-				// In a web application log_directory is treated as a virtual path and mapped to a
-				// physical one.
+				// In a web application a configured log_directory is treated as a virtual path and
+				// mapped to a physical one; the default install directory is already physical.
 				m_sLogDir = System.Web.HttpContext.Current.Server.MapPath(m_sLogDir);
 			}
 
@@ -176,7 +176,7 @@ namespace RALLAVIO.Logging {
 		//
 		protected void WriteToLog(string sLogMsg)
 		{
-			m_Access.WaitOne();
+			WaitForMutex();
 			try
 			{
 				if (File.Exists(m_sLogFileName))

@@ -131,9 +131,9 @@ namespace RALLAVIO.Logging
 
 			m_sLogDir = previous_view.GetString("log_directory", m_sLogDir);
 
-			// Under ASP.NET the configured directory is treated as a virtual path and mapped to a
-			// physical one.
-			if (System.Web.HttpContext.Current != null)
+			// Under ASP.NET a configured directory is treated as a virtual path and mapped to a
+			// physical one; the default install directory is already physical.
+			if (System.Web.HttpContext.Current != null && previous_view.GetString("log_directory", null) != null)
 			{
 				m_sLogDir = System.Web.HttpContext.Current.Server.MapPath(m_sLogDir);
 			}
@@ -229,7 +229,7 @@ namespace RALLAVIO.Logging
 		{
 			// NOTE: acquire a mutex here to guarantee access
 			// to the file on the current level.
-			m_Access.WaitOne();
+			WaitForMutex();
 
 			try
 			{
@@ -265,9 +265,11 @@ namespace RALLAVIO.Logging
 				Close();
 				m_sErrorMsg = ex.Message;
 			}
-			// Released outside the try; an exception thrown from Close in the catch would skip the
-			// release.
-			m_Access.ReleaseMutex();
+			finally
+			{
+				// Released even when Close in the catch throws.
+				m_Access.ReleaseMutex();
+			}
 		}
 
 		public void Release()

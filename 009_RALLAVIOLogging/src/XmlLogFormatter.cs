@@ -49,19 +49,19 @@ namespace RALLAVIO.Logging
 			sBuilder.Append("<time>");
 			sBuilder.Append(le.Time.ToString(m_sTimeFormat));
 			sBuilder.Append("</time><category>");
-			// Category, location, machine and thread values are appended unescaped, so markup
-			// characters in them break the XML.
-			sBuilder.Append(le.Category) ;
+			// Category, location, machine, process, thread name and message id are escaped, so
+			// markup characters in them stay text.
+			sBuilder.Append(Escape(le.Category)) ;
 			sBuilder.Append("</category><location>");
-			sBuilder.Append( le.Location) ;
+			sBuilder.Append(Escape(le.Location)) ;
 			sBuilder.Append("</location><machine_name>");
-			sBuilder.Append(le.MachineName);
+			sBuilder.Append(Escape(le.MachineName));
 			sBuilder.Append("</machine_name>");
 
 			if (Log.UseProcessInfo)	
 			{
 				sBuilder.Append("<process_name>");
-				sBuilder.Append(le.ProcessName);
+				sBuilder.Append(Escape(le.ProcessName));
 				sBuilder.Append("</process_name><process_id>");
 				sBuilder.Append(le.ProcessId.ToString());
 				sBuilder.Append("</process_id>");
@@ -77,11 +77,11 @@ namespace RALLAVIO.Logging
 			sBuilder.Append("<thread_id>");
 			sBuilder.Append(le.ThreadId);
 			sBuilder.Append("</thread_id><thread_name>");
-			sBuilder.Append(le.ThreadName);
+			sBuilder.Append(Escape(le.ThreadName));
 			sBuilder.Append("</thread_name>");
 
 			sBuilder.Append("<message_id>");
-			sBuilder.Append(le.MessageId);
+			sBuilder.Append(Escape(le.MessageId));
 			sBuilder.Append("</message_id>");
 			// Message and context go in CDATA so markup in them needs no escaping; text containing
 			// "]]>" still ends the section early.
@@ -97,6 +97,11 @@ namespace RALLAVIO.Logging
 			sBuilder.Append("\r\n");
 
 			return sBuilder.ToString();
+		}
+
+		protected static string Escape(string sText)
+		{
+			return System.Security.SecurityElement.Escape(sText);
 		}
 
 		#region IConfigurationObject Members

@@ -61,6 +61,8 @@ namespace RALLAVIO.SmartClient
 				// going.
 				theProcess.WaitForExit();
 			}
+			// Frees the process handle; a command still running is not stopped.
+			theProcess.Close();
 		}
 
 		#endregion

@@ -61,7 +61,7 @@ namespace RALLAVIO.SmartClient
 
 		/// <summary>
 		/// Returns the XmlConfiguration node, where the element name and attributes specify the actual class of this object to be created,
-		/// and the inner text of the "directory" element specifies the source folder.
+		/// and the inner text of the "url" element specifies the source folder.
 		/// </summary>
 		public XmlElement GetConfigurationSection(IConfigurationObjectFactory config_factory)
 		{
@@ -69,7 +69,7 @@ namespace RALLAVIO.SmartClient
 
 			XmlDocument doc = element.OwnerDocument;
 
-			XmlElement sub_element = doc.CreateElement("directory");
+			XmlElement sub_element = doc.CreateElement("url");
 			sub_element.InnerText = m_sUrl;
 			element.AppendChild(sub_element);
 			
@@ -85,7 +85,7 @@ namespace RALLAVIO.SmartClient
 			m_sId = config.GetString("parent::*/@id",string.Empty);
 			m_sUrl = config.GetString("url");
 			// A missing "url" value would throw on EndsWith, so configuration must supply it.
-			// GetConfigurationSection writes the folder under "directory", not "url".
+			// GetConfigurationSection writes the folder under "url" too.
 			if(!m_sUrl.EndsWith(Path.DirectorySeparatorChar.ToString())) { m_sUrl += Path.DirectorySeparatorChar; }
 		}
 		#endregion 
@@ -96,10 +96,10 @@ namespace RALLAVIO.SmartClient
 		/// </summary>
 		public string Url
 		{
-			// Appends the separator when the setter stored a value without one, but the other
-			// members use the stored value as it is.
+			// The setter appends the separator as the constructor does, since the other members
+			// build paths from the stored value.
 			get { if(m_sUrl.EndsWith(Path.DirectorySeparatorChar.ToString())) return m_sUrl; return m_sUrl + Path.DirectorySeparatorChar; }
-			set { m_sUrl = value; }
+			set { m_sUrl = value; if(m_sUrl != null && !m_sUrl.EndsWith(Path.DirectorySeparatorChar.ToString())) { m_sUrl += Path.DirectorySeparatorChar; } }
 		}
 
 		public bool IsAvailable

@@ -49,8 +49,16 @@ namespace SmartLauncher
         Log(String.Format("Delay {0} msec", nDelay));
         Thread.Sleep(nDelay);
 
-        // Updates run before the restart so the program starts on the moved files.
-        Update(args[2], args[3]);
+        // Updates run before the restart so the program starts on the moved files; a failed
+        // update is logged and the program is started all the same.
+        try
+        {
+          Update(args[2], args[3]);
+        }
+        catch (Exception ex)
+        {
+          Log("Exception: " + ex.Message);
+        }
 
         StartProcess(args[0], sArguments);
       }
