@@ -76,7 +76,7 @@ public class DataTests
 		cmd = db.CreateQueryCommand("update t set name={1} where id={0}", ParamXml, 3, "x");
 		Assert.Equal("update t set name=@name where id=@id", cmd.CommandText);
 		SqlParameter name = (SqlParameter)cmd.Parameters["@name"];
-		Assert.Equal(new object[] { SqlDbType.NVarChar, ParameterDirection.Output, 40, "x" }, new object[] { name.SqlDbType, name.Direction, name.Size, name.Value });
+		Assert.Equal(new object[] { SqlDbType.NVarChar, ParameterDirection.Output, 40, "x", "nm" }, new object[] { name.SqlDbType, name.Direction, name.Size, name.Value, name.SourceColumn });
 		db.SetCommandParameterValue(cmd, 0, 9);
 		db.SetCommandParameterValue(cmd, "name", "y");
 		Assert.Equal(9, ((IDataParameter)cmd.Parameters["@id"]).Value);
@@ -87,6 +87,7 @@ public class DataTests
 		Assert.Equal("select * from t where id=:id and name=:name", cmd.CommandText);
 		ora.SetCommandParameterValue(cmd, "name", "z");
 		Assert.Equal(OracleType.NVarChar, ((OracleParameter)cmd.Parameters[":name"]).OracleType);
+		Assert.Equal("nm", ((OracleParameter)cmd.Parameters[":name"]).SourceColumn);
 		Assert.Equal("z", ((IDataParameter)cmd.Parameters[":name"]).Value);
 	}
 
@@ -110,6 +111,7 @@ public class DataTests
 		ParamDescriptor ret = func.ParameterDescriptors["return"];
 		Assert.Equal(new object[] { DataType.AnsiString, ParameterDirection.ReturnValue, 2000 }, new object[] { ret.DataType, ret.Direction, ret.Size });
 		Assert.Equal(4, func.ParameterDescriptors["id"].Size);
+		Assert.Equal(DataType.Int, db.ParseProcedureDefinitionSql("CREATE FUNCTION f_count (id int) RETURNS int AS BEGIN END").ParameterDescriptors["return"].DataType);
 		Assert.Throws<ArgumentException>(() => db.ParseProcedureDefinitionSql("create table t (a int)"));
 		Assert.Throws<ArgumentException>(() => db.ParseProcedureDefinitionSql("create function f (a int) as begin end"));
 
@@ -151,6 +153,15 @@ public class DataTests
 		Assert.Equal("SELECT * FROM (SELECT name, sal FROM emp WHERE sal > 1000  ORDER BY sal DESC) WHERE ROWNUM <= 5",
 			ora.CreateSelectTopNQueryCommand("emp", "name, sal", "sal > 1000", " ORDER BY sal DESC", 5).CommandText);
 		Assert.Equal("SELECT * FROM (SELECT a FROM t ) WHERE ROWNUM <= 10", ora.CreateSelectTopNQueryCommand("t", "a", " ", null, 10).CommandText);
+
+		foreach (IDb each in new[] { db, ora })
+		{
+			IDbCommand select = each.CreateQueryCommand("select * from t where id={0} and name={1}", ParamXml, 3, "x");
+			IDbCommand top = each.CreateSelectTopNQueryCommand(select, 2);
+			Assert.Equal(2, top.Parameters.Count);
+			Assert.Equal("x", ((IDataParameter)top.Parameters[1]).Value);
+			Assert.Equal(2, select.Parameters.Count);
+		}
 	}
 
 	[Fact]
@@ -168,7 +179,10 @@ public class DataTests
 		Assert.True(ora.MinDateTime() < ora.MaxDateTime());
 		AccessDb access = new AccessDb();
 		Assert.Equal(new DateTime(1900, 1, 1), access.MinDateTime());
-		Assert.Equal("to_date('03-Feb-2001 04:05:06','DD-MON-YYYY HH24:MI:SS')", access.ToDbDateTimeString(new DateTime(2001, 2, 3, 4, 5, 6)));
+		Assert.Equal("#2001-02-03 04:05:06#", access.ToDbDateTimeString(new DateTime(2001, 2, 3, 4, 5, 6)));
+		Assert.Equal(new[] { "Now()", "DateAdd('d', -3, Now())", "DateAdd('s', 30, Now())" }, new[] { access.CurrentDateFunction, access.CurrentDatePlusDays(-3), access.CurrentDatePlusSeconds(30) });
+		Assert.StartsWith("#" + DateTime.UtcNow.ToString("yyyy-MM-dd"), access.CurrentGmtDateFunction);
+		Assert.Equal("CONVERT(datetime, '2001-02-03T04:05:06', 126)", db.ToDbDateTimeString(new DateTime(2001, 2, 3, 4, 5, 6)));
 
 		foreach (DataType type in Enum.GetValues(typeof(DataType)))
 		{
@@ -184,6 +198,7 @@ public class DataTests
 		Assert.Equal("VarWChar", access.GetDataType(DataType.UnicodeString));
 		Assert.Throws<ArgumentException>(() => ora.GetDataType(DataType.Xml));
 		Assert.Equal("Binary", access.GetDataType(DataType.Binary));
+		Assert.Equal(new[] { "Guid", "Date" }, new[] { access.GetDataType(DataType.UniqueIdentifier), access.GetDataType(DataType.DateTime) });
 
 		Assert.False(db.IsDbException(new InvalidOperationException()));
 		Assert.False(ora.IsDbException(new DataException()));

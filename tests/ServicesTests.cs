@@ -110,6 +110,10 @@ public class ServicesTests
 		bus.Publish(typeof(Saved), new Saved { What = "b" });
 		Assert.Equal(new[] { "a" }, first.Heard);
 		Assert.Equal(new[] { "a", "b" }, second.Heard);
+		bus.Subscribe(typeof(Saved), ev => bus.Unsubscribe(typeof(Saved), second.OnSaved));
+		bus.Publish(typeof(Saved), new Saved { What = "c" });
+		bus.Publish(typeof(Saved), new Saved { What = "d" });
+		Assert.Equal(new[] { "a", "b", "c" }, second.Heard);
 		Assert.Same(EventBus.Instance, EventBus.Instance);
 	}
 
@@ -124,7 +128,9 @@ public class ServicesTests
 		router.Publish("saved", 1, "x");
 		router.Unsubscribe("saved", second.OnRouted);
 		router.Publish("saved", 2);
+		router.Subscribe("deleted", args => router.Unsubscribe("deleted", second.OnRouted));
 		router.Publish("deleted", "gone");
+		router.Publish("deleted", "again");
 		router.Publish("unknown", 3);
 		Assert.Equal(new[] { "1,x", "2" }, first.Heard);
 		Assert.Equal(new[] { "1,x", "gone" }, second.Heard);

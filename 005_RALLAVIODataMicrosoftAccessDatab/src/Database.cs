@@ -177,9 +177,12 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 		{
 			// The caller's select is wrapped as a derived table. With nCount 10 this gives "SELECT
 			// TOP 10 * FROM (<select>) ". The command joins the current transaction, if there is
-			// one.
+			// one, and takes copies of the select's parameters.
 			string stmt = String.Format("SELECT TOP {1} * FROM ({0}) ", select.CommandText, nCount);
-			return new OleDbCommand(stmt, select.Connection as OleDbConnection, m_trans);
+			OleDbCommand cmd = new OleDbCommand(stmt, select.Connection as OleDbConnection, m_trans);
+			foreach (OleDbParameter p in select.Parameters)
+				cmd.Parameters.Add((OleDbParameter)((ICloneable)p).Clone());
+			return cmd;
 		}
 
 		// --------------------------------------------------------------
@@ -262,14 +265,14 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 		// --------------------------------------------------------------
 		public IDbDataAdapter CreateDataAdapter(string sSelectOleDb, bool bGenerateAllCommands)
 		{
-			OleDbCommand cmd = new OleDbCommand(sSelectOleDb, m_conn);
+			OleDbCommand cmd = new OleDbCommand(sSelectOleDb, m_conn, m_trans);
 			return CreateDataAdapter(cmd, bGenerateAllCommands);
 		}
 
 		// --------------------------------------------------------------
 		public IDbDataAdapter CreateDataAdapter(string sSelectOleDb)
 		{
-			OleDbCommand cmd = new OleDbCommand(sSelectOleDb, m_conn);
+			OleDbCommand cmd = new OleDbCommand(sSelectOleDb, m_conn, m_trans);
 			return CreateDataAdapter(cmd);
 		}
 
@@ -546,8 +549,8 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 					p.ParameterName = "@" + param.ParameterName;
 					p.OleDbType = DataTypeToMicrosoftAccessDbType(param.DataType);
 					p.Size = param.Size;
-					// The source column gets the same "@" prefix as the parameter name.
-					p.SourceColumn = "@" + param.SourceColumn;
+					// The source column is the DataTable column name, without the "@" prefix.
+					p.SourceColumn = param.SourceColumn;
 					p.Direction = param.Direction;
 					p.Precision = param.Precision;
 					p.Scale = param.Scale;
@@ -761,14 +764,15 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 		// --------------------------------------------------------------
 		public string ToDbDateTimeString(DateTime dt)
 		{
-			return string.Format("to_date('{0}','DD-MON-YYYY HH24:MI:SS')", dt.ToString("dd-MMM-yyyy HH:mm:ss"));
+			return string.Format("#{0}#", dt.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
 		}
 		// --------------------------------------------------------------
 		public string CurrentGmtDateFunction
 		{
 			get
 			{
-				return "GETDATE()";
+				// The engine has no GMT function, so the current GMT time goes in as a literal.
+				return ToDbDateTimeString(DateTime.UtcNow);
 			}
 		}
 		// --------------------------------------------------------------
@@ -776,18 +780,18 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 		{
 			get
 			{
-				return "GETDATE()";
+				return "Now()";
 			}
 		}
 		// --------------------------------------------------------------
 		public string CurrentDatePlusDays(int nDays)
 		{
-			return string.Format("DATEADD(day, {0}, GETDATE())", nDays);
+			return string.Format("DateAdd('d', {0}, Now())", nDays);
 		}
 		// --------------------------------------------------------------
 		public string CurrentDatePlusSeconds(int nSeconds)
 		{
-			return string.Format("DATEADD(second, {0}, GETDATE())", nSeconds);
+			return string.Format("DateAdd('s', {0}, Now())", nSeconds);
 		}
 		// --------------------------------------------------------------
 		public long GenerateUniqueSequenceNumber(string sName)
@@ -946,6 +950,7 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 				case DataType.UnicodeText:
 					return OleDbType.LongVarWChar;
 				case DataType.UniqueIdentifier:
+					return OleDbType.Guid;
 				case DataType.Binary:
 					return OleDbType.Binary;
 				case DataType.Boolean:
@@ -953,7 +958,8 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 				case DataType.Byte:
 					return OleDbType.TinyInt;
 				case DataType.DateTime:
-					return OleDbType.DBTimeStamp;
+					// The engine refuses a DBTimeStamp with milliseconds; Date is its own date type.
+					return OleDbType.Date;
 				case DataType.Double:
 					return OleDbType.Double;
 				case DataType.Decimal:

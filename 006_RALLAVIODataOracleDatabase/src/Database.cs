@@ -202,7 +202,11 @@ namespace RALLAVIO.Data.OracleDatabase
 			// ROWNUM is applied to a wrapping query so the limit comes after the inner query's
 			// ORDER BY. With nCount 10 the text becomes SELECT * FROM (inner) WHERE ROWNUM <= 10.
 			string sCommandText = string.Format ("SELECT * FROM ({0}) WHERE ROWNUM <= {1}", select.CommandText, nCount);
-			return new OracleCommand (sCommandText, select.Connection as OracleConnection, m_trans);
+			// The select's parameters are copied to the wrapping command.
+			OracleCommand cmd = new OracleCommand (sCommandText, select.Connection as OracleConnection, m_trans);
+			foreach (OracleParameter p in select.Parameters)
+				cmd.Parameters.Add ((OracleParameter)((ICloneable)p).Clone ());
+			return cmd;
 		}
 
 		public IDbCommand CreateSelectTopNQueryCommand(string sSelectStatement, int nCount)
@@ -542,7 +546,7 @@ namespace RALLAVIO.Data.OracleDatabase
 					param.ParameterName = ParameterPrefix + paramDescr.ParameterName;
 					param.OracleType = DataTypeToOracleType (paramDescr.DataType);
 					param.Size = paramDescr.Size;
-					param.SourceColumn = ParameterPrefix + paramDescr.SourceColumn;
+					param.SourceColumn = paramDescr.SourceColumn;
 					param.Direction = paramDescr.Direction;
 					param.Precision = paramDescr.Precision;
 					param.Scale = paramDescr.Scale;

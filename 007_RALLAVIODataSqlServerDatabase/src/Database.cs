@@ -217,8 +217,11 @@ namespace RALLAVIO.Data.SqlServerDatabase
           string sSql = string.Format("SELECT TOP ({1}) * FROM ({0}) AS tbl_{2}", select.CommandText, nCount, Guid.NewGuid().ToString("N"));
 
           // The current transaction is attached because SqlClient rejects a command without one on
-          // a connection that has a pending transaction.
-          return new SqlCommand(sSql, select.Connection as SqlConnection, m_trans);
+          // a connection that has a pending transaction. The select's parameters are copied.
+          SqlCommand cmd = new SqlCommand(sSql, select.Connection as SqlConnection, m_trans);
+          foreach (SqlParameter p in select.Parameters)
+             cmd.Parameters.Add((SqlParameter)((ICloneable)p).Clone());
+          return cmd;
       }
 
       public System.Data.IDbCommand CreateSelectTopNQueryCommand(string sSelectStatement, int nCount)
@@ -317,13 +320,13 @@ namespace RALLAVIO.Data.SqlServerDatabase
       public System.Data.IDbDataAdapter CreateDataAdapter(string sSelectSql,
             bool bGenerateAllCommands)
       {
-         SqlCommand cmd = new SqlCommand(sSelectSql, m_conn);
+         SqlCommand cmd = new SqlCommand(sSelectSql, m_conn, m_trans);
          return CreateDataAdapter(cmd, bGenerateAllCommands);
       }
 
       public System.Data.IDbDataAdapter CreateDataAdapter(string sSelectSql)
       {
-         SqlCommand cmd = new SqlCommand(sSelectSql, m_conn);
+         SqlCommand cmd = new SqlCommand(sSelectSql, m_conn, m_trans);
          return CreateDataAdapter(cmd);
       }
 
@@ -588,7 +591,7 @@ namespace RALLAVIO.Data.SqlServerDatabase
                cmd_param.ParameterName = "@" + param_desc.ParameterName;
                cmd_param.SqlDbType = DataTypeToSqlDbType(param_desc.DataType);
                cmd_param.Size = param_desc.Size;
-               cmd_param.SourceColumn = "@" + param_desc.SourceColumn;
+               cmd_param.SourceColumn = param_desc.SourceColumn;
                cmd_param.Direction = param_desc.Direction;
                cmd_param.Precision = param_desc.Precision;
                cmd_param.Scale = param_desc.Scale;
@@ -697,14 +700,14 @@ namespace RALLAVIO.Data.SqlServerDatabase
          return_param.Direction = ParameterDirection.ReturnValue;
          string sReturnType = sProcDefSql.Substring(nCloseBracket + 1).Trim();
 
-         // The text after ")" must begin with the lower-case word "return". The first word after
-         // it is the type, so "return varchar as ..." gives varchar.
-         if (!sReturnType.StartsWith("return"))
+         // The text after ")" must begin with "returns" or "return" in any case. The first word
+         // after it is the type, so "RETURNS varchar as ..." gives varchar.
+         if (!sReturnType.ToLower().StartsWith("return"))
          {
             throw new ArgumentException("Return type must be specified for a function", sProcDefSql);
          }
 
-         sReturnType = sReturnType.Substring("return".Length).Trim();
+         sReturnType = sReturnType.Substring(sReturnType.ToLower().StartsWith("returns") ? "returns".Length : "return".Length).Trim();
 
          // remove as clause
          int nAsClause = sReturnType.IndexOf(" ");
@@ -858,7 +861,7 @@ namespace RALLAVIO.Data.SqlServerDatabase
       // date formatted to compare to database date value
       public string ToDbDateTimeString(DateTime dt)
       {
-         return string.Format("to_date('{0}','DD-MON-YYYY HH24:MI:SS')", dt.ToString("dd-MMM-yyyy HH:mm:ss"));
+         return string.Format("CONVERT(datetime, '{0}', 126)", dt.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
       }
 
       // database identity functions
@@ -1328,7 +1331,7 @@ namespace RALLAVIO.Data.SqlServerDatabase
              lock (this)
              {
                 SqlConnection conn = (SqlConnection)this.Connection;
-                SqlBulkCopy bulk = new SqlBulkCopy(conn);
+                SqlBulkCopy bulk = new SqlBulkCopy(conn, SqlBulkCopyOptions.Default, m_trans);
                 // NotifyAfter is the table's row count, so SqlRowsCopied fires once, after the
                 // last row, and m_nRowCnt holds the total. With an empty table NotifyAfter is 0,
                 // no event fires and the reset value 0 is returned.
@@ -1367,7 +1370,7 @@ namespace RALLAVIO.Data.SqlServerDatabase
              lock (this)
              {
                 SqlConnection conn = (SqlConnection)this.Connection;
-                SqlBulkCopy bulk = new SqlBulkCopy(conn);
+                SqlBulkCopy bulk = new SqlBulkCopy(conn, SqlBulkCopyOptions.Default, m_trans);
                 // As in the DataTable overload, the event fires once after all rows, so m_nRowCnt
                 // ends at rows.Count, or stays 0 when there are no rows.
                 bulk.NotifyAfter = rows.Count;
@@ -1396,7 +1399,7 @@ namespace RALLAVIO.Data.SqlServerDatabase
               lock (this)
               {
                   SqlConnection conn = (SqlConnection)this.Connection;
-                  SqlBulkCopy bulk = new SqlBulkCopy(conn);
+                  SqlBulkCopy bulk = new SqlBulkCopy(conn, SqlBulkCopyOptions.Default, m_trans);
                   // The row count of a reader is not known in advance, so the event fires after
                   // every row and m_nRowCnt ends at the cumulative count of rows sent.
                   bulk.NotifyAfter = 1;

@@ -106,11 +106,11 @@ namespace RALLAVIO.EventRouting
                 Dictionary<EventHandler, EventHandler> handlers = events[eventType];
                 if (handlers != null)
                 {
-                    // A handler that subscribes or unsubscribes for this same type during the loop
-                    // changes the dictionary and makes enumeration throw.
-                    foreach (EventHandler key in handlers.Keys)
+                    // The loop runs over a copy of the handlers, so a handler may subscribe or
+                    // unsubscribe for this same type; the change counts from the next publish.
+                    foreach (EventHandler key in new List<EventHandler>(handlers.Keys))
                     {
-                        handlers[key](ev);
+                        key(ev);
                     }
                 }
             }

@@ -105,11 +105,11 @@ namespace RALLAVIO.EventRouting
                     Dictionary<EventHandler, EventHandler> handlers = events[eventName];
                     if (handlers != null)
                     {
-                        // Subscribing or unsubscribing under this name from inside a handler
-                        // changes the dictionary and makes enumeration throw.
-                        foreach (EventHandler key in handlers.Keys)
+                        // The loop runs over a copy of the handlers, so a handler may subscribe or
+                        // unsubscribe under this name; the change counts from the next publish.
+                        foreach (EventHandler key in new List<EventHandler>(handlers.Keys))
                         {
-                            handlers[key](args);
+                            key(args);
                         }
                     }
                 }

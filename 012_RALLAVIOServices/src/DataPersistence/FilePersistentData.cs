@@ -118,11 +118,15 @@ namespace RALLAVIO.Services.DataPersistence
 					{
 						using( FileStream file = File.Open( sFullPath, System.IO.FileMode.Open, FileAccess.Read, FileShare.None))
 						{
-							// Any failure inside Load is also caught below and retried like a
-							// sharing violation.
+							// A file that cannot be deserialized is reported as it is; other
+							// failures are retried like a sharing violation.
 							object obj = FilePersistence.Load( file);
 							return obj;
 						}
+					}
+					catch( System.Runtime.Serialization.SerializationException)
+					{
+						throw;
 					}
 					catch( Exception ex) //if can't open the file:
 					{

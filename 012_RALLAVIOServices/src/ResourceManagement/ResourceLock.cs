@@ -140,7 +140,8 @@ namespace RALLAVIO.Services.ResourceManagement
 				while(DateTime.Now < expiration_time && ! m_bLocked)
 				{
 					LogProxy.WriteDebugMessage(String.Format("Resource {0} is unavailable, waiting for {1} milliseconds", m_sResourceId, wait_for_millisec), new Location(Location.Here));
-					System.Threading.Thread.Sleep(wait_for_millisec);
+					// The wait never runs past the expiration time.
+					System.Threading.Thread.Sleep(Math.Max(0, Math.Min(wait_for_millisec, (int)(expiration_time - DateTime.Now).TotalMilliseconds)));
 					m_bLocked = LockResource();
 					if(iter_counter > 0)
 					{
@@ -159,10 +160,10 @@ namespace RALLAVIO.Services.ResourceManagement
 		{
 			if(m_bLocked)
 			{
-				if(UnLockResource())
-				{
-					m_bLocked = false;
-				}
+				// No row is updated when the lock expired and another owner took it; this instance
+				// holds the lock no longer either way.
+				UnLockResource();
+				m_bLocked = false;
 			}
 		}
 
