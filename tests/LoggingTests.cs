@@ -295,8 +295,7 @@ public class LoggingTests : IDisposable
 
 			// A writer that ended while holding the mutex named after the queue leaves it
 			// abandoned: the next write takes it, sends and releases it.
-			bool taken = false;
-			System.Threading.Thread other = new System.Threading.Thread(() => taken = new System.Threading.Mutex(false, queueBase).WaitOne(0));
+			System.Threading.Thread other = new System.Threading.Thread(() => new System.Threading.Mutex(false, queueBase).WaitOne(0));
 			other.Start();
 			other.Join();
 			PrivateMsmqLogTarget direct = new PrivateMsmqLogTarget(queueBase);
@@ -305,6 +304,7 @@ public class LoggingTests : IDisposable
 			message = queue.Receive(TimeSpan.FromSeconds(20));
 			message.Formatter = new BinaryMessageFormatter();
 			Assert.Equal("queued message", ((LogEntry)message.Body).Message);
+			bool taken = false;
 			other = new System.Threading.Thread(() => taken = new System.Threading.Mutex(false, queueBase).WaitOne(1000));
 			other.Start();
 			other.Join();
