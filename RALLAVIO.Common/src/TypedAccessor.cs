@@ -111,9 +111,9 @@ namespace RALLAVIO.Common
 
 				if (obj is byte || obj is short || obj is int || obj is long || obj is double)
 				{
-					double num = System.Convert.ToDouble(obj);
+					double dValue = System.Convert.ToDouble(obj);
 
-					if (num == 0)
+					if (dValue == 0)
 					{
 						return false;
 					}
@@ -266,28 +266,22 @@ namespace RALLAVIO.Common
 			if (obj is int)
 				return (int)obj;
 			if (obj is byte)
-				return (int)(byte)obj;
+				return (byte)obj;
 			if (obj is short)
-				return (int)(short)obj;
+				return (short)obj;
 
 			if (obj is decimal)
 			{
-				decimal decimalObj = (decimal)obj;
-				return System.Convert.ToInt32(decimalObj);
-				
+				return System.Convert.ToInt32((decimal)obj);
 			}
 
 			if (obj is double)
 			{
-				double doubleObj = (double)obj;
-				return System.Convert.ToInt32(doubleObj);
-				
+				return System.Convert.ToInt32((double)obj);
 			}
 			if (obj is float)
 			{
-				float floatObj = (float)obj;
-				return System.Convert.ToInt32(floatObj);
-				
+				return System.Convert.ToInt32((float)obj);
 			}
 
 			string s = obj.ToString().Trim();
@@ -314,31 +308,25 @@ namespace RALLAVIO.Common
 			}
 
 			if (obj is int)
-				return (long)(int)obj;
+				return (int)obj;
 			if (obj is byte)
-				return (long)(byte)obj;
+				return (byte)obj;
 			if (obj is short)
-				return (long)(short)obj;
+				return (short)obj;
 			if (obj is long)
 				return (long)obj;
 			if (obj is decimal)
 			{
-				decimal decimalObj = (decimal)obj;
-				return System.Convert.ToInt64(decimalObj);
-
+				return System.Convert.ToInt64((decimal)obj);
 			}
 
 			if (obj is double)
 			{
-				double doubleObj = (double)obj;
-				return System.Convert.ToInt64(doubleObj);
-
+				return System.Convert.ToInt64((double)obj);
 			}
 			if (obj is float)
 			{
-				float floatObj = (float)obj;
-				return System.Convert.ToInt64(floatObj);
-
+				return System.Convert.ToInt64((float)obj);
 			}
 
 			string s = obj.ToString().Trim();

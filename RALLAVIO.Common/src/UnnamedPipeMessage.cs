@@ -74,8 +74,6 @@ namespace RALLAVIO.Common
 
 		public static object SoapDeSerialize(string data)
 		{
-			object obj = null;
-
 			System.Runtime.Serialization.IFormatter formatter = 
 				new System.Runtime.Serialization.Formatters.Soap.SoapFormatter();
 
@@ -88,9 +86,7 @@ namespace RALLAVIO.Common
 
 				ms.Seek(0, System.IO.SeekOrigin.Begin);
 
-				obj = formatter.Deserialize(ms);
-				
-				return obj;
+				return formatter.Deserialize(ms);
 			}
 		}
 		protected static char[] white_space = 

@@ -41,8 +41,6 @@ namespace RALLAVIO.Common
 
 		public static object DeSerialize(byte [] data)
 		{
-			object obj = null;
-
 			System.Runtime.Serialization.IFormatter formatter = 
 				new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
 
@@ -51,9 +49,7 @@ namespace RALLAVIO.Common
 				ms.Write(data, 0,data.Length);
 				ms.Seek(0, System.IO.SeekOrigin.Begin);
 
-				obj = formatter.Deserialize(ms);
-				
-				return obj;
+				return formatter.Deserialize(ms);
 			}
 		}
 
@@ -71,17 +67,13 @@ namespace RALLAVIO.Common
 
 				TextReader tr = new StreamReader(ms);
 
-				string line = tr.ReadToEnd();
-
-				return line;
+				return tr.ReadToEnd();
 			}
 		}
 
 		// XML | Soap de-serializers
 		public static object SoapDeSerialize(string data)
 		{
-			object obj = null;
-
 			System.Runtime.Serialization.IFormatter formatter = 
 				new System.Runtime.Serialization.Formatters.Soap.SoapFormatter();
 
@@ -94,9 +86,7 @@ namespace RALLAVIO.Common
 
 				ms.Seek(0, System.IO.SeekOrigin.Begin);
 
-				obj = formatter.Deserialize(ms);
-				
-				return obj;
+				return formatter.Deserialize(ms);
 			}
 		}
 	}

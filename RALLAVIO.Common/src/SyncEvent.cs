@@ -41,7 +41,7 @@ namespace RALLAVIO.Common
 			{
 				if(m_nCount > 0)
 				{
-					if((m_nCount = m_nCount - 1) == 0)
+					if(--m_nCount == 0)
 					{
 						Monitor.PulseAll(this);
 					}

@@ -85,14 +85,14 @@ namespace RALLAVIO.Common
 			// An empty base name behaves like the parts-only overload, e.g. an empty Name with
 			// ("x", "y") gives "x.y".
 			StringBuilder sb = new StringBuilder(name.ToString());
-			foreach(string name2 in name_parts)
+			foreach(string name_part in name_parts)
 			{
 				if(sb.Length == 0)
-					sb.Append(name2);
+					sb.Append(name_part);
 				else
 				{
 					sb.Append(delimiter);
-					sb.Append(name2);
+					sb.Append(name_part);
 				}
 			}
 			return sb.ToString();

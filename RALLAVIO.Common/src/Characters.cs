@@ -39,18 +39,18 @@ namespace RALLAVIO.Common
         {
             List<char> punctuation = new List<char>();
             List<char> whiteSpace = new List<char>();
-            List<char> nonAlphaNumericAccii = new List<char>();
+            List<char> nonAlphaNumericAscii = new List<char>();
 
             // utf-8 compatible chars in the standard ascii range
             for (char i = '\x0000'; i < '\x0080'; i++)
             {
                 if (Char.IsPunctuation(i)) { punctuation.Add(i); }
                 if (Char.IsWhiteSpace(i)) { whiteSpace.Add(i); }
-                if (!Char.IsLetter(i) && !Char.IsNumber(i)) { nonAlphaNumericAccii.Add(i); }
+                if (!Char.IsLetter(i) && !Char.IsNumber(i)) { nonAlphaNumericAscii.Add(i); }
             }
             Punctuation = punctuation.ToArray();
             WhiteSpace = whiteSpace.ToArray();
-            NonAlphaNumericAscii = nonAlphaNumericAccii.ToArray();
+            NonAlphaNumericAscii = nonAlphaNumericAscii.ToArray();
         }
 
         #endregion

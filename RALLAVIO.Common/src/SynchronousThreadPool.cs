@@ -420,18 +420,18 @@ namespace RALLAVIO.Common
 		/// </summary>
 		public double GetThreadUsage()
 		{
-			int iIdle;
+			int iBusy;
 			lock(this.threads)
 			{
 				int x;
-				iIdle = 0;
+				iBusy = 0;
 				for(x = 0;x < this.idleThreads.Count;x++)
 				{
 					if(!this.idleThreads[x])
-						iIdle ++;
+						iBusy ++;
 				}
 				if(this.idleThreads.Count > 0)
-					return (double)iIdle / (double)this.idleThreads.Count;
+					return (double)iBusy / this.idleThreads.Count;
 			}
 			return 1;
 		}

@@ -25,16 +25,12 @@ namespace RALLAVIO.Common
 
         public static object Load(string sFile, object default_object)
 		{
-            object obj = null;
-
 			if (File.Exists(sFile))
 			{				
 				using(FileStream fin = File.OpenRead(sFile))
 				{
-                    obj = m_formatter.Deserialize(fin);
+                    return m_formatter.Deserialize(fin);
 				}
-
-				return obj;
 			}
 
 			return default_object;
@@ -42,10 +38,7 @@ namespace RALLAVIO.Common
 
         public static object Load(Stream stream)
         {
-            object obj = null;
-            obj = m_formatter.Deserialize(stream);      
-
-            return obj;
+            return m_formatter.Deserialize(stream);
         }
     }
 }

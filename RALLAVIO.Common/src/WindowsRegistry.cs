@@ -93,7 +93,7 @@ namespace RALLAVIO.Common
 			{
 				object returnValue = Registry.GetValue(keyName + "\\" + subKey,valueName,null);
 				if(returnValue == null)
-					return (T)defaultValue;
+					return defaultValue;
 				return returnValue is T ? (T)returnValue : (T)Convert.ChangeType(returnValue, typeof(T));
 
 			}

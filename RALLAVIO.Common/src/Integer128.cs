@@ -83,7 +83,7 @@ namespace RALLAVIO.Common
 		public override bool Equals(object obj)
 		{
 			Integer128 i128 = (Integer128) obj;
-			return (this.high == i128.high && this.low == i128.low)? true : false;
+			return (this.high == i128.high && this.low == i128.low);
 		}
 
 		public override string ToString()

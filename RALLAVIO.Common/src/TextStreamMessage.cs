@@ -74,8 +74,6 @@ namespace RALLAVIO.Common
 
 		public static object SoapDeSerialize(string data)
 		{
-			object result = null;
-
 			// create formatter to serailize the message
 			SoapFormatter deserializer = new SoapFormatter();
 			deserializer.FilterLevel = TypeFilterLevel.Low;
@@ -91,9 +89,7 @@ namespace RALLAVIO.Common
 
 				// seek to the first byte in the stream
 				stream.Seek(0, System.IO.SeekOrigin.Begin);
-				result = deserializer.Deserialize(stream);
-
-				return result;
+				return deserializer.Deserialize(stream);
 			}
 		}
 	}

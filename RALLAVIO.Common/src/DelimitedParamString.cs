@@ -19,14 +19,14 @@ namespace RALLAVIO.Common
 			Parse(sParamString, PairDelimiter, ValueDelimiter);
 		}
 
-		public DelimitedParamString(string sParamString, char sPairDelimiter, char sValueDelimiter)
+		public DelimitedParamString(string sParamString, char chPairDelimiter, char chValueDelimiter)
 		{
-			PairDelimiter = sPairDelimiter;
-			ValueDelimiter = sValueDelimiter;
+			PairDelimiter = chPairDelimiter;
+			ValueDelimiter = chValueDelimiter;
 			Parse(sParamString, PairDelimiter, ValueDelimiter);
 		}
 
-		protected void Parse(string sParamString, char sPairDelimiter, char sValueDelimiter)
+		protected void Parse(string sParamString, char chPairDelimiter, char chValueDelimiter)
 		{
 			string[] pairs = sParamString.Split(PairDelimiter);
 			char[] delim = new char[1]{ValueDelimiter};

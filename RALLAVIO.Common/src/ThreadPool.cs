@@ -417,7 +417,7 @@ namespace RALLAVIO.Common
 		{
 			get
 			{
-				int count, i, result;
+				int count, i;
 
 				lock (threads)
 				{
@@ -427,9 +427,8 @@ namespace RALLAVIO.Common
 						if (idleThreads[i])
 							count ++;
 					}
-					result = count;
 				}
-				return result;
+				return count;
 
 			}
 		}
@@ -457,20 +456,20 @@ namespace RALLAVIO.Common
 
 		public double GetThreadUsage()
 		{
-			int idle, i;
+			int busy, i;
 			double used;
 
 			lock (threads)
 			{
-				idle = 0;
+				busy = 0;
 				for(i=0;i<idleThreads.Count;i++)
 				{
 					if (!idleThreads[i])
-						idle ++;
+						busy ++;
 				}
 
 				if (idleThreads.Count > 0)
-					used = (double)idle/idleThreads.Count;
+					used = (double)busy/idleThreads.Count;
 				else
 					used = 1;
 			}
