@@ -110,7 +110,7 @@ namespace RALLAVIO.Configuration
 			{
 				// Without a file, the XPath is evaluated against the document that owns the
 				// element.
-				doc = (XmlDocument)elem.OwnerDocument;
+				doc = elem.OwnerDocument;
 			}
 			else
 			{
@@ -119,9 +119,7 @@ namespace RALLAVIO.Configuration
 				doc.Load(cfgRef.ConfigurationFile);
 			}
 			// Null when the XPath matches nothing; the caller then keeps the original element.
-			elem = (XmlElement)doc.SelectSingleNode(cfgRef.XPath);
-			
-			return elem;
+			return (XmlElement)doc.SelectSingleNode(cfgRef.XPath);
 		}
 		/// <summary>
 		/// When the element carries a reference, all following lookups run on the referenced

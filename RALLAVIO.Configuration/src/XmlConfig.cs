@@ -605,8 +605,7 @@ namespace RALLAVIO.Configuration
 
         public bool NodeExists(string sXPath)
         {
-            XmlNode node = GetNode(sXPath);
-            return (node == null) ? false : true;
+            return GetNode(sXPath) != null;
         }
 
         public void DeleteNode( string sXpath )
@@ -1483,8 +1482,7 @@ namespace RALLAVIO.Configuration
                 // itself contains "]]>" would end the section early.
                 if( sValue.IndexOfAny( xml_illegal_chars ) >= 0 )
                 {
-                    var cdata = string.Format( "<![CDATA[{0}]]>", sValue );
-                    return cdata;
+                    return string.Format( "<![CDATA[{0}]]>", sValue );
                 }
                 else
                 {
@@ -1493,8 +1491,7 @@ namespace RALLAVIO.Configuration
             }
             else
             {
-                var cdata = string.Format( "<![CDATA[{0}]]>", sValue );
-                return cdata;
+                return string.Format( "<![CDATA[{0}]]>", sValue );
             }
         }
 
@@ -1512,23 +1509,20 @@ namespace RALLAVIO.Configuration
                     // The root's owner document is reached by selecting "/".
                     var doc = m_root.SelectSingleNode( "/" ) as System.Xml.XmlDocument;
 
-                    var cdata = doc.CreateCDataSection( sValue );
-                    return cdata;
+                    return doc.CreateCDataSection( sValue );
                 }
                 else
                 {
                     var doc = m_root.SelectSingleNode( "/" ) as System.Xml.XmlDocument;
 
-                    var textnode = doc.CreateTextNode( sValue );
-                    return textnode;
+                    return doc.CreateTextNode( sValue );
                 }
             }
             else
             {
                 var doc = m_root.SelectSingleNode( "/" ) as System.Xml.XmlDocument;
 
-                var cdata = doc.CreateCDataSection( sValue );
-                return cdata;
+                return doc.CreateCDataSection( sValue );
             }
         }
         #endregion
@@ -1843,8 +1837,7 @@ namespace RALLAVIO.Configuration
         #region CreateCryptoKeyFile
         public static string GetApplicationDataFolder()
         {
-            string folder = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-            return folder;
+            return Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
         }
 
         public static void CreateCryptoKeyFile(string dir, string name_base)
@@ -2066,9 +2059,7 @@ namespace RALLAVIO.Configuration
         {
             lock ( m_syncroot )
             {
-                IConfigurationObject cobj = null;
-                cobj = m_configfact.CreateObject( elem );
-                return cobj;
+                return m_configfact.CreateObject( elem );
             }
         }
 
@@ -2147,12 +2138,8 @@ namespace RALLAVIO.Configuration
                     sAssembly = classmap.GetString(
                         string.Format("{0}/@assembly", elem.Name) );
                  
-                    IConfigurationObject cobj = null;
-                    cobj = m_configfact.CreateObject(elem, sAssembly, sClass);
                     // The cast throws when the factory's object is not a T.
-                    T ret = (T)cobj;
-
-                    return ret;
+                    return (T)m_configfact.CreateObject(elem, sAssembly, sClass);
                 }                
             }
         }
@@ -2175,10 +2162,7 @@ namespace RALLAVIO.Configuration
         {
             lock ( m_syncroot )
             {
-                IConfigurationObject cobj = null;
-                cobj = m_configfact.CreateObject(elem, sAssembly, sClass);
-                T ret = (T)cobj;
-                return ret;
+                return (T)m_configfact.CreateObject(elem, sAssembly, sClass);
             }
         }
 
@@ -2214,10 +2198,7 @@ namespace RALLAVIO.Configuration
         {
             lock ( m_syncroot )
             {
-                IConfigurationObject cobj = null;
-                cobj = m_configfact.CreateObject(elem);
-                T ret = (T) cobj;
-                return ret;
+                return (T)m_configfact.CreateObject(elem);
             }
         }
 
@@ -2383,15 +2364,13 @@ namespace RALLAVIO.Configuration
 		{
 			lock( m_syncroot )
 			{
-			    NameValuePair ret = null;
 			    XmlNode node = GetNode(sXpath);
 			    if (node == null || node is System.Xml.XmlElement == false)
 			    {
 			        return DefaultPair;
 			    }
 
-			    ret = GetNameValuePair(node);
-			    return ret;
+			    return GetNameValuePair(node);
 			}
 		}
 
@@ -2473,15 +2452,13 @@ namespace RALLAVIO.Configuration
         {
             lock( m_syncroot )
             {
-                FunctionPoint ret = null;
                 XmlNode node = GetNode( sXpath );
                 if( node == null || ( node is System.Xml.XmlElement == false ) )
                 {
                     return DefaultPoint;
                 }
 
-                ret = GetFunctionPoint( node );
-                return ret;
+                return GetFunctionPoint( node );
             }
         }
 
@@ -2588,8 +2565,7 @@ namespace RALLAVIO.Configuration
                 throw new ArgumentException( "Default value is not specified in a string resource", sResourceId );
             }
 
-            var s = GetXmlValue( ndversion );
-            return s;
+            return GetXmlValue( ndversion );
         }
 
         public string GetXmlResource( string sXpathResourceElements, string sResourceIdAttributeName, string sResourceId, string sValueAttributeName, string sVersionAttributeName, string sVersion )
@@ -2613,8 +2589,7 @@ namespace RALLAVIO.Configuration
                 }
             }
 
-            var s = GetXmlValue( nd );
-            return s;
+            return GetXmlValue( nd );
         }
 
         public string GetXmlResource( string sXpathResourceElements, string sResourceId, string sVersion )
