@@ -254,9 +254,9 @@ namespace RALLAVIO.Security.Cryptography
                 keyFile.Load();
                 Cryptographer cryptographer = 
                     new Cryptographer(provider);
-                string base64Decrypted = 
+                string plainText = 
                     cryptographer.DecryptToUtf8Text(args[3]);
-                Console.WriteLine(base64Decrypted);
+                Console.WriteLine(plainText);
                 return;
             }
             Console.WriteLine("Invalid syntax.");
