@@ -26,8 +26,8 @@ namespace RALLAVIO.Data
 			XmlNodeList nlst = doc.SelectNodes("//param_descriptors/param_descriptor");
 			foreach(XmlElement elem in nlst)
 			{
-				ParamDescriptor smDescriptor = new ParamDescriptor(elem);
-				Add(smDescriptor);
+				ParamDescriptor descriptor = new ParamDescriptor(elem);
+				Add(descriptor);
 			}
 		}
 

@@ -48,7 +48,7 @@ namespace RALLAVIO.Data
 			// "a\r\nb" becomes "a  b"; inner runs are not collapsed and only the ends are trimmed.
 			string rawSql;
 			// Get SQL
-			rawSql = (string) cfg.GetString("sql");
+			rawSql = cfg.GetString("sql");
 			// Replace whitespace characters with plain spaces.
 			for(int i=0;i<white_space.Length;i++)
 			{
@@ -58,7 +58,7 @@ namespace RALLAVIO.Data
 
 			// Get parameters.
 			string raw_param;
-			raw_param = (string) cfg.GetString("parameters");
+			raw_param = cfg.GetString("parameters");
 			// Commas and semicolons both separate names, and empty entries are dropped, so "a,
 			// b;;c" gives three names. Entries made only of spaces survive the split and trim to
 			// empty strings.

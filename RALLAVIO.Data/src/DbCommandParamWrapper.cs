@@ -116,8 +116,7 @@ namespace RALLAVIO.Data
       if(! sParamName.StartsWith(m_db.ParameterPrefix) && ! m_params.Contains(sParamName)) {
         sParamName = m_db.ParameterPrefix + sParamName;
       }
-      IDataParameter param = m_params[sParamName] as IDataParameter;
-      return param;
+      return m_params[sParamName] as IDataParameter;
     }
     #endregion
 

@@ -20,8 +20,7 @@ namespace RALLAVIO.Data
       // statementId is placed inside the XPath literal unescaped, so an id containing a single
       // quote breaks the expression.
       string xpath = String.Format("//sql_statements/statement[@id='{0}']", statementId);
-      SqlStatement statement = config.GetObject<SqlStatement>(xpath, assemblyName, className);
-      return statement;
+      return config.GetObject<SqlStatement>(xpath, assemblyName, className);
     }
 
     #region IConfigurationObject Members

@@ -66,7 +66,7 @@ namespace RALLAVIO.Data
 			m_nPrecision = nPrecision;
 			// Forms that omit trailing arguments fill them with fixed defaults: scale and
 			// precision 0, nullable true, row version Current.
-			m_nScale = (byte)0;
+			m_nScale = 0;
 		}
 		public ParamDescriptor( string sName, string sType, ParameterDirection direction, int nSize, object objValue, string sSourceColumn, DataRowVersion RowVersion, bool bNullable, byte nPrecision)
 		{
@@ -79,7 +79,7 @@ namespace RALLAVIO.Data
 			m_rowversion = RowVersion;
 			m_bNullable = bNullable;
 			m_nPrecision = nPrecision;
-			m_nScale = (byte)0;
+			m_nScale = 0;
 		}
 
 		public ParamDescriptor( string sName, DataType type, ParameterDirection direction, int nSize, object objValue, string sSourceColumn, DataRowVersion RowVersion, bool bNullable)
@@ -92,8 +92,8 @@ namespace RALLAVIO.Data
 			m_sSourceColumn = sSourceColumn;
 			m_rowversion = RowVersion;
 			m_bNullable = bNullable;
-			m_nPrecision = (byte)0;
-			m_nScale = (byte)0;
+			m_nPrecision = 0;
+			m_nScale = 0;
 		}
 		public ParamDescriptor( string sName, string sType, ParameterDirection direction, int nSize, object objValue, string sSourceColumn, DataRowVersion RowVersion, bool bNullable)
 		{
@@ -106,7 +106,7 @@ namespace RALLAVIO.Data
 			m_rowversion = RowVersion;
 			m_bNullable = bNullable;
 			m_nPrecision = 0;
-			m_nScale = (byte)0;
+			m_nScale = 0;
 		}
 
 		public ParamDescriptor( string sName, string sType, ParameterDirection direction, int nSize, object objValue, string sSourceColumn, DataRowVersion RowVersion)
@@ -120,7 +120,7 @@ namespace RALLAVIO.Data
 			m_rowversion = RowVersion;
 			m_bNullable = true;
 			m_nPrecision = 0;
-			m_nScale = (byte)0;
+			m_nScale = 0;
 		}
 		public ParamDescriptor( string sName, DataType type, ParameterDirection direction, int nSize, object objValue, string sSourceColumn, DataRowVersion RowVersion)
 		{
@@ -133,7 +133,7 @@ namespace RALLAVIO.Data
 			m_rowversion = RowVersion;
 			m_bNullable = true;
 			m_nPrecision = 0;
-			m_nScale = (byte)0;
+			m_nScale = 0;
 		}
 
 		public ParamDescriptor( string sName, string sType, ParameterDirection direction, int nSize, object objValue, string sSourceColumn)
@@ -147,7 +147,7 @@ namespace RALLAVIO.Data
 			m_rowversion = DataRowVersion.Current;
 			m_bNullable = true;
 			m_nPrecision = 0;
-			m_nScale = (byte)0;
+			m_nScale = 0;
 		}
 
 		public ParamDescriptor( string sName, DataType type, ParameterDirection direction, int nSize, object objValue, string sSourceColumn)
@@ -161,7 +161,7 @@ namespace RALLAVIO.Data
 			m_rowversion = DataRowVersion.Current;
 			m_bNullable = true;
 			m_nPrecision = 0;
-			m_nScale = (byte)0;
+			m_nScale = 0;
 		}
 
 		public ParamDescriptor( string sName, string sType, ParameterDirection direction, int nSize, object objValue)
@@ -176,7 +176,7 @@ namespace RALLAVIO.Data
 			m_rowversion = DataRowVersion.Current;
 			m_bNullable = true;
 			m_nPrecision = 0;
-			m_nScale = (byte)0;
+			m_nScale = 0;
 		}
 
 		public ParamDescriptor( string sName, DataType type, ParameterDirection direction, int nSize, object objValue)
@@ -190,7 +190,7 @@ namespace RALLAVIO.Data
 			m_rowversion = DataRowVersion.Current;
 			m_bNullable = true;
 			m_nPrecision = 0;
-			m_nScale = (byte)0;
+			m_nScale = 0;
 		}
 
 		/// <summary>
@@ -245,13 +245,13 @@ namespace RALLAVIO.Data
 			IsNullable = cfg.GetBoolean("@nullable",false);
 
 			// Get Precision
-			Precision = (byte) cfg.GetInt("@precision",(int)0);
+			Precision = (byte) cfg.GetInt("@precision",0);
 
 			// Get Scale
-			Scale = (byte) cfg.GetInt("@scale",(int)0);
+			Scale = (byte) cfg.GetInt("@scale",0);
 
 			// Get Size
-			Size = cfg.GetInt("@size",(int)0);
+			Size = cfg.GetInt("@size",0);
 
 			// Get source column
 			SourceColumn = cfg.GetString("@source_column",ParameterName);
@@ -262,14 +262,12 @@ namespace RALLAVIO.Data
 
 		protected ParameterDirection MapParDirection(string sDirection)
 		{
-			ParameterDirection dir = (ParameterDirection)Enum.Parse(typeof(ParameterDirection),sDirection,true);
-			return dir;
+			return (ParameterDirection)Enum.Parse(typeof(ParameterDirection),sDirection,true);
 		}
 
 		protected DataRowVersion MapRowVersion(string sRowVersion)
 		{
-			DataRowVersion rv = (DataRowVersion)Enum.Parse(typeof(DataRowVersion),sRowVersion,true);
-			return rv;
+			return (DataRowVersion)Enum.Parse(typeof(DataRowVersion),sRowVersion,true);
 		}
 
 		public ParameterDirection Direction
