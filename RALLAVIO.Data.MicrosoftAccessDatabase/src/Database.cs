@@ -72,8 +72,7 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 					}
 					// The connection is opened here if needed but never closed, because the reader
 					// still needs it. Closing it is left to whoever consumes the reader.
-					IDataReader reader = cmd.ExecuteReader();
-					return reader;
+					return cmd.ExecuteReader();
 				}
 				else
 				{
@@ -258,21 +257,20 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 		// --------------------------------------------------------------
 		public IDbDataAdapter CreateDataAdapter(IDbCommand SelectCmd)
 		{
-			OleDbDataAdapter da = new OleDbDataAdapter(SelectCmd as OleDbCommand);
-			return da;
+			return new OleDbDataAdapter(SelectCmd as OleDbCommand);
 		}
 
 		// --------------------------------------------------------------
-		public IDbDataAdapter CreateDataAdapter(string sSelectOleDb, bool bGenerateAllCommands)
+		public IDbDataAdapter CreateDataAdapter(string sSelectSql, bool bGenerateAllCommands)
 		{
-			OleDbCommand cmd = new OleDbCommand(sSelectOleDb, m_conn, m_trans);
+			OleDbCommand cmd = new OleDbCommand(sSelectSql, m_conn, m_trans);
 			return CreateDataAdapter(cmd, bGenerateAllCommands);
 		}
 
 		// --------------------------------------------------------------
-		public IDbDataAdapter CreateDataAdapter(string sSelectOleDb)
+		public IDbDataAdapter CreateDataAdapter(string sSelectSql)
 		{
-			OleDbCommand cmd = new OleDbCommand(sSelectOleDb, m_conn, m_trans);
+			OleDbCommand cmd = new OleDbCommand(sSelectSql, m_conn, m_trans);
 			return CreateDataAdapter(cmd);
 		}
 
@@ -354,7 +352,7 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 						// Adapter n fills table n. If there are more adapters than tables, or more
 						// tables than adapters, the extras are ignored. For example, 3 adapters
 						// and 2 tables give 2 fills.
-						for(int n = 0; n < Math.Min(((TypedCollectionBase)adapters).Count, tables.Count); ++n)
+						for(int n = 0; n < Math.Min(adapters.Count, tables.Count); ++n)
 						{
 							OleDbDataAdapter da = (OleDbDataAdapter)adapters[n];
 							da.Fill(ds, tables[n]);
@@ -367,7 +365,7 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
                 }
                 else  // already opened
                 {
-					for(int n = 0; n < Math.Min(((TypedCollectionBase)adapters).Count, tables.Count); ++n)
+					for(int n = 0; n < Math.Min(adapters.Count, tables.Count); ++n)
 					{
 						OleDbDataAdapter da = (OleDbDataAdapter)adapters[n];
 						da.Fill(ds, tables[n]);
@@ -442,7 +440,7 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
                         m_conn.Open();
 						// Adapter n saves table n, and extras on either side are skipped, as in
 						// FillDataSet.
-						for(int n = 0; n < Math.Min(((TypedCollectionBase)adapters).Count, tables.Count); ++n)
+						for(int n = 0; n < Math.Min(adapters.Count, tables.Count); ++n)
 						{
 							OleDbDataAdapter da = (OleDbDataAdapter)adapters[n];
 							da.Update(ds, tables[n]);
@@ -455,7 +453,7 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
                 }
                 else  // already opened
                 {
-					for(int n = 0; n < Math.Min(((TypedCollectionBase)adapters).Count, tables.Count); ++n)
+					for(int n = 0; n < Math.Min(adapters.Count, tables.Count); ++n)
 					{
 						OleDbDataAdapter da = (OleDbDataAdapter)adapters[n];
 						da.Update(ds, tables[n]);
@@ -523,7 +521,7 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 				}
 				else
 				{
-					sParamNameArr[n] = "@" + ((object)parameters[n]).ToString();
+					sParamNameArr[n] = "@" + parameters[n].ToString();
 				}
 
 			}
@@ -531,11 +529,11 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 		}
 
 		// --------------------------------------------------------------
-		public IDbCommand CreateQueryCommand(string sOleDbTemplate, params IDbParameter[] parameters)
+		public IDbCommand CreateQueryCommand(string sSqlTemplate, params IDbParameter[] parameters)
 		{
 			// Placeholder {n} in the template takes the nth entry of parameters, direct
 			// expressions included.
-			string sQuery = String.Format(sOleDbTemplate, GetParamNames(parameters));
+			string sQuery = String.Format(sSqlTemplate, GetParamNames(parameters));
 			OleDbCommand cmd = new OleDbCommand(sQuery, m_conn, m_trans);
 			cmd.CommandType = System.Data.CommandType.Text;
 			// Parameters are added in the order they are given. OleDb binds text-command
@@ -563,18 +561,18 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 		}
 
 		// --------------------------------------------------------------
-		public IDbCommand CreateQueryCommand(string sOleDbTemplate, ParamDescriptorCollection parameters)
+		public IDbCommand CreateQueryCommand(string sSqlTemplate, ParamDescriptorCollection parameters)
 		{
 			ParamDescriptor[] arr = new ParamDescriptor[parameters.Count];
 			for (int n = 0; n < arr.Length; ++n)
 			{
 				arr[n] = (ParamDescriptor)parameters[n];
 			}
-			return CreateQueryCommand(sOleDbTemplate, arr);
+			return CreateQueryCommand(sSqlTemplate, arr);
 		}
 
 		// --------------------------------------------------------------
-		public IDbCommand CreateQueryCommand(string sOleDbTemplate, string sParamDescriptorXml, params object[] values)
+		public IDbCommand CreateQueryCommand(string sSqlTemplate, string sParamDescriptorXml, params object[] values)
 		{
 			ParamDescriptorCollection parameters = new ParamDescriptorCollection(sParamDescriptorXml);
 			for (int n = 0; n < parameters.Count; ++n)
@@ -583,19 +581,18 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 				// throws, and extra values are ignored.
 				parameters[n].Value = values[n];
 			}
-			return CreateQueryCommand(sOleDbTemplate, parameters);
+			return CreateQueryCommand(sSqlTemplate, parameters);
 		}
 
 		// --------------------------------------------------------------
-		public IDbCommand CreateQueryCommand(string sOleDb)
+		public IDbCommand CreateQueryCommand(string sSql)
 		{
 			// Like the templated overloads, this command is given the current transaction.
-			OleDbCommand cmd = new OleDbCommand(sOleDb, m_conn, m_trans);
-			return cmd;			
+			return new OleDbCommand(sSql, m_conn, m_trans);
 		}
 
 		// --------------------------------------------------------------
-		public IProcedureDescriptor ParseProcedureDefinitionSql(string sProcDefOleDb)
+		public IProcedureDescriptor ParseProcedureDefinitionSql(string sProcDefSql)
 		{
 			IProcedureDescriptor descriptor = null;
 
@@ -606,7 +603,7 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 
 			// The keyword search ignores case. "procedure" is tried first, then "function". The
 			// name is the text between the keyword and the first "(".
-			nCreate = sProcDefOleDb.ToLower().IndexOf("procedure");
+			nCreate = sProcDefSql.ToLower().IndexOf("procedure");
 			if(nCreate >= 0)
 			{
 				nCreate += "procedure".Length;
@@ -614,7 +611,7 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 			else
 			{
 				bIsProc = false;
-				nCreate = sProcDefOleDb.ToLower().IndexOf("function");
+				nCreate = sProcDefSql.ToLower().IndexOf("function");
 				if(nCreate >= 0)
 				{
 					nCreate += "function".Length;
@@ -622,24 +619,24 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 			}
 
 			// The list ends at the ")" that closes the first "(", past any "name(size)" inside.
-			nOpenBracket = sProcDefOleDb.IndexOf("(");
-			nCloseBracket = ProcedureDescriptor.FindParameterListEnd(sProcDefOleDb, nOpenBracket);
+			nOpenBracket = sProcDefSql.IndexOf("(");
+			nCloseBracket = ProcedureDescriptor.FindParameterListEnd(sProcDefSql, nOpenBracket);
 
 			// The definition is rejected if the keyword is missing, either bracket is missing, the
 			// keyword comes after "(", or ")" comes before "(".
 			if(nCreate == -1 || nOpenBracket == -1 || nCloseBracket == -1
 				|| nCreate > nOpenBracket || nCloseBracket < nOpenBracket)
 			{
-				throw new System.ArgumentException("Invalid OleDb procedure / function definition format", sProcDefOleDb);
+				throw new System.ArgumentException("Invalid OleDb procedure / function definition format", sProcDefSql);
 			}
 
 			descriptor = new ProcedureDescriptor();
-			descriptor.ProcedureName = sProcDefOleDb.Substring(nCreate, nOpenBracket - nCreate).Trim();
+			descriptor.ProcedureName = sProcDefSql.Substring(nCreate, nOpenBracket - nCreate).Trim();
 			// remove quotes if any
 			descriptor.ProcedureName = descriptor.ProcedureName.Replace("\"", "");
 			// else if the procedure name has space... it'll fail
 
-			string sParams = sProcDefOleDb.Substring(nOpenBracket+1, nCloseBracket - nOpenBracket - 1).Trim();
+			string sParams = sProcDefSql.Substring(nOpenBracket+1, nCloseBracket - nOpenBracket - 1).Trim();
 			if(sParams.Length > 0)
 			{
 				descriptor.ParameterDescriptors = ParseParams(sParams);
@@ -647,13 +644,13 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 			// Only functions get a return parameter. It is appended after the declared ones.
 			if(!bIsProc)
 			{
-				AddReturnParam(descriptor.ParameterDescriptors, sProcDefOleDb, nCloseBracket);
+				AddReturnParam(descriptor.ParameterDescriptors, sProcDefSql, nCloseBracket);
 			}
 
 			return descriptor;
 		}
 		// --------------------------------------------------------------
-		protected void AddReturnParam(ParamDescriptorCollection parameters, string sProcDefOleDb, int nCloseBracket)
+		protected void AddReturnParam(ParamDescriptorCollection parameters, string sProcDefSql, int nCloseBracket)
 		{
 			ParamDescriptor param = new ParamDescriptor();
 			param.ParameterName = "return";
@@ -661,10 +658,10 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 			// The text after ")" must begin with lowercase "return". The first word after it is
 			// the return type. For example, ") return text" gives text, which becomes NVarChar
 			// with size 2000.
-			string sReturn = sProcDefOleDb.Substring(nCloseBracket + 1).Trim();
+			string sReturn = sProcDefSql.Substring(nCloseBracket + 1).Trim();
 			if(!sReturn.StartsWith("return"))
 			{
-				throw new ArgumentException("Return type must be specified for a function", sProcDefOleDb);
+				throw new ArgumentException("Return type must be specified for a function", sProcDefSql);
 			}
 			sReturn = sReturn.Substring("return".Length).Trim();
 			int nSpace = sReturn.IndexOf(" ");
@@ -686,8 +683,8 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 		protected ParamDescriptorCollection ParseParams(string sParams)
 		{
 			ParamDescriptorCollection parameters = new ParamDescriptorCollection();
-			DelimitedParamString parslr = new DelimitedParamString(sParams, ',', ' ');
-			foreach (string sKey in parslr.Params.Keys)
+			DelimitedParamString parser = new DelimitedParamString(sParams, ',', ' ');
+			foreach (string sKey in parser.Params.Keys)
 			{
 				ParamDescriptor param = new ParamDescriptor();
 
@@ -705,7 +702,7 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 					sSize = sSize.Substring(0, sSize.Length - 1).Trim();	// skip close bracket
 					param.Size = Convert.ToInt32(sSize);
 				}
-				string[] sArr = ((string)parslr.Params[sKey]).Split(new char[]{' ', '\t', '\n'});
+				string[] sArr = ((string)parser.Params[sKey]).Split(new char[]{' ', '\t', '\n'});
 				// One word after the name, the type, means an input parameter. Two words, the type
 				// plus any marker, mean an output parameter. With more words, direction and type
 				// keep their defaults.
@@ -841,67 +838,67 @@ namespace RALLAVIO.Data.MicrosoftAccessDatabase
 			// row and read the id the table assigned to it. The steps run insert, select id,
 			// delete, so the table holds the marker row only for the length of the call.
 			string sUniqueString = System.Guid.NewGuid().ToString("N");
-			string sEol = string.Format(
+			string sSql = string.Format(
 				"insert into {1} (guid_string) values('{0}')", 
 				sUniqueString, sName);
-			IDbCommand cmd = CreateQueryCommand(sEol);
+			IDbCommand cmd = CreateQueryCommand(sSql);
 			int nInserted = ExecuteNonQuery(cmd);
 
-			sEol = string.Format(
+			sSql = string.Format(
 				"select id from {1} where guid_string='{0}' ", 
 				sUniqueString, sName);
-			cmd = CreateQueryCommand(sEol);
+			cmd = CreateQueryCommand(sSql);
 			object id = ExecuteScalar(cmd);
 			long nResult = Convert.ToInt64(id);
 		
 			// The marker row is removed once its id has been read. The id that was handed out
 			// stays the result.
-			sEol = string.Format("delete from {1} where guid_string='{0}'", 
+			sSql = string.Format("delete from {1} where guid_string='{0}'", 
 				sUniqueString, sName);
-			cmd = CreateQueryCommand(sEol);
+			cmd = CreateQueryCommand(sSql);
 			nInserted = ExecuteNonQuery(cmd);
 
 			return nResult;
 		}
 
 		// --------------------------------------------------------------
-		protected DataType GetParamType(string sOleDbType)
+		protected DataType GetParamType(string sSqlType)
 		{
 			DataType t;
 
 			// Matching ignores case. Currency and hyperlink are both carried as NVarChar. Any
 			// other name throws.
-			if (sOleDbType.ToLower() == "text")
+			if (sSqlType.ToLower() == "text")
 			{
 				t = DataType.UnicodeString;
 			}
-			else if (sOleDbType.ToLower() == "memo")
+			else if (sSqlType.ToLower() == "memo")
 			{
 				t = DataType.UnicodeText;
 			}
-			else if (sOleDbType.ToLower() == "number")
+			else if (sSqlType.ToLower() == "number")
 			{
 				t = DataType.Double;
 			}
-			else if (sOleDbType.ToLower() == "currency")
+			else if (sSqlType.ToLower() == "currency")
 			{
 				t = DataType.UnicodeString;
 			}
-			else if (sOleDbType.ToLower() == "autonumber")
+			else if (sSqlType.ToLower() == "autonumber")
 			{
 				t = DataType.Int;
 			}
-			else if (sOleDbType.ToLower() == "yes/no")
+			else if (sSqlType.ToLower() == "yes/no")
 			{
 				t = DataType.Boolean;
 			}
-			else if (sOleDbType.ToLower() == "hyperlink")
+			else if (sSqlType.ToLower() == "hyperlink")
 			{
 				t = DataType.UnicodeString;
 			}
 			else
 			{
-				throw new Exception("Unsupported data type: " + sOleDbType);
+				throw new Exception("Unsupported data type: " + sSqlType);
 			}
 			return t;
 		}
