@@ -67,8 +67,8 @@ namespace RALLAVIO.Data.OracleDatabase
 			// Values are not quoted, so a value containing ';' or '=' changes the parsed string.
 			for (int i = 0; i < parameters.Length; i++)
 			{
-				string sName = (string)parameters [i].Name;
-				string sValue = (string)parameters [i].Value;
+				string sName = parameters [i].Name;
+				string sValue = parameters [i].Value;
 				sb.AppendFormat ("{0}={1};", sName, sValue);
 			}
 
@@ -585,8 +585,7 @@ namespace RALLAVIO.Data.OracleDatabase
 
 		public IDbCommand CreateQueryCommand(string sSql)
 		{
-			OracleCommand retVal = new OracleCommand (sSql, m_conn, m_trans);
-			return retVal;
+			return new OracleCommand (sSql, m_conn, m_trans);
 		}
 
 		public IProcedureDescriptor ParseProcedureDefinitionSql(string sProcDefSql)
@@ -699,9 +698,9 @@ namespace RALLAVIO.Data.OracleDatabase
 		{
 			ParamDescriptorCollection retVal = new ParamDescriptorCollection ();
 
-			DelimitedParamString DelimitedParamString = new DelimitedParamString(sParams, ',', ' ');
+			DelimitedParamString parser = new DelimitedParamString(sParams, ',', ' ');
 	
-			foreach (string sParamName in DelimitedParamString.Params.Keys)
+			foreach (string sParamName in parser.Params.Keys)
 			{
 				ParamDescriptor paramDescr = new ParamDescriptor ();
 
@@ -709,7 +708,7 @@ namespace RALLAVIO.Data.OracleDatabase
 				// Two tokens are read as direction and type, and anything other than "in" counts
 				// as output. Three tokens are treated as IN OUT plus type. Any other count leaves
 				// direction and type at their defaults.
-				string [] sDescr = ((string)DelimitedParamString.Params [sParamName]).Split (new char [] {' ', '\t', '\n'});
+				string [] sDescr = ((string)parser.Params [sParamName]).Split (new char [] {' ', '\t', '\n'});
 
 				if (sDescr.Length == 2)
 				{
@@ -832,14 +831,12 @@ namespace RALLAVIO.Data.OracleDatabase
 
 		public System.DateTime MinDateTime ()
 		{
-			OracleDateTime retVal = OracleDateTime.MinValue;
-			return retVal.Value;
+			return OracleDateTime.MinValue.Value;
 		}
 
 		public DateTime MaxDateTime ()
 		{
-			OracleDateTime retVal = OracleDateTime.MaxValue;
-			return retVal.Value;
+			return OracleDateTime.MaxValue.Value;
 		}
 
 		public Int64 GenerateUniqueSequenceNumber (string sSequenceName)
@@ -874,9 +871,7 @@ namespace RALLAVIO.Data.OracleDatabase
 
 			IDbCommand cmd = CreateQueryCommand (sql);
 			object val = ExecuteScalar (cmd);
-			Int64 nVal = Convert.ToInt64 (val);
-
-			return nVal;
+			return Convert.ToInt64 (val);
 		}
 
 		#endregion
