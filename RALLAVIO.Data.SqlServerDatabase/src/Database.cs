@@ -57,7 +57,7 @@ namespace RALLAVIO.Data.SqlServerDatabase
          for (int i = 0; i < parameter_settings.Length; i++)
          {
             string name = parameter_settings[i].Name;
-            string value = (string)parameter_settings[i].Value;
+            string value = parameter_settings[i].Value;
             // Every pair ends with ';', so name "Data Source" and value "srv" give "Data
             // Source=srv;".
             s.AppendFormat("{0}={1};", name, value);
@@ -936,7 +936,6 @@ namespace RALLAVIO.Data.SqlServerDatabase
 
       protected long CreateUniqueSequenceNumberInternal(string sTableName)
       {
-         long lRet;
          Integer128 guid = new Integer128(Guid.NewGuid());
          // The insert, select and delete go in one batch. The insert returns no result set, so
          // ExecuteScalar returns the id column from the select. The new guid identifies this
@@ -968,9 +967,7 @@ namespace RALLAVIO.Data.SqlServerDatabase
 
          object scalar = this.ExecuteScalar(cmd);
 
-         lRet = Convert.ToInt64(scalar);
-
-         return lRet;
+         return Convert.ToInt64(scalar);
       }
 
 
