@@ -99,20 +99,19 @@ namespace RALLAVIO.EventRouting
         /// </summary>
         public void Publish(string eventName, params object[] args)
         {
-            if(events.ContainsKey(eventName))
-                if (events.ContainsKey(eventName))
+            if (events.ContainsKey(eventName))
+            {
+                Dictionary<EventHandler, EventHandler> handlers = events[eventName];
+                if (handlers != null)
                 {
-                    Dictionary<EventHandler, EventHandler> handlers = events[eventName];
-                    if (handlers != null)
+                    // The loop runs over a copy of the handlers, so a handler may subscribe or
+                    // unsubscribe under this name; the change counts from the next publish.
+                    foreach (EventHandler handler in new List<EventHandler>(handlers.Keys))
                     {
-                        // The loop runs over a copy of the handlers, so a handler may subscribe or
-                        // unsubscribe under this name; the change counts from the next publish.
-                        foreach (EventHandler key in new List<EventHandler>(handlers.Keys))
-                        {
-                            key(args);
-                        }
+                        handler(args);
                     }
                 }
+            }
         }
 
         #region IService & IConfigurationObject
@@ -131,10 +130,10 @@ namespace RALLAVIO.EventRouting
 
         public void Initialize(System.Xml.XmlElement initialization_section)
         {
-            XmlConfig cnfg = new XmlConfig(initialization_section);
+            XmlConfig config = new XmlConfig(initialization_section);
 
             // Reads the id attribute of the configuration element.
-            Id = cnfg.GetString("@id");
+            Id = config.GetString("@id");
         }
         #endregion
     }

@@ -108,9 +108,9 @@ namespace RALLAVIO.EventRouting
                 {
                     // The loop runs over a copy of the handlers, so a handler may subscribe or
                     // unsubscribe for this same type; the change counts from the next publish.
-                    foreach (EventHandler key in new List<EventHandler>(handlers.Keys))
+                    foreach (EventHandler handler in new List<EventHandler>(handlers.Keys))
                     {
-                        key(ev);
+                        handler(ev);
                     }
                 }
             }
@@ -135,10 +135,10 @@ namespace RALLAVIO.EventRouting
 
         public void Initialize(System.Xml.XmlElement initialization_section)
         {
-            XmlConfig cnfg = new XmlConfig(initialization_section);
+            XmlConfig config = new XmlConfig(initialization_section);
 
             // Reads the id attribute of the configuration element.
-            Id = cnfg.GetString("@id");
+            Id = config.GetString("@id");
 
         }
         #endregion
