@@ -116,11 +116,11 @@ namespace RALLAVIO.Logging
 
 		public void Initialize(XmlElement config_props_elem)
 		{
-			XmlConfig previous_view = new XmlConfig(config_props_elem);
+			XmlConfig config = new XmlConfig(config_props_elem);
 
-			m_sId = previous_view.GetString("parent::*/@id");
+			m_sId = config.GetString("parent::*/@id");
 
-			m_sLogDir = previous_view.GetString("log_directory", m_sLogDir);
+			m_sLogDir = config.GetString("log_directory", m_sLogDir);
 
 			// Under ASP.NET the configured directory is mapped from a virtual path to a physical
 			// one.
@@ -129,10 +129,10 @@ namespace RALLAVIO.Logging
 				m_sLogDir = System.Web.HttpContext.Current.Server.MapPath(m_sLogDir);
 			}
 
-			m_sLogFileNameBase = previous_view.GetString("log_file_name_base", m_sLogFileNameBase);
+			m_sLogFileNameBase = config.GetString("log_file_name_base", m_sLogFileNameBase);
 
 			// An empty extension setting keeps the previous one.
-			string l_ext = previous_view.GetString("log_file_extension", m_sFileExt);
+			string l_ext = config.GetString("log_file_extension", m_sFileExt);
 
 			if (l_ext != string.Empty)
 			{
@@ -146,7 +146,7 @@ namespace RALLAVIO.Logging
 				}
 			}
 
-			m_nMaxSize = previous_view.GetInt("log_file_max_size", m_nMaxSize);
+			m_nMaxSize = config.GetInt("log_file_max_size", m_nMaxSize);
 
 			m_sLogFileName = Path.Combine(m_sLogDir, m_sLogFileNameBase + m_sFileExt);
 		}

@@ -110,10 +110,10 @@ namespace RALLAVIO.Logging
 		{
 			base.Initialize (configuration_section);
 
-			XmlConfig previous_view = new XmlConfig(configuration_section);
+			XmlConfig config = new XmlConfig(configuration_section);
 
 			// Format string passed to DateTime.ToString for the time element.
-			m_sTimeFormat = previous_view.GetString(tag.time_format, m_sTimeFormat);
+			m_sTimeFormat = config.GetString(tag.time_format, m_sTimeFormat);
 		}
 
 		#endregion

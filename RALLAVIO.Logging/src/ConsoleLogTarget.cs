@@ -56,11 +56,11 @@ namespace RALLAVIO.Logging
 				m_sLogName = string.Empty;
 			}
 
-			XmlConfig previous_view = new XmlConfig(config_props_elem);
+			XmlConfig config = new XmlConfig(config_props_elem);
 
-			string sFormatterId = previous_view.GetString("formatter_ref/@xpath");
+			string sFormatterId = config.GetString("formatter_ref/@xpath");
 
-			m_formatter = (ILogFormatter)previous_view.GetConfigObject(sFormatterId);
+			m_formatter = (ILogFormatter)config.GetConfigObject(sFormatterId);
 
 		}
 

@@ -121,28 +121,28 @@ namespace RALLAVIO.Logging
 
 		public void Initialize(XmlElement config_props_elem)
 		{
-			XmlConfig previous_view = new XmlConfig(config_props_elem);
+			XmlConfig config = new XmlConfig(config_props_elem);
 
-			m_sName = previous_view.GetString("parent::*/@id");
+			m_sName = config.GetString("parent::*/@id");
 
-			string sFormatterId = previous_view.GetString("formatter_ref/@xpath");
+			string sFormatterId = config.GetString("formatter_ref/@xpath");
 
-			m_formatter = (ILogFormatter)previous_view.GetConfigObject(sFormatterId);
+			m_formatter = (ILogFormatter)config.GetConfigObject(sFormatterId);
 
-			m_sLogDir = previous_view.GetString("log_directory", m_sLogDir);
+			m_sLogDir = config.GetString("log_directory", m_sLogDir);
 
 			// Under ASP.NET a configured directory is treated as a virtual path and mapped to a
 			// physical one; the default install directory is already physical.
-			if (System.Web.HttpContext.Current != null && previous_view.GetString("log_directory", null) != null)
+			if (System.Web.HttpContext.Current != null && config.GetString("log_directory", null) != null)
 			{
 				m_sLogDir = System.Web.HttpContext.Current.Server.MapPath(m_sLogDir);
 			}
 
-			m_sLogFileNameBase = previous_view.GetString("log_file_name_base", m_sLogFileNameBase);
+			m_sLogFileNameBase = config.GetString("log_file_name_base", m_sLogFileNameBase);
 
 			// An empty extension setting keeps the previous extension instead of producing a name
 			// without one.
-			string l_ext = previous_view.GetString("log_file_extension", m_sFileExt);
+			string l_ext = config.GetString("log_file_extension", m_sFileExt);
 
 			if (l_ext != string.Empty)
 			{
@@ -156,7 +156,7 @@ namespace RALLAVIO.Logging
 				}
 			}
 
-			m_nMaxSize = previous_view.GetInt("log_file_max_size", m_nMaxSize);
+			m_nMaxSize = config.GetInt("log_file_max_size", m_nMaxSize);
 
 			// The full name is rebuilt last because directory, base and extension may all have
 			// changed above.

@@ -228,7 +228,7 @@ namespace RALLAVIO.Logging
 
 				if (m_LocationFilter != null)
 				{
-					bPassedCategory = m_LocationFilter.Passed((string)location);
+					bPassedCategory = m_LocationFilter.Passed(location);
 				}
 
 				if (bPassedCategory)
@@ -252,10 +252,10 @@ namespace RALLAVIO.Logging
 						{
 							if (m_targets[index].LocationFilter != null)
 							{
-								if (m_targets[index].LocationFilter.Passed((string)location))
+								if (m_targets[index].LocationFilter.Passed(location))
 								{
 									// Each target gets its own LogEntry instance.
-									m_targets[index].Target.Write(new LogEntry(sMsgId, sMessage, sContext, (string)location, m_sCategoryName, true));
+									m_targets[index].Target.Write(new LogEntry(sMsgId, sMessage, sContext, location, m_sCategoryName, true));
 								}
 							}
 							// if the target has no LocationFilter, then we just log the
@@ -263,7 +263,7 @@ namespace RALLAVIO.Logging
 							// checked against target location filter.
 							else
 							{
-								LogEntry le = new LogEntry(sMsgId, sMessage, sContext, (string)location, m_sCategoryName, true);
+								LogEntry le = new LogEntry(sMsgId, sMessage, sContext, location, m_sCategoryName, true);
 								m_targets[index].Target.Write(le);
 							}
 
@@ -291,22 +291,22 @@ namespace RALLAVIO.Logging
 
 		public void Initialize(XmlElement configuration_section)
 		{
-			XmlConfig previous_view = new XmlConfig(configuration_section);
+			XmlConfig config = new XmlConfig(configuration_section);
 
-			m_sCategoryName = previous_view.GetString("parent::*/@id");
-			m_bEnabled = previous_view.GetBoolean("enabled", true);
+			m_sCategoryName = config.GetString("parent::*/@id");
+			m_bEnabled = config.GetBoolean("enabled", true);
 
 			m_targets.Clear();
 			// Each target_ref's xpath points at a target definition whose id is read next.
-			string[] rtarg_xpaths = previous_view.GetStrings("target_refs/target_ref/@xpath");
-			for (int index = 0; index < rtarg_xpaths.Length; index++)
+			string[] target_ref_xpaths = config.GetStrings("target_refs/target_ref/@xpath");
+			for (int index = 0; index < target_ref_xpaths.Length; index++)
 			{
-				string sRtargXPath = rtarg_xpaths[index];
+				string sTargetRefXPath = target_ref_xpaths[index];
 
-				string sTargetId = previous_view.GetString(sRtargXPath + "/@id");
+				string sTargetId = config.GetString(sTargetRefXPath + "/@id");
 
 				// XPath positions are 1-based, so loop index 0 addresses target_ref[1].
-				bool bRefEnabled = previous_view.GetBoolean(string.Format("target_refs/target_ref[{0}]/@enabled", index + 1), true);
+				bool bRefEnabled = config.GetBoolean(string.Format("target_refs/target_ref[{0}]/@enabled", index + 1), true);
 
 				if (bRefEnabled)
 				{
@@ -318,20 +318,20 @@ namespace RALLAVIO.Logging
 					{
 						// Falls back to building the target from its definition when the manager
 						// does not have it; a null result is not added.
-						target = previous_view.GetConfigObject(sRtargXPath) as ILogTarget;
+						target = config.GetConfigObject(sTargetRefXPath) as ILogTarget;
 					}
 
 					// Finally we add found
 					string sQuery = string.Format("target_refs/target_ref[{0}]/location_filter", index + 1);
 					// The filter is looked up by the reference's position, so each reference keeps
 					// its own filter.
-					ILocationFilter l_filt = (ILocationFilter)previous_view.GetConfigObject(sQuery, null);
+					ILocationFilter l_filter = (ILocationFilter)config.GetConfigObject(sQuery, null);
 
 					if (target != null)
-						AddTarget(target, l_filt);
+						AddTarget(target, l_filter);
 				}
 			}
-			m_LocationFilter = (ILocationFilter)previous_view.GetConfigObject("location_filter", null);
+			m_LocationFilter = (ILocationFilter)config.GetConfigObject("location_filter", null);
 		}
 
 		public IConfigurationView GetView(bool bEditable)
