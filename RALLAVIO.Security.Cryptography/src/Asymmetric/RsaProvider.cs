@@ -72,8 +72,7 @@ namespace RALLAVIO.Security.Cryptography.Asymmetric
         {
             get 
             {
-                RsaKey key = new RsaKey(m_provider.ExportParameters(!m_bHidePrivateKey));
-                return key;
+                return new RsaKey(m_provider.ExportParameters(!m_bHidePrivateKey));
             }
 
             set 

@@ -88,9 +88,9 @@ namespace RALLAVIO.Security.Cryptography.Symmetric
 		{
 			MemoryStream ms = new MemoryStream();
 
-			ICryptoTransform encryptor = m_rij.CreateDecryptor();
+			ICryptoTransform decryptor = m_rij.CreateDecryptor();
 			
-			using(CryptoStream cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write))
+			using(CryptoStream cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Write))
 			{
 				cs.Write(data, 0, data.Length);
 				cs.FlushFinalBlock();

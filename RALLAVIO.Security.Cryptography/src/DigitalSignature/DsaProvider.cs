@@ -52,8 +52,7 @@ namespace RALLAVIO.Security.Cryptography.DigitalSignature
         {
             get 
             {
-                DsaKey key = new DsaKey(m_provider.ExportParameters(!m_bHidePrivateKey));
-                return key;
+                return new DsaKey(m_provider.ExportParameters(!m_bHidePrivateKey));
             }
 
             set 
