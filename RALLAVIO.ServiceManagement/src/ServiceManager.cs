@@ -107,34 +107,30 @@ namespace RALLAVIO.ServiceManagement
         {
             // Because of FindService ordering, a singleton wins over a multi-instance entry of the
             // same type.
-            T result = default(T);
             List<IService> services = FindService(typeof(T));
             if (services.Count > 0)
             {
                 // The cast throws InvalidCastException if the registered instance is not
                 // assignable to T.
-                result = (T)services[0];
+                return (T)services[0];
             }
             else
             {
                 throw new ServiceNotFoundException(typeof(T));
             }
-            return result;
         }
 
         public virtual T GetService<T>(string serviceId)
         {
-            T result = default(T);
             List<IService> services = FindService(typeof(T), serviceId);
             if (services.Count > 0)
             {
-                result = (T)services[0];
+                return (T)services[0];
             }
             else
             {
                 throw new ServiceNotFoundException(typeof(T), serviceId);
             }
-            return result;
         }
 
         /// <summary>
@@ -264,8 +260,8 @@ namespace RALLAVIO.ServiceManagement
         /// </summary>
         public void Initialize(XmlElement initialization_section)
         {
-            XmlConfig i = new XmlConfig(initialization_section);
-            Initialize(i);
+            XmlConfig config = new XmlConfig(initialization_section);
+            Initialize(config);
         }
 
         #endregion
