@@ -53,7 +53,7 @@ namespace RALLAVIO.Services.ResourceManagement
 			m_sResourceTable = sResourceTable;
 			m_db = db;
 			m_sResourceId = sResourceId;
-			m_sInstanceId = (string)(new InstanceId());
+			m_sInstanceId = new InstanceId();
 			m_nLockExpirationIntervalSec = nLockExpirationIntervalSec;
 			CreateIfDoesNotExist();
 		}
@@ -75,7 +75,7 @@ namespace RALLAVIO.Services.ResourceManagement
 			m_sResourceTable = sResourceTable;
 			m_db = db;
 			m_sResourceId = sResourceId;
-			m_sInstanceId = (string)(new InstanceId());
+			m_sInstanceId = new InstanceId();
 			m_nLockExpirationIntervalSec = nLockExpirationIntervalSec;
 			LogProxy = log_proxy;
 			CreateIfDoesNotExist();
@@ -310,8 +310,7 @@ namespace RALLAVIO.Services.ResourceManagement
             object ret = m_db.ExecuteScalar(cmd);
             if (ret == null) return null;
             if (ret == System.DBNull.Value) return null;
-            string sRet = ret as String;
-            return sRet;
+            return ret as String;
         }//end of the method
 		#endregion Helper methods
 
@@ -333,14 +332,12 @@ namespace RALLAVIO.Services.ResourceManagement
 
 		public static string GetProcessInstanceId(string sIdBase)
 		{
-			string sId = String.Format("{0}_{1}", sIdBase, System.Diagnostics.Process.GetCurrentProcess().Id);
-			return sId;
+			return String.Format("{0}_{1}", sIdBase, System.Diagnostics.Process.GetCurrentProcess().Id);
 		}
 
 		public static string GetThreadInstanceId(string sIdBase)
 		{
-			string sId = String.Format("{0}_{1}_{2}", sIdBase, System.Diagnostics.Process.GetCurrentProcess().Id, System.AppDomain.GetCurrentThreadId());
-			return sId;
+			return String.Format("{0}_{1}_{2}", sIdBase, System.Diagnostics.Process.GetCurrentProcess().Id, System.AppDomain.GetCurrentThreadId());
 		}
 		public string GetProcessInstanceId()
 		{

@@ -271,7 +271,6 @@ namespace RALLAVIO.Services.DataPersistence
 		/// </summary>
 		public static object DeSerialize(byte[] data)
 		{
-			object ret = null;
 			BinaryFormatter bf = new BinaryFormatter();
 
 			using (MemoryStream ms = new MemoryStream())
@@ -279,8 +278,7 @@ namespace RALLAVIO.Services.DataPersistence
 				ms.Write(data, 0, data.Length);
 				ms.Seek(0, System.IO.SeekOrigin.Begin);
 
-				ret = bf.Deserialize(ms); 
-				return ret; 
+				return bf.Deserialize(ms);
 			}
 		} // end of DeSerialize method
 

@@ -103,8 +103,7 @@ namespace RALLAVIO.Services.DataPersistence
 				using( ResourceLock locker = new ResourceLock( m_db, m_sResourceTableName, m_sSessionDirectory + @"." + sFile, m_nLockDurationSec, InstanceId.GetThreadInstanceId( instance_name_base)))
 				{
 					locker.AcquireOrThrow( nTimeoutSec);
-					object obj = FilePersistence.Load( sFullPath, null);
-					return obj;
+					return FilePersistence.Load( sFullPath, null);
 				}
 			}
 			else //try to open the file and read-lock it, if it's not locked:
@@ -120,8 +119,7 @@ namespace RALLAVIO.Services.DataPersistence
 						{
 							// A file that cannot be deserialized is reported as it is; other
 							// failures are retried like a sharing violation.
-							object obj = FilePersistence.Load( file);
-							return obj;
+							return FilePersistence.Load( file);
 						}
 					}
 					catch( System.Runtime.Serialization.SerializationException)
@@ -255,22 +253,22 @@ namespace RALLAVIO.Services.DataPersistence
 
 		public void Initialize(XmlElement configuration_section)
 		{
-			XmlConfig conf = new XmlConfig(configuration_section);
+			XmlConfig config = new XmlConfig(configuration_section);
 			// Id is read from the id attribute of the parent of the configuration section, empty
 			// when absent.
-			m_sId = conf.GetString("parent::*/@id", String.Empty);
-			m_sRootDirectory = conf.GetString("root_directory");
-			string selector = conf.GetString("resource_lock_database_id", null);
+			m_sId = config.GetString("parent::*/@id", String.Empty);
+			m_sRootDirectory = config.GetString("root_directory");
+			string sDatabaseId = config.GetString("resource_lock_database_id", null);
 			// Database locking is configured only when a database id is given; otherwise the
 			// file-sharing fallback is used.
-			if( selector != null)
+			if( sDatabaseId != null)
 			{
-				m_db = DbFactory.CreateDatabase( conf, String.Format("//databases/database_descriptor[@id='{0}']", selector));
-				m_sResourceTableName = conf.GetString("resource_table", null);
-				m_nLockDurationSec = conf.GetInt( "lock_duration_sec", 30);
+				m_db = DbFactory.CreateDatabase( config, String.Format("//databases/database_descriptor[@id='{0}']", sDatabaseId));
+				m_sResourceTableName = config.GetString("resource_table", null);
+				m_nLockDurationSec = config.GetInt( "lock_duration_sec", 30);
 			}
 			// Session may be left null, in which case every data call throws until Session is set.
-			m_sSessionDirectory = conf.GetString("session", null);
+			m_sSessionDirectory = config.GetString("session", null);
 		}
 	}
 }
