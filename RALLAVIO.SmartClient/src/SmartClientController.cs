@@ -182,7 +182,7 @@ namespace RALLAVIO.SmartClient
 						LogProxy.WriteInfoMessage("Processsing: " + id,new Location());
 						// Ids come from the processed file; an id not in the collection yields
 						// null and is skipped.
-						ISCFile file = (ISCFile)(Files[id]);
+						ISCFile file = Files[id];
 						if(file != null)
 						{
 							PerformActions(file.PostActions);

@@ -109,7 +109,7 @@ namespace RALLAVIO.SmartClient
 		#endregion
 		#endregion
 
-		#region IConfigurabl Methods
+		#region IConfigurationObject methods
 		public IConfigurationView GetView(bool bEditable)
 		{
 			return null;
