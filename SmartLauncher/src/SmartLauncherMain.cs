@@ -160,7 +160,7 @@ namespace SmartLauncher
         writer.IndentChar = chIndentChar;
 
         doc.Save(writer);
-        mem.Seek(0L, SeekOrigin.Begin);
+        mem.Seek(0, SeekOrigin.Begin);
         byte[] buffer = new byte[mem.Length];
         mem.Read(buffer, 0, buffer.Length);
         return enc.GetString(buffer);
