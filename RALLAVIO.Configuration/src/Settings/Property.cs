@@ -137,12 +137,12 @@ namespace RALLAVIO.Configuration.Settings
 				throw new ArgumentException("XML Element with the specified path not found", settingXpath);
 			foreach (XmlNode old in elem.SelectNodes(valueName))
 				elem.RemoveChild(old);
-			string keyName = elem.GetAttribute(crypto_key_ref);
+			string keyName = elem.GetAttribute(XmlConfig.tag.crypto_key_ref);
 			foreach (T value in values)
 			{
 				XmlElement item = doc.CreateElement(valueName);
 				if (keyName.Length > 0)
-					item.SetAttribute(crypto_key_ref, keyName);
+					item.SetAttribute(XmlConfig.tag.crypto_key_ref, keyName);
 				elem.AppendChild(item);
 				SetElementValue(item, value);
 			}
@@ -156,17 +156,15 @@ namespace RALLAVIO.Configuration.Settings
 			node.ParentNode.RemoveChild(node);
 		}
 
-		protected const string crypto_key_ref = "crypto_key_ref";
-
 		/// <summary>
 		/// A node carrying crypto_key_ref reaches the converter as a copy holding the decrypted text.
 		/// </summary>
 		protected T GetNodeValue(XmlNode node)
 		{
 			XmlElement elem = node as XmlElement;
-			if (elem != null && elem.HasAttribute(crypto_key_ref))
+			if (elem != null && elem.HasAttribute(XmlConfig.tag.crypto_key_ref))
 			{
-				Cryptographer cryptographer = new Cryptographer(cryptoProviders[elem.GetAttribute(crypto_key_ref)]);
+				Cryptographer cryptographer = new Cryptographer(cryptoProviders[elem.GetAttribute(XmlConfig.tag.crypto_key_ref)]);
 				XmlNode clear = elem.Clone();
 				clear.InnerText = cryptographer.DecryptToUtf8Text(elem.InnerText.Trim());
 				return outConverter(clear);
@@ -178,8 +176,8 @@ namespace RALLAVIO.Configuration.Settings
 		{
 			XmlElement converted = inElemConverter(value);
 			elem.InnerText = string.Empty;
-			if (elem.HasAttribute(crypto_key_ref))
-				elem.InnerText = new Cryptographer(cryptoProviders[elem.GetAttribute(crypto_key_ref)]).EncryptToBase64Text(converted.InnerText);
+			if (elem.HasAttribute(XmlConfig.tag.crypto_key_ref))
+				elem.InnerText = new Cryptographer(cryptoProviders[elem.GetAttribute(XmlConfig.tag.crypto_key_ref)]).EncryptToBase64Text(converted.InnerText);
 			else
 				CopyValue(converted, elem);
 		}
